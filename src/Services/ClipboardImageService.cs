@@ -82,7 +82,7 @@ public static class ClipboardImageService
                 return null;
             // Twelve bytes is the most the sniffer is given; shorter payloads are passed whole.
             var (kind, extension) = Media.MediaSniffer.FromMagicBytes(bytes.AsSpan(0, Math.Min(12, bytes.Length)));
-            return kind == Media.MediaKind.None ? null : (bytes, extension);
+            return kind == Media.MediaKind.Unknown ? null : (bytes, extension);
         }
         catch
         {

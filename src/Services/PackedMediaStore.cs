@@ -184,8 +184,8 @@ internal sealed class PackedMediaStore
                         return;
                     }
                     byte[]? packed = kind == BoardPackage.Packed.Kind.Jpeg
-                        ? JxlCodec.PackJpeg(bytes, distance: 7, ThreadsEach)
-                        : JxlCodec.PackPng(bytes, distance: 5, ThreadsEach, true, _closing.Token);
+                        ? JxlCodec.PackJpeg(bytes, effort: 7, ThreadsEach)
+                        : JxlCodec.PackPng(bytes, effort: 5, ThreadsEach, true, _closing.Token);
                     // A result finished after Close is dropped without writing.
                     if (_closing.IsCancellationRequested) return;
                     // An empty marker records "tried, declined": the original
