@@ -379,6 +379,32 @@ public static partial class BoardPackage
             }
         }
 
+        /// <summary>
+        /// The board a packed image was last written into or read from, while that file is still
+        /// the one remembered (same length and write time); null otherwise. Safe from parallel
+        /// workers: the map is read under the lock Remember writes under.
+        /// </summary>
+        internal static PackedOrigin? Find(string digest)
+        {
+            PackedOrigin? origin;
+            lock (Origins)
+            {
+                if (!Origins.TryGetValue(digest, out origin)) return null;
+            }
+
+            try
+            {
+                var file = new FileInfo(origin.Path);
+                return file.Exists && file.Length == origin.FileLength && file.LastWriteTimeUtc == origin.WrittenUtc
+                    ? origin
+                    : null;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                return null;
+            }
+        }
+
         // Rebuilds the original JPEG or PNG from a packed entry; null for any other kind or when
         // it cannot be unpacked. <paramref name="scope"/> is handed on to the media store.
         internal static byte[] Unpack(string name, byte[] packed, string? scope = null) => Packed.KindOf(name) switch

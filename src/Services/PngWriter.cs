@@ -12,6 +12,41 @@ internal static class PngWriter
     private const int Level = 2;
     private const uint AdlerBase = 65521;
 
+    /// A whole PNG file of <paramref name="pixels"/>: rows of 1 to 4
+    /// channels (grey, grey and alpha, RGB, RGBA), 8-bit, or 16-bit with
+    /// each sample big-endian as PNG stores it. The colour space goes along
+    /// as an sRGB chunk, or else as the ICC profile when there is one.
+    internal static byte[] Write(int width, int height, int channels, bool sixteen, byte[] pixels, byte[]? icc, bool srgb)
+    {
+        int bytesPerPixel = channels * (sixteen ? 2 : 1);
+        int rowLength = checked(width * bytesPerPixel);
+        using var png = new MemoryStream();
+        png.Write([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]);
+        Span<byte> header = stackalloc byte[13];
+        BinaryPrimitives.WriteInt32BigEndian(header, width);
+        BinaryPrimitives.WriteInt32BigEndian(header[4..], height);
+        header[8] = (byte)(sixteen ? 16 : 8);
+        // PNG's colour types: 0 grey, 4 grey with alpha, 2 RGB, 6 RGBA. Compression, filter
+        // method and interlace stay 0.
+        header[9] = channels switch { 1 => 0, 2 => 4, 3 => 2, _ => 6 };
+        Chunk(png, "IHDR", header);
+        if (srgb)
+            Chunk(png, "sRGB", [0]);
+        else if (icc is { Length: > 0 })
+        {
+            // iCCP: a profile name, a zero byte, compression method 0, then the Zlib-compressed
+            // profile.
+            using var profile = new MemoryStream();
+            profile.Write("ICC profile\0\0"u8);
+            using (var zlib = new ZLibStream(profile, CompressionLevel.Optimal, leaveOpen: true))
+                zlib.Write(icc);
+            Chunk(png, "iCCP", profile.ToArray());
+        }
+        Chunk(png, "IDAT", Compress(pixels, height, rowLength, bytesPerPixel));
+        Chunk(png, "IEND", []);
+        return png.ToArray();
+    }
+
     /// <paramref name="samples"/>'s pixels as PNG rows: filtered, and
     /// compressed in bands of about a mebibyte each (at most twice the
     /// processor count of them), so that the compression multiplies with
