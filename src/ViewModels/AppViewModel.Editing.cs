@@ -143,6 +143,24 @@ public partial class AppViewModel
             new Rect(item.X, item.Y, item.Width * height / item.Height, height)));
     }
 
+    /// <summary>
+    /// Lays the selected cards (or the cards of a selected group) out in a tidy rectangle from
+    /// their top-left corner, in reading order ("A" in the shortcut list).
+    /// </summary>
+    [RelayCommand]
+    private void ArrangeSelected()
+    {
+        if (ActiveBoard is not { } board || MediaLocked) return;
+        var cards = TidyLayout.ReadingOrder(board.WithCarried(Selected()).Where(item => item.Type != BoardItemType.Group), GroupFit.Bounds);
+        if (cards.Count < 2) return;
+        FinishLayoutAnimation();
+        var anchor = new Point(cards.Min(item => item.X), cards.Min(item => item.Y));
+        var spots = TidyLayout.Pack(cards.Select(item => new Size(Math.Max(0, item.Width), Math.Max(0, item.Height))).ToList(), anchor);
+        board.PushUndoSnapshot();
+        AnimateLayout(cards.Select((item, i) => (item, i)).ToDictionary(pair => pair.item,
+            pair => new Rect(spots[pair.i], new Size(pair.item.Width, pair.item.Height))));
+    }
+
     /// <summary>Turns every selected card that can turn by quarter turns (negative is anticlockwise).</summary>
     public void RotateSelected(int quarterTurns)
     {
@@ -195,7 +213,6 @@ public partial class AppViewModel
         if (ActiveBoard is not { } board) return;
         var items = ExtractableSelection;
         if (items.Count == 0) return;
-        var owner = Application.Current?.MainWindow;
         var targets = new List<(BoardItemViewModel Item, string Path)>();
         if (items.Count == 1)
         {
@@ -205,13 +222,13 @@ public partial class AppViewModel
                 FileName = MediaNaming.Suggest(items[0].SourceFilePath, board.Name, 1, extension),
                 Filter = $"{extension.TrimStart('.').ToUpperInvariant()} file|*{extension}|All files|*.*",
             };
-            if (picker.ShowDialog(owner) != true) return;
+            if (picker.ShowDialog() != true) return;
             targets.Add((items[0], picker.FileName));
         }
         else
         {
             var picker = new Microsoft.Win32.OpenFolderDialog { Title = $"Save {items.Count} media files" };
-            if (picker.ShowDialog(owner) != true) return;
+            if (picker.ShowDialog() != true) return;
             var folder = picker.FolderName;
             var taken = new HashSet<string>(Directory.EnumerateFiles(folder).Select(Path.GetFileName)!, StringComparer.OrdinalIgnoreCase);
             for (var i = 0; i < items.Count; i++)
@@ -313,7 +330,7 @@ public partial class AppViewModel
     private void OpenBoardPalette()
     {
         if (ActiveBoard is not { } board) return;
-        new BoardPaletteDialog(board, colors => InsertPalette(board, colors)) { Owner = Application.Current?.MainWindow }.Show();
+        new BoardPaletteDialog(board, colors => InsertPalette(board, colors)) { Owner = Application.Current?.MainWindow }.ShowDialog();
     }
 
     private void InsertPalette(BoardViewModel board, IReadOnlyList<BoardPaletteColor> colors)

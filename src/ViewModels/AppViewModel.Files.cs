@@ -48,7 +48,7 @@ public partial class AppViewModel
     private async Task OpenBoard()
     {
         var picker = new Microsoft.Win32.OpenFileDialog { Filter = EsFileService.FileFilter };
-        if (picker.ShowDialog(Owner) == true) await OpenBoardFileFromPath(picker.FileName);
+        if (picker.ShowDialog() == true) await OpenBoardFileFromPath(picker.FileName);
     }
 
     /// <summary>
@@ -107,7 +107,7 @@ public partial class AppViewModel
                 DefaultExt = ".table",
                 FileName = path is null ? board.Name : Path.GetFileName(path),
             };
-            if (picker.ShowDialog(Owner) != true) return false;
+            if (picker.ShowDialog() != true) return false;
             path = picker.FileName;
         }
         // Edits made while the file is written stay unsaved.
@@ -177,7 +177,7 @@ public partial class AppViewModel
     }
 
     private static UnsavedChangesChoice AskUnsavedChanges(BoardViewModel board) =>
-        MessageBox.Show(Owner!, $"Save the changes to “{board.Name}” before closing?", "Tabletop",
+        MessageBox.Show($"Save the changes to “{board.Name}” before closing?", "Tabletop",
             MessageBoxButton.YesNoCancel, MessageBoxImage.Question) switch
         {
             MessageBoxResult.Yes => UnsavedChangesChoice.Save,
@@ -207,15 +207,7 @@ public partial class AppViewModel
     [RelayCommand]
     private async Task OpenRecentFile(string? path)
     {
-        if (string.IsNullOrEmpty(path)) return;
-        if (!File.Exists(path) && !Boards.Any(board => RecentBoards.SamePath(board.FilePath, path)))
-        {
-            MessageBox.Show($"{Path.GetFileName(path)} is no longer there, so it was taken off the recent list.", "Tabletop",
-                MessageBoxButton.OK, MessageBoxImage.Information);
-            RemoveRecent(path);
-            return;
-        }
-        await OpenBoardFileFromPath(path);
+        if (!string.IsNullOrEmpty(path)) await OpenBoardFileFromPath(path);
     }
 
     [RelayCommand]
@@ -248,7 +240,7 @@ public partial class AppViewModel
         if (string.IsNullOrEmpty(path)) return;
         ChangeRecent((recent, pinned) => RecentBoards.Remove(recent, pinned, path));
         try { File.Delete(PictureFileFor(path)); }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { }
     }
 
     private void SavePicture(string boardPath)

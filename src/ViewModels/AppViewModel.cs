@@ -123,8 +123,9 @@ public partial class AppViewModel : ObservableObject
             foreach (var item in newValue.Items)
                 if (_watchedItems.Add(item)) item.PropertyChanged += ActiveItem_PropertyChanged;
         }
-        // A card waiting to be placed belongs to the board it was made for.
+        // A card waiting to be placed, or gliding into place, belongs to the board it was made for.
         CancelPlacement();
+        FinishLayoutAnimation();
         RaiseSelectionChanged();
     }
 
