@@ -69,10 +69,11 @@ public partial class BoardPaletteDialog : Window
         BoardButton.IsEnabled = SelectionButton.IsEnabled = false;
         FeedbackText.Text = "Extracting colors…";
         using var cancellation = new CancellationTokenSource();
+        (byte[]? Bytes, string? Path, ImageCrop? Part)[] sources;
         try
         {
             _extractionCancellation = cancellation;
-            var sources = BoardPaletteExtractor.Sources(_board, selectedOnly)
+            sources = BoardPaletteExtractor.Sources(_board, selectedOnly)
                 .Select(item => (
                     item.Type == Models.BoardItemType.Link ? item.PreviewBytes : item.MediaBytes,
                     item.Type == Models.BoardItemType.Link ? null : item.LinkedMediaPath,
