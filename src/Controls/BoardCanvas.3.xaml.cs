@@ -466,7 +466,7 @@ public partial class BoardCanvas : UserControl
         GroupBBoxRect.RadiusX = radius;
         GroupBBoxRect.RadiusY = radius;
         // Same corner marks as the single-item box, but heavier: this frame is the group's.
-        GroupBBoxMarks.Data = CornerMarks.Build(box, radius, cornerOverrun: 6.0 / zoom);
+        GroupBBoxMarks.Data = CornerMarks.Build(box, radius, arm: 6.0 / zoom);
         GroupBBoxMarks.StrokeThickness = 2.0 / zoom;
         // The handles sit on the corner marks' arcs.
         var cornerInset = CornerMarks.MiddleInset(box, radius);

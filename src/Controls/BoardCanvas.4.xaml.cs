@@ -484,7 +484,7 @@ public partial class BoardCanvas
         // Cutting cancels cleanly too: nothing removed yet, nothing to mend.
         if (_cut is not null)
         {
-            EndCut(committed: false);
+            EndCut(commit: false);
         }
     }
 
@@ -686,7 +686,7 @@ public partial class BoardCanvas
     }
 
     private static bool CanBePlayed(BoardItemViewModel? item) =>
-        item is { Type: BoardItemType.Video or BoardItemType.Audio } && (item.HasVideo || item.HasMedia);
+        item is { Type: BoardItemType.Video or BoardItemType.Gif } && (item.HasVideo || item.HasMedia);
 
     // What the bar should serve: a lone playable selection, or - with nothing
     // selected while focusing - the single playable item in focus.

@@ -330,7 +330,7 @@ public partial class BoardCanvas : UserControl
             // Enter confirms the running transform.
             if (e.Key == Key.Enter)
             {
-                EndKeyboardTransform(confirm: true);
+                EndKeyboardTransform(commit: true);
                 e.Handled = true;
                 return;
             }
@@ -434,7 +434,7 @@ public partial class BoardCanvas : UserControl
                 e.Handled = true;
             else if (_keyboardTransform != KeyboardTransform.None)
             {
-                EndKeyboardTransform(confirm: false);
+                EndKeyboardTransform(commit: false);
                 e.Handled = true;
             }
             else if (escapeApp.PendingPlacement.HasValue)

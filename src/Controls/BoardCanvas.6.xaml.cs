@@ -286,7 +286,7 @@ public partial class BoardCanvas : UserControl
         BringFrontSelectionMenuItem.Visibility = overItem ? Visibility.Visible : Visibility.Collapsed;
         SendBackSelectionMenuItem.Visibility = overItem ? Visibility.Visible : Visibility.Collapsed;
         NormalizeSelectionMenuItem.Visibility = overItem && App.ActiveBoard.SelectedItems.Any(item =>
-            item.Type is BoardItemType.Image or BoardItemType.Video or BoardItemType.Pdf)
+            item.Type is BoardItemType.Photo or BoardItemType.Video or BoardItemType.Pdf)
             ? Visibility.Visible
             : Visibility.Collapsed;
         // At most two items are taken, which is enough to tell whether exactly one item is

@@ -46,25 +46,6 @@ public partial class BoardCanvas : UserControl
         internal DrawingVisual Visual { get; } = new();
     }
 
-    /// <summary>Adds the time spent between construction and disposal to the canvas's wire flush total.</summary>
-    private readonly struct FlushTimer : IDisposable
-    {
-        private readonly BoardCanvas _canvas;
-        private readonly long _started;
-
-        public FlushTimer(BoardCanvas canvas, long started)
-        {
-            _canvas = canvas;
-            _started = started;
-        }
-
-        /// <summary>
-        /// The start is a Stopwatch timestamp, so callers pass Stopwatch.GetTimestamp(); a DateTime
-        /// tick count would give a wrong elapsed time.
-        /// </summary>
-        public void Dispose() => _canvas.WireFlushTime += Stopwatch.GetElapsedTime(_started);
-    }
-
     private enum KeyboardTransform
     {
         None,

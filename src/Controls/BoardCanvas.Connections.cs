@@ -32,7 +32,7 @@ public partial class BoardCanvas
         // The Zoom tool's hold gesture.
         && !_isZoomToolHeld
         && !_isPanning
-        && _keyboardTransform == KeyboardTransform.Idle
+        && _keyboardTransform == KeyboardTransform.None
         // Placement mode already arms the canvas for the wanted item.
         && App?.PendingPlacement == null
         && !_cutHeld
@@ -561,7 +561,7 @@ public partial class BoardCanvas
             && Keyboard.Modifiers == ModifierKeys.None
             && App?.MediaLocked != true
             && App?.PendingPlacement == null
-            && _keyboardTransform == KeyboardTransform.Idle
+            && _keyboardTransform == KeyboardTransform.None
             && !_isSpaceDown
             && !_isZoomToolHeld
             && !_isPanning
@@ -804,7 +804,7 @@ public partial class BoardCanvas
     {
         // For a zero-length Bezier the start-to-end vector has no direction, so the side normal is
         // used.
-        return style != ConnectionStyle.Bezier
+        return style != ConnectionStyle.Smooth
                || (points.P3 - points.P0).LengthSquared <= 0
             ? -ConnectionRoute.Normal(side)
             : points.P3 - points.P0;

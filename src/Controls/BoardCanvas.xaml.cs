@@ -5,7 +5,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Corkboard.Models;
-using Corkboard.Commands;
 using Corkboard.Media;
 using Corkboard.Services;
 using Corkboard.ViewModels;
@@ -111,7 +110,7 @@ public partial class BoardCanvas
     private double _targetOffsetX;
     private double _targetOffsetY;
     private const double HitTolerance = 6;
-    private List<(BoardItemViewModel, double, double)>? _clickDragMovers;
+    private List<(BoardItemViewModel Item, double StartX, double StartY)>? _clickDragMovers;
     private Point _clickDragCorner;
     private Point _clickDragOriginPoint;
     private Point _clickDragCurrentPoint;

@@ -25,7 +25,7 @@ public partial class BoardItemControl
         // Right-clicking a box under an existing selection keeps the selection, so the menu
         // offers actions on all of it; otherwise the right-click selects the box
         if (!viewModel.IsSelected)
-            _canvas?.SelectItem(viewModel, extend: false);
+            _canvas?.SelectItem(viewModel, additive: false);
         // Grouping only applies to a multi-selection
         GroupMenuItem.Visibility = appVm.HasMultiSelection ? Visibility.Visible : Visibility.Collapsed;
         // A single link can be saved as a page; a saved page opens its archived copy
@@ -44,7 +44,7 @@ public partial class BoardItemControl
         var vinted = single && VintedLink.IsListing(viewModel);
         CheckVintedMenuItem.Visibility = vinted ? Visibility.Visible : Visibility.Collapsed;
         RefreshVintedMenuItem.Visibility = vinted ? Visibility.Visible : Visibility.Collapsed;
-        var cropMenuVisible = !appVm.HasMultiSelection && !appVm.MediaLocked && viewModel is { Type: BoardItemType.Image, HasMedia: true };
+        var cropMenuVisible = !appVm.HasMultiSelection && !appVm.MediaLocked && viewModel is { Type: BoardItemType.Photo, HasMedia: true };
         // Crop is hidden on a rotated image, while Restore original still shows for one that is
         // only rotated.
         CropMenuItem.Visibility = cropMenuVisible && viewModel.Rotation == 0
@@ -63,7 +63,7 @@ public partial class BoardItemControl
         RenameGroupMenuItem.Visibility = single && GroupTitle.Applies(viewModel)
             ? Visibility.Visible : Visibility.Collapsed;
         NormalizeMediaMenuItem.Visibility =
-            appVm.ActiveBoard.SelectedItems.Any(i => i.Type is BoardItemType.Image or BoardItemType.Gif or BoardItemType.Video)
+            appVm.ActiveBoard.SelectedItems.Any(i => i.Type is BoardItemType.Photo or BoardItemType.Gif or BoardItemType.Video)
             || viewModel.Type == BoardItemType.Group
             ? Visibility.Visible
             : Visibility.Collapsed;

@@ -158,7 +158,7 @@ public partial class BoardItemControl
             }
             // The group band goes back to where it started too.
             follow?.Cancel();
-            _canvas?.SelectItem(throughTarget, extend: false);
+            _canvas?.SelectItem(throughTarget, additive: false);
             return;
         }
 

@@ -73,7 +73,7 @@ public partial class BoardItemControl
     {
         // Images and GIFs need no media, videos no video, PDFs no PDF; filled boxes refuse the
         // drop.
-        var fillable = ViewModel is { } vm && (vm.Type is BoardItemType.Image or BoardItemType.Gif && !vm.HasMedia
+        var fillable = ViewModel is { } vm && (vm.Type is BoardItemType.Photo or BoardItemType.Gif && !vm.HasMedia
                                                || vm.Type == BoardItemType.Video && !vm.HasVideo
                                                || vm.Type == BoardItemType.Pdf && !vm.HasPdf);
         e.Effects = fillable && e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None;
