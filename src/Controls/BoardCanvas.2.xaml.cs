@@ -286,6 +286,8 @@ public partial class BoardCanvas : UserControl
         }
         RecomputeVisible(board);
         SyncSelectionOverlay();
+        // The logo and the recent boards belong to the home screen, where no board is open.
+        EmptyBoardLogo.Visibility = HomeRecent.Visibility = board is null ? Visibility.Visible : Visibility.Collapsed;
     }
 
     void EnsureViewportShowsContent(BoardViewModel board)
@@ -523,6 +525,10 @@ public partial class BoardCanvas : UserControl
         ScaleTransformPart.ScaleY = Zoom;
         TranslateTransformPart.X = OffsetX;
         TranslateTransformPart.Y = OffsetY;
+        // The board keeps its view, so it is saved with it and comes back with it. While a switch
+        // is under way the view still belongs to the board being left.
+        if (_trackedBoard is { } viewed && ReferenceEquals(viewed, App?.ActiveBoard))
+            (viewed.Scale, viewed.PanX, viewed.PanY) = (Zoom, OffsetX, OffsetY);
         UpdateGridBrush();
         ConnectionTransformChanged();
         ItemsHost.SetBoardZoom(Zoom);

@@ -49,13 +49,13 @@ public partial class BoardCanvas : UserControl
     internal ConnectionLayer WireLayer = new();
     internal ConnectionLayer WirePreviewLayer = new() { IsHitTestVisible = false };
     internal MediaCanvasPanel ItemsHost = new();
-    internal ItemsControl SelectionChrome = new() { IsHitTestVisible = false };
+    internal ItemsControl SelectionChrome = new();
     internal Rectangle GroupBBoxRect = new() { IsHitTestVisible = false, Visibility = Visibility.Collapsed };
     internal System.Windows.Shapes.Path GroupBBoxMarks = new() { IsHitTestVisible = false, Visibility = Visibility.Collapsed };
-    internal Thumb GroupHandleNw = new() { Width = 10, Height = 10, Cursor = Cursors.SizeNWSE, Visibility = Visibility.Collapsed };
-    internal Thumb GroupHandleNe = new() { Width = 10, Height = 10, Cursor = Cursors.SizeNESW, Visibility = Visibility.Collapsed };
-    internal Thumb GroupHandleSw = new() { Width = 10, Height = 10, Cursor = Cursors.SizeNESW, Visibility = Visibility.Collapsed };
-    internal Thumb GroupHandleSe = new() { Width = 10, Height = 10, Cursor = Cursors.SizeNWSE, Visibility = Visibility.Collapsed };
+    internal Thumb GroupHandleNw = new() { Tag = "nw", Width = 10, Height = 10, Cursor = Cursors.SizeNWSE, Visibility = Visibility.Collapsed };
+    internal Thumb GroupHandleNe = new() { Tag = "ne", Width = 10, Height = 10, Cursor = Cursors.SizeNESW, Visibility = Visibility.Collapsed };
+    internal Thumb GroupHandleSw = new() { Tag = "sw", Width = 10, Height = 10, Cursor = Cursors.SizeNESW, Visibility = Visibility.Collapsed };
+    internal Thumb GroupHandleSe = new() { Tag = "se", Width = 10, Height = 10, Cursor = Cursors.SizeNWSE, Visibility = Visibility.Collapsed };
     internal ConnectionLayer WireFeedbackLayer = new() { IsHitTestVisible = false };
     internal CropOverlay CropLayer = new();
     internal Rectangle SelectionMarquee = new() { IsHitTestVisible = false, Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
@@ -166,6 +166,18 @@ public partial class BoardCanvas : UserControl
         NoteCardColorButton.Click += NoteCardColor_Click;
 
         HomeRecent.Children.Add(HomeRecentList);
+
+        // Each selected item gets its own control, laid over its frame, carrying the handles and
+        // the editor.
+        SelectionChrome.ItemsSource = SelectedOverlayItems;
+        SelectionChrome.ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(Canvas)));
+        SelectionChrome.ItemTemplate = new DataTemplate { VisualTree = new FrameworkElementFactory(typeof(BoardItemControl)) };
+        var atFrame = new Style(typeof(ContentPresenter));
+        atFrame.Setters.Add(new Setter(Canvas.LeftProperty, new System.Windows.Data.Binding(nameof(BoardItemViewModel.X))));
+        atFrame.Setters.Add(new Setter(Canvas.TopProperty, new System.Windows.Data.Binding(nameof(BoardItemViewModel.Y))));
+        atFrame.Setters.Add(new Setter(WidthProperty, new System.Windows.Data.Binding(nameof(BoardItemViewModel.Width))));
+        atFrame.Setters.Add(new Setter(HeightProperty, new System.Windows.Data.Binding(nameof(BoardItemViewModel.Height))));
+        SelectionChrome.ItemContainerStyle = atFrame;
 
         WorldCanvas.RenderTransform = new TransformGroup
         {

@@ -80,9 +80,12 @@ public partial class BoardCanvas
     private Rect _groupBBoxStart;
     private Point _groupResizeOriginPoint;
     private bool _isGroupResizing;
-    public static readonly DependencyProperty ZoomProperty;
-    public static readonly DependencyProperty OffsetXProperty;
-    public static readonly DependencyProperty OffsetYProperty;
+    public static readonly DependencyProperty ZoomProperty = DependencyProperty.Register(nameof(Zoom), typeof(double),
+        typeof(BoardCanvas), new PropertyMetadata(1.0, OnTransformChanged, (_, v) => Math.Clamp((double)v, MinZoom, MaxZoom)));
+    public static readonly DependencyProperty OffsetXProperty = DependencyProperty.Register(nameof(OffsetX), typeof(double),
+        typeof(BoardCanvas), new PropertyMetadata(0.0, OnTransformChanged));
+    public static readonly DependencyProperty OffsetYProperty = DependencyProperty.Register(nameof(OffsetY), typeof(double),
+        typeof(BoardCanvas), new PropertyMetadata(0.0, OnTransformChanged));
     private BoardViewModel? _trackedBoard;
     internal const int MostOverlayControls = 16;
     private const double CullMargin = 400;
@@ -94,7 +97,7 @@ public partial class BoardCanvas
     private long _lastAllocated;
     private DateTime _lastAllocSample;
     private DispatcherTimer? _mediaReaper;
-    private static readonly TimeSpan DecoderGrace;
+    private static readonly TimeSpan DecoderGrace = TimeSpan.FromSeconds(30);
     private DrawingBrush? _gridBrush;
     private const double GridTile = 24;
     private bool _joinedApp;
@@ -105,8 +108,8 @@ public partial class BoardCanvas
     private GroupFollow? _groupResizeFollow;
     private bool _groupResizePending;
     private bool _groupResizeHooked;
-    private static readonly TimeSpan NavigationAnimationDuration;
-    private static readonly IEasingFunction? NavigationEase;
+    private static readonly TimeSpan NavigationAnimationDuration = TimeSpan.FromMilliseconds(350);
+    private static readonly IEasingFunction NavigationEase = new CubicEase { EasingMode = EasingMode.EaseInOut };
     private double _targetOffsetX;
     private double _targetOffsetY;
     private const double HitTolerance = 6;
@@ -141,7 +144,7 @@ public partial class BoardCanvas
     private TranslateTransform? _scrubBarPosition;
     private (BoardItemViewModel, double, double, double)? _framed;
     private (double, double, double)? _viewBeforeFraming;
-    private static readonly double[]? FontSizeSteps;
+    private static readonly double[] FontSizeSteps = [8, 9, 10, 11, 12, 14, 16, 18, 20, 24, 28, 32, 36, 48, 60, 72, 96];
     private BoardItemViewModel? _formatTarget;
     private BoardItemViewModel? _colorPickerTarget;
     private Border? _noColorSwatch;
@@ -159,6 +162,10 @@ public partial class BoardCanvas
     private static extern short GetAsyncKeyState(int key);
 
     private static Rect Frame(BoardItemViewModel item) => new(item.X, item.Y, item.Width, item.Height);
+
+    /// <summary>An application resource as a frozen copy, so a static field can share it.</summary>
+    private static object LoadFrozenResource(string key)
+        => Application.Current.FindResource(key) is Freezable freezable ? freezable.GetAsFrozen() : Application.Current.FindResource(key);
 
     private void EnsureWireLayers()
     {
@@ -493,5 +500,16 @@ public partial class BoardCanvas
         return (ConnectionRoute.Anchor(kept, frame) - point).Length
             <= (ConnectionRoute.Anchor(nearest, frame) - point).Length + 6 / Zoom
             ? kept : nearest;
+    }
+}
+
+internal static class DictionaryExtensions
+{
+    /// <summary>The value under the key, added empty first when there is none.</summary>
+    internal static TValue GetOrNew<TKey, TValue>(this Dictionary<TKey, TValue> map, TKey key)
+        where TKey : notnull where TValue : new()
+    {
+        if (!map.TryGetValue(key, out TValue? value)) map[key] = value = new();
+        return value;
     }
 }
