@@ -60,6 +60,8 @@ public partial class BoardItemControl
         _undoPoint = viewModel.NoteText.Length > 0 ? App?.ActiveBoard?.CaptureUndoPoint() : null;
         // A note taller than its text keeps its declared height while editing
         _editFloor = viewModel.Type == BoardItemType.Note && !TextFit.Hugs(viewModel) ? viewModel.Height : 0;
+        // The editor opens on the card's words; set before IsEditing, so TextChanged leaves them be.
+        Editor.Text = viewModel.NoteText;
         viewModel.IsEditing = true;
         ApplyTextStyle();
         FitWhileEditing(viewModel);

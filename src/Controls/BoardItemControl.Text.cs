@@ -47,6 +47,7 @@ public partial class BoardItemControl
         // The editor takes the same typeface the renderer draws with
         var family = TextLayout.FamilyOf(viewModel);
         Editor.FontFamily = family;
+        Editor.FontSize = TextLayout.FontSizeOf(viewModel);
         var typeface = TextLayout.TypefaceFor(family, viewModel.IsBold, viewModel.IsItalic);
         Editor.FontWeight = typeface.Weight;
         Editor.FontStyle = typeface.Style;

@@ -47,6 +47,22 @@ public sealed class GlassSurface : Grid
     /// <summary>How far past the glass the frosted copy samples.</summary>
     private const double BlurReach = 60;
 
+    public GlassSurface()
+    {
+        // The glow lies under everything; the frosted copy, rounded and then blurred, is what the
+        // shader is handed as its input, beside the sharp copy and the strip around it.
+        _wide.Visual = _glow;
+        Background = _wide;
+        _picture.Background = _frosted;
+        Children.Add(new Border { Child = _picture, Effect = _blur });
+        _effect.Sharp = _sharp;
+        _effect.Wide = _around;
+        Effect = _effect;
+        Loaded += OnLoaded;
+        Unloaded += OnUnloaded;
+        SizeChanged += OnSizeChanged;
+    }
+
     #region Public properties
 
     /// <summary>The shader that draws this glass.</summary>

@@ -26,6 +26,21 @@ public partial class Sidebar : UserControl
             LogoMark.Play(false, false);
     }
 
+    // A new board is named straight away.
+    private void NewBoard_Click(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is not AppViewModel app) return;
+        app.NewBoardCommand.Execute(null);
+        if (app.ActiveBoard is { } board) BeginRename(board);
+    }
+
+    // Closing asks first when the board has unsaved changes.
+    private async void CloseBoard_Click(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is AppViewModel app && (sender as FrameworkElement)?.DataContext is BoardViewModel board)
+            await app.CloseBoardAsync(board);
+    }
+
     // Double-clicking a board's name starts an inline rename.
     private void BoardNameText_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
