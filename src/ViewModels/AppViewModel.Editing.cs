@@ -40,7 +40,7 @@ public partial class AppViewModel
     [RelayCommand]
     private void CutSelected()
     {
-        if (ActiveBoard is not { } board || MediaLocked) return;
+        if (ActiveBoard is not { } board) return;
         FinishLayoutAnimation();
         HashSet<string>? cut = null;
         if (BoardSelectionSnapshot.TryCut(board, snapshot =>
