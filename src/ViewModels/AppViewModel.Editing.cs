@@ -88,7 +88,7 @@ public partial class AppViewModel
         FinishLayoutAnimation();
         board.PushUndoSnapshot();
         var group = new BoardItemViewModel(Guid.NewGuid().ToString("N"), BoardItemType.Group,
-            frame.X, frame.Y, frame.Width, frame.Height, board.Items.Min(item => item.ZIndex) - 1)
+            frame.X, frame.Y, frame.Width, frame.Height, members.Min(item => item.ZIndex) - 1)
         {
             MemberIds = members.Select(item => item.Id).ToList(),
             GroupColorHex = Settings.DefaultGroupColorHex,

@@ -131,17 +131,17 @@ public partial class AppViewModel : ObservableObject
 
     private void ActiveItems_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
-        if (e.Action == NotifyCollectionChangedAction.Reset || e.OldItems is not null)
+        if (e.Action == NotifyCollectionChangedAction.Reset)
         {
-            var live = ActiveBoard?.Items.ToHashSet() ?? new HashSet<BoardItemViewModel>();
-            foreach (var gone in _watchedItems.Where(item => !live.Contains(item)).ToList())
-            {
-                gone.PropertyChanged -= ActiveItem_PropertyChanged;
-                _watchedItems.Remove(gone);
-            }
+            foreach (var item in _watchedItems) item.PropertyChanged -= ActiveItem_PropertyChanged;
+            _watchedItems.Clear();
+            foreach (var item in ActiveBoard?.Items ?? Enumerable.Empty<BoardItemViewModel>())
+                if (_watchedItems.Add(item)) item.PropertyChanged += ActiveItem_PropertyChanged;
         }
-        foreach (var item in ActiveBoard?.Items ?? Enumerable.Empty<BoardItemViewModel>())
-            if (_watchedItems.Add(item)) item.PropertyChanged += ActiveItem_PropertyChanged;
+        foreach (BoardItemViewModel gone in e.OldItems ?? Array.Empty<BoardItemViewModel>())
+            if (_watchedItems.Remove(gone)) gone.PropertyChanged -= ActiveItem_PropertyChanged;
+        foreach (BoardItemViewModel added in e.NewItems ?? Array.Empty<BoardItemViewModel>())
+            if (_watchedItems.Add(added)) added.PropertyChanged += ActiveItem_PropertyChanged;
         // Adding or removing a selected card changes the selection too.
         RaiseSelectionChanged();
     }
