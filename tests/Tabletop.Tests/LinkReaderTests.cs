@@ -151,4 +151,17 @@ public class LinkReaderTests
         Assert.True(skimmer.NextKey(out _));
         Assert.Throws<EndOfStreamException>(() => skimmer.ReadSmallString());
     }
+
+    [Fact]
+    public void DataUrisCarryMediaBothWaysAndUnreadableOnesGiveNothing()
+    {
+        var bytes = new byte[] { 1, 2, 3, 4, 5 };
+
+        var (read, extension) = DataUriConverter.FromDataUri(DataUriConverter.ToDataUri(bytes, ".JPEG"));
+        Assert.Equal(bytes, read);
+        Assert.Equal(".jpg", extension);
+        Assert.Equal(".bin", DataUriConverter.FromDataUri(DataUriConverter.ToDataUri(bytes, ".xyz")).Item2);
+        Assert.Empty(DataUriConverter.FromDataUri("data:image/png;base64,%%%").Item1);
+        Assert.Empty(DataUriConverter.FromDataUri("no comma here").Item1);
+    }
 }

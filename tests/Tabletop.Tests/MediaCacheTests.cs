@@ -85,4 +85,17 @@ public class MediaCacheTests
         Assert.False(BrowserJobProfile.SafeChild(Path.Combine(BrowserJobProfile.Root, "..", Guid.NewGuid().ToString("N"))));
         Assert.False(BrowserJobProfile.SafeChild(Guid.NewGuid().ToString("N"))); // relative
     }
+
+    [Fact]
+    public void EveryBoardGetsAScopeFolderAndOnlyScopeNamesAreTakenForOne()
+    {
+        var scope = CacheScope.For("/boards/Trip.table");
+
+        Assert.True(CacheScope.IsScope(scope));
+        Assert.Equal(scope, CacheScope.For("/boards/../boards/TRIP.table"));
+        Assert.NotEqual(scope, CacheScope.For("/boards/Other.table"));
+        Assert.Equal(CacheScope.Unsaved, CacheScope.For(" "));
+        Assert.False(CacheScope.IsScope("Thumbnails"));
+        Assert.False(CacheScope.IsScope(scope.ToUpperInvariant()));
+    }
 }
