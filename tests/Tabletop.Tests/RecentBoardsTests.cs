@@ -1,4 +1,3 @@
-using Xunit;
 using Corkboard.Services;
 
 namespace Corkboard.Tests;
