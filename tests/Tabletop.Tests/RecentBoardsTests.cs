@@ -1,4 +1,5 @@
 using Corkboard.Services;
+using Xunit;
 
 namespace Corkboard.Tests;
 
