@@ -125,7 +125,8 @@ public partial class AppViewModel
         }
         board.FilePath = path;
         board.MarkSavedUnlessImporting(revision);
-        ForgetCheckpoint(board);
+        // A board still dirty (edited mid-save, or an import still running) keeps its checkpoint.
+        if (!board.IsDirty) ForgetCheckpoint(board);
         if (ReferenceEquals(board, ActiveBoard)) SavePicture(path);
         RememberRecent(path);
         return true;
