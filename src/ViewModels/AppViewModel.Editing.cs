@@ -139,7 +139,7 @@ public partial class AppViewModel
         FinishLayoutAnimation();
         var height = media.Average(item => item.Height);
         board.PushUndoSnapshot();
-        AnimateLayout(media.ToDictionary(item => item, item =>
+        AnimateLayout(board, media.ToDictionary(item => item, item =>
             new Rect(item.X, item.Y, item.Width * height / item.Height, height)));
     }
 
@@ -157,7 +157,7 @@ public partial class AppViewModel
         var anchor = new Point(cards.Min(item => item.X), cards.Min(item => item.Y));
         var spots = TidyLayout.Pack(cards.Select(item => new Size(Math.Max(0, item.Width), Math.Max(0, item.Height))).ToList(), anchor);
         board.PushUndoSnapshot();
-        AnimateLayout(cards.Select((item, i) => (item, i)).ToDictionary(pair => pair.item,
+        AnimateLayout(board, cards.Select((item, i) => (item, i)).ToDictionary(pair => pair.item,
             pair => new Rect(spots[pair.i], new Size(pair.item.Width, pair.item.Height))));
     }
 
@@ -352,20 +352,24 @@ public partial class AppViewModel
 
     /// <summary>Where each animated card is heading, and where it started.</summary>
     private Dictionary<BoardItemViewModel, (Rect From, Rect To)>? _layout;
+    private BoardViewModel? _layoutBoard;
     private DateTime _layoutStarted;
     private static readonly TimeSpan LayoutDuration = TimeSpan.FromMilliseconds(220);
 
-    /// <summary>Moves cards to new bounds, gliding there when animations are on.</summary>
-    private void AnimateLayout(Dictionary<BoardItemViewModel, Rect> targets)
+    /// <summary>
+    /// Moves cards of a board to new bounds, gliding there when animations are on; the groups
+    /// holding them grow to keep them once they arrive.
+    /// </summary>
+    private void AnimateLayout(BoardViewModel board, Dictionary<BoardItemViewModel, Rect> targets)
     {
         if (targets.Count == 0) return;
+        _layoutBoard = board;
+        _layout = targets.ToDictionary(pair => pair.Key, pair => (GroupFit.Bounds(pair.Key), pair.Value));
         if (!AnimationsEnabled)
         {
-            foreach (var (item, to) in targets) Place(item, to);
-            ItemsLayoutChanged?.Invoke(targets.Keys.ToList());
+            FinishLayoutAnimation();
             return;
         }
-        _layout = targets.ToDictionary(pair => pair.Key, pair => (GroupFit.Bounds(pair.Key), pair.Value));
         _layoutStarted = DateTime.UtcNow;
         CompositionTarget.Rendering -= LayoutFrame;
         CompositionTarget.Rendering += LayoutFrame;
@@ -406,6 +410,8 @@ public partial class AppViewModel
         _layout = null;
         CompositionTarget.Rendering -= LayoutFrame;
         foreach (var (item, (_, to)) in layout) Place(item, to);
+        if (_layoutBoard is { } board) GroupFit.Grow(board, layout.Keys);
+        _layoutBoard = null;
         ItemsLayoutChanged?.Invoke(layout.Keys.ToList());
     }
 }
