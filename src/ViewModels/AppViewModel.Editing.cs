@@ -155,10 +155,10 @@ public partial class AppViewModel
         if (cards.Count < 2) return;
         FinishLayoutAnimation();
         var anchor = new Point(cards.Min(item => item.X), cards.Min(item => item.Y));
-        var spots = TidyLayout.Pack(cards.Select(item => new Size(Math.Max(0, item.Width), Math.Max(0, item.Height))).ToList(), anchor);
+        var spots = TidyLayout.Pack(cards.Select(item => GroupFit.Bounds(item).Size).ToList(), anchor);
         board.PushUndoSnapshot();
         AnimateLayout(board, cards.Select((item, i) => (item, i)).ToDictionary(pair => pair.item,
-            pair => new Rect(spots[pair.i], new Size(pair.item.Width, pair.item.Height))));
+            pair => new Rect(spots[pair.i], GroupFit.Bounds(pair.item).Size)));
     }
 
     /// <summary>Turns every selected card that can turn by quarter turns (negative is anticlockwise).</summary>
