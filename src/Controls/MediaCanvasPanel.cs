@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -230,7 +231,9 @@ public sealed class MediaCanvasPanel : FrameworkElement
             TranslateTransform placement = new(item.X, item.Y);
             container.Transform = placement;
 
-            if (item.Type is BoardItemType.Link or BoardItemType.Merch)
+            // Hover badges: DrawHoverBadge labels GIFs, videos, PDFs and saved pages.
+            if (item.Type is BoardItemType.Link or BoardItemType.Gif or BoardItemType.Video
+                or BoardItemType.Pdf or BoardItemType.Page)
             {
                 DrawingVisual badge = new() { Opacity = item.IsHovered ? 1 : 0, Transform = _badgeScale };
                 container.Children.Add(badge);
@@ -407,7 +410,7 @@ public sealed class MediaCanvasPanel : FrameworkElement
             Restack(item);
         }
         else if (e.PropertyName == nameof(BoardItemViewModel.Image)
-            && item.Type is BoardItemType.Image or BoardItemType.Gif
+            && item.Type is BoardItemType.Photo or BoardItemType.Gif
             && _lastDrawnImage.TryGetValue(item, out object? shown)
             && ReferenceEquals(shown, item.Image))
         {
