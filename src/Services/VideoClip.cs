@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -285,9 +286,12 @@ internal sealed class VideoClip : IDisposable, IMFMediaEngineNotify
             return false;
         }
 
-        long now = Environment.TickCount64;
-        // A zero rate means no limit.
-        if (_profile.MaxFramesPerSecond > 0 && now - _lastPull < 1000 / _profile.MaxFramesPerSecond)
+        long now = Stopwatch.GetTimestamp();
+        // A zero rate means no limit. The render clock ticks a little unevenly, so a pull up to
+        // 2 ms early still counts as on time; otherwise 30 a second on a 60 Hz screen would miss
+        // every other due frame.
+        if (_profile.MaxFramesPerSecond > 0
+            && Stopwatch.GetElapsedTime(_lastPull, now).TotalSeconds < (1 / _profile.MaxFramesPerSecond) - 0.002)
         {
             return false;
         }
