@@ -1,0 +1,99 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace Corkboard.Controls;
+
+/// <summary>
+/// Carries the board canvas into an <see cref="IsolationWindow"/> while the board is isolating,
+/// so the focused items float over everything else where they stood, and puts it back after.
+/// The main window hands on the canvas's <see cref="BoardCanvas.FocusStarting"/> and
+/// <see cref="BoardCanvas.IsolationChanged"/> to <see cref="Starting"/> and <see cref="Changed"/>.
+/// </summary>
+internal sealed class IsolationHost(Window main, BoardCanvas canvas)
+{
+    private IsolationWindow? _window;
+    private Rect _start;
+    private (int Left, int Top, int Right, int Bottom) _startOnScreen;
+
+    /// <summary>Notes where the focused items stand, while the canvas still shows them in place.</summary>
+    internal void Starting()
+    {
+        _start = canvas.IsolationStartRect;
+        // PointToScreen gives device pixels, which is what the window is placed in.
+        Point topLeft = canvas.PointToScreen(_start.TopLeft), bottomRight = canvas.PointToScreen(_start.BottomRight);
+        _startOnScreen = ((int)Math.Round(topLeft.X), (int)Math.Round(topLeft.Y),
+            (int)Math.Round(bottomRight.X), (int)Math.Round(bottomRight.Y));
+    }
+
+    internal void Changed(bool isolating)
+    {
+        if (isolating && _window is null && _start.Width > 0 && _start.Height > 0)
+        {
+            // The canvas reads the app from its inherited DataContext, which the new window passes on.
+            _window = new IsolationWindow(canvas) { DataContext = canvas.DataContext };
+            _window.ZoomRequested += Zoom;
+            SetHome(null);
+            _window.TakeBoard();
+            var (left, top, right, bottom) = _startOnScreen;
+            _window.ShowAt(left, top, right, bottom);
+            // The canvas now starts where the items did, so the view moves by that much to keep
+            // them in place; leaving the focus restores the view from before.
+            canvas.OffsetX -= _start.X;
+            canvas.OffsetY -= _start.Y;
+            canvas.Focus();
+        }
+        else if (!isolating && _window is { } window)
+        {
+            _window = null;
+            window.GiveBoardBack();
+            SetHome(canvas);
+            window.Close();
+            main.Activate();
+            canvas.Focus();
+        }
+    }
+
+    private DependencyObject? _home;
+    private int _homeIndex;
+
+    /// <summary>Takes the canvas out of its place in the main window (null) or puts it back.</summary>
+    private void SetHome(UIElement? child)
+    {
+        if (child is null)
+        {
+            _home = canvas.Parent;
+            switch (_home)
+            {
+                case Panel panel:
+                    _homeIndex = panel.Children.IndexOf(canvas);
+                    panel.Children.Remove(canvas);
+                    break;
+                case Decorator decorator: decorator.Child = null; break;
+                case ContentControl content: content.Content = null; break;
+            }
+            return;
+        }
+        switch (_home)
+        {
+            case Panel panel: panel.Children.Insert(Math.Min(_homeIndex, panel.Children.Count), child); break;
+            case Decorator decorator: decorator.Child = child; break;
+            case ContentControl content: content.Content = child; break;
+        }
+    }
+
+    /// <summary>The wheel over the window grows or shrinks the window and the items together,
+    /// about the window's middle.</summary>
+    private void Zoom(int delta)
+    {
+        if (_window is not { } window) return;
+        double factor = Math.Pow(1.1, delta / 120.0);
+        var (left, top, right, bottom) = window.Bounds;
+        double width = (right - left) * factor, height = (bottom - top) * factor;
+        double middleX = (left + right) / 2.0, middleY = (top + bottom) / 2.0;
+        window.Place((int)Math.Round(middleX - width / 2), (int)Math.Round(middleY - height / 2),
+            (int)Math.Round(middleX + width / 2), (int)Math.Round(middleY + height / 2));
+        canvas.Zoom *= factor;
+        canvas.OffsetX *= factor;
+        canvas.OffsetY *= factor;
+    }
+}
