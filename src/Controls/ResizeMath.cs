@@ -1,6 +1,6 @@
 using System.Windows;
 
-namespace Corkboard.Media;
+namespace Corkboard.Controls;
 
 /// <summary>
 /// The corner-drag rules shared by a card's own handles and the group box. A corner is named by its
