@@ -74,7 +74,7 @@ internal static class DynamicImageDiscovery
         return best.Values.Select(x => x.Uri).Take(Math.Clamp(limit, 1, 100)).ToArray();
     }
 
-    internal static Task<BrowserImageDiscovery> DiscoverAsync(Uri page, CancellationToken token = default)
+    internal static Task<BrowserImageDiscovery> DiscoverAsync(Uri page, int limit = 40, CancellationToken token = default)
         => WebViewBrowser.RunAsync(async (session, cancel) =>
         {
             await session.NavigateAsync(page, cancel);
@@ -86,6 +86,6 @@ internal static class DynamicImageDiscovery
             // redirect, and fall back to the requested page when that address is missing or not
             // absolute.
             var resolved = Uri.TryCreate((string?)value["url"], UriKind.Absolute, out var inspected) ? inspected : page;
-            return new BrowserImageDiscovery((string?)value["title"] ?? "", resolved.AbsoluteUri, Normalize(resolved, candidates));
+            return new BrowserImageDiscovery((string?)value["title"] ?? "", resolved.AbsoluteUri, Normalize(resolved, candidates, limit));
         }, token, TimeSpan.FromSeconds(45));
 }
