@@ -41,13 +41,14 @@ public partial class BoardItemViewModel
     private string? _shownKey;
     private bool _pictureFailed;
     private bool _gifLoading, _gifFailed;
+    private int _gifWidth;
     private DateTime _lastSeenUtc = DateTime.UtcNow;
 
     private Rect? _photoOverlay;
     private Rect _viewport = Rect.Empty;
     private double _physicalScale;
     private PhotoRegionSource? _regionSource;
-    private bool _regionProbing, _regionUnsupported;
+    private bool _regionProbing, _regionUnsupported, _regionAsked;
     private string? _regionKey;
     private PhotoRegionLease? _regionLease;
 
@@ -141,7 +142,9 @@ public partial class BoardItemViewModel
     {
         ImageDecodeService.Instance.CancelOwner(this);
         PhotoRegionService.Instance.CancelOwner(this);
-        _regionKey = _regionLease is null ? null : _regionKey;
+        // Whatever was still on its way is asked for again next time; the window held stays.
+        _regionKey = _regionLease?.Frame.Plan.Key;
+        _regionAsked = _regionLease is not null;
         if (_shownKey != _wantedKey) _wantedKey = null;
     }
 
@@ -194,6 +197,7 @@ public partial class BoardItemViewModel
         // Asked for already, or showing it now.
         if (plan.Key == _regionKey) return;
         _regionKey = plan.Key;
+        _regionAsked = true;
         var centre = new Point(worldViewport.X + worldViewport.Width / 2, worldViewport.Y + worldViewport.Height / 2);
         var priority = (new Point(frame.X + frame.Width / 2, frame.Y + frame.Height / 2) - centre).Length;
         PhotoRegionService.Instance.Request(this, plan, priority, (lease, failed) => OnUi(() => RegionArrived(plan, lease, failed)));
@@ -223,6 +227,9 @@ public partial class BoardItemViewModel
 
     private void DropRegion()
     {
+        // Nothing asked for, waiting or held: the common case for a picture small on screen.
+        if (!_regionAsked && _regionLease is null) return;
+        _regionAsked = false;
         PhotoRegionService.Instance.CancelOwner(this);
         _regionKey = null;
         if (_regionLease is not { } retired) return;
@@ -281,14 +288,30 @@ public partial class BoardItemViewModel
         if (_assetKey is { } known) return known;
         if (_assetKeyPending || !HasMedia) return null;
         _assetKeyPending = true;
-        Task.Run(AssetKey).ContinueWith(_ => OnUi(() =>
+        var bytes = _mediaBytes;
+        var path = _linkedMediaPath;
+        Task.Run(() => (Key: AssetKey(), Size: PixelSizeOf(bytes, path))).ContinueWith(found => OnUi(() =>
         {
             _assetKeyPending = false;
-            if (_assetKey is null) return;
+            if (_assetKey is null || found.Result.Key != _assetKey) return;
+            // The picture's own size caps the ladder, so a small picture is never decoded larger.
+            (_nativeWidth, _nativeHeight) = found.Result.Size;
             if (Type == BoardItemType.Photo) RequestPicture();
             UpdatePhotoView(_viewport, _physicalScale);
         }), TaskScheduler.Default);
         return null;
+    }
+
+    /// <summary>The picture's pixel size from its header, or (0, 0) when it can't be read.</summary>
+    private static (int Width, int Height) PixelSizeOf(byte[]? bytes, string? path)
+    {
+        try
+        {
+            using Stream stream = bytes is not null ? new MemoryStream(bytes, false) : File.OpenRead(path!);
+            var frame = BitmapDecoder.Create(stream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Frames[0];
+            return (frame.PixelWidth, frame.PixelHeight);
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException) { return (0, 0); }
     }
 
     private void RequestPicture()
@@ -330,21 +353,11 @@ public partial class BoardItemViewModel
     /// Decodes the picture at <paramref name="width"/> pixels wide, or at its own width when that
     /// is smaller. Runs on a decode worker.
     /// </summary>
-    private BitmapSource? DecodePicture(byte[]? bytes, string? path, int width)
+    private static BitmapSource? DecodePicture(byte[]? bytes, string? path, int width)
     {
         if (bytes is null && path is null) return null;
         using Stream stream = bytes is not null ? new MemoryStream(bytes, false) : File.OpenRead(path!);
-        var frame = BitmapDecoder.Create(stream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Frames[0];
-        int nativeWidth = frame.PixelWidth, nativeHeight = frame.PixelHeight;
-        OnUi(() =>
-        {
-            if (!ReferenceEquals(bytes, _mediaBytes) || path != _linkedMediaPath) return;
-            var first = _nativeWidth <= 0;
-            _nativeWidth = nativeWidth;
-            _nativeHeight = nativeHeight;
-            // The ceiling is known now, so the step may come out smaller.
-            if (first && width > nativeWidth) RequestPicture();
-        });
+        var nativeWidth = BitmapDecoder.Create(stream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Frames[0].PixelWidth;
         stream.Position = 0;
         var image = new BitmapImage();
         image.BeginInit();
@@ -358,9 +371,10 @@ public partial class BoardItemViewModel
 
     private void RequestGif()
     {
-        if (!HasMedia || GifSource is not null || _gifLoading || _gifFailed) return;
+        var width = DetailLadder.StepFor(Math.Max(1, _detailWidth), _nativeWidth > 0 ? _nativeWidth : MaxDetailWidth);
+        // A still already as sharp as asked for stays.
+        if (!HasMedia || (GifSource is not null && width <= _gifWidth) || _gifLoading || _gifFailed) return;
         _gifLoading = true;
-        var width = DetailLadder.StepFor(Math.Max(1, _detailWidth), MaxDetailWidth);
         var bytes = _mediaBytes;
         var path = _linkedMediaPath;
         Task.Run(() =>
@@ -379,7 +393,11 @@ public partial class BoardItemViewModel
         {
             _gifLoading = false;
             if (!ReferenceEquals(bytes, _mediaBytes) || path != _linkedMediaPath) return;
-            if (load.IsCompletedSuccessfully && load.Result is { } gif) GifSource = gif;
+            if (load.IsCompletedSuccessfully && load.Result is { } gif)
+            {
+                _gifWidth = width;
+                GifSource = gif;
+            }
             else
             {
                 _gifFailed = true;
@@ -397,6 +415,7 @@ public partial class BoardItemViewModel
         _nativeWidth = _nativeHeight = 0;
         _wantedKey = _shownKey = null;
         _pictureFailed = _gifFailed = false;
+        _gifWidth = 0;
         _regionSource = null;
         _regionUnsupported = false;
         Image = null;
