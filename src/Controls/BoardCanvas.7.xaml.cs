@@ -166,6 +166,8 @@ public partial class BoardCanvas : UserControl
         NoteCardColorButton.Click += NoteCardColor_Click;
 
         HomeRecent.Children.Add(HomeRecentList);
+        // A change of which clip is heard shows on the player bar at once.
+        ItemsHost.PlayerBarRefreshRequested += PlayerBar.Refresh;
 
         // Each selected item gets its own control, laid over its frame, carrying the handles and
         // the editor.

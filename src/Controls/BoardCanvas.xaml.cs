@@ -165,7 +165,10 @@ public partial class BoardCanvas
 
     /// <summary>An application resource as a frozen copy, so a static field can share it.</summary>
     private static object LoadFrozenResource(string key)
-        => Application.Current.FindResource(key) is Freezable freezable ? freezable.GetAsFrozen() : Application.Current.FindResource(key);
+    {
+        object resource = Application.Current.FindResource(key);
+        return resource is Freezable freezable ? freezable.GetAsFrozen() : resource;
+    }
 
     private void EnsureWireLayers()
     {
