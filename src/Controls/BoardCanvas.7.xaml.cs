@@ -42,7 +42,7 @@ public partial class BoardCanvas : UserControl
     internal Rectangle GridRect = new() { IsHitTestVisible = false };
     internal LogoPlayer EmptyBoardLogo = new() { IsHitTestVisible = false };
     internal StackPanel HomeRecent = new() { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom };
-    internal RecentBoardsList HomeRecentList = new();
+    internal RecentBoardsList HomeRecentList = new() { ShowKeys = true };
     internal Canvas WorldCanvas = new();
     internal ScaleTransform ScaleTransformPart = new();
     internal TranslateTransform TranslateTransformPart = new();
