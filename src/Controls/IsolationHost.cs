@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 
 namespace Corkboard.Controls;
 
@@ -7,9 +8,10 @@ namespace Corkboard.Controls;
 /// Carries the board canvas into an <see cref="IsolationWindow"/> while the board is isolating,
 /// so the focused items float over everything else where they stood, and puts it back after.
 /// The main window hands on the canvas's <see cref="BoardCanvas.FocusStarting"/> and
-/// <see cref="BoardCanvas.IsolationChanged"/> to <see cref="Starting"/> and <see cref="Changed"/>.
+/// <see cref="BoardCanvas.IsolationChanged"/> to <see cref="Starting"/> and <see cref="Changed"/>,
+/// and may give the keys the isolation window leaves unhandled to the main window's shortcuts.
 /// </summary>
-internal sealed class IsolationHost(Window main, BoardCanvas canvas)
+internal sealed class IsolationHost(Window main, BoardCanvas canvas, Func<KeyEventArgs, bool>? shortcut = null)
 {
     private IsolationWindow? _window;
     private Rect _start;
@@ -30,7 +32,7 @@ internal sealed class IsolationHost(Window main, BoardCanvas canvas)
         if (isolating && _window is null && _start.Width > 0 && _start.Height > 0)
         {
             // The canvas reads the app from its inherited DataContext, which the new window passes on.
-            _window = new IsolationWindow(canvas) { DataContext = canvas.DataContext };
+            _window = new IsolationWindow(canvas) { DataContext = canvas.DataContext, WindowShortcut = shortcut };
             _window.ZoomRequested += Zoom;
             SetHome(null);
             _window.TakeBoard();
