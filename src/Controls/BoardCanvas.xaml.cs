@@ -144,7 +144,7 @@ public partial class BoardCanvas
     private TranslateTransform? _scrubBarPosition;
     private (BoardItemViewModel, double, double, double)? _framed;
     private (double, double, double)? _viewBeforeFraming;
-    private static readonly double[] FontSizeSteps = [8, 9, 10, 11, 12, 14, 16, 18, 20, 24, 28, 32, 36, 48, 60, 72, 96];
+    private static readonly double[] FontSizeSteps = [8, 9, 10, 11, 12, 14, 16, 18, 20, 22, 24, 26, 28, 36, 48, 72];
     private BoardItemViewModel? _formatTarget;
     private BoardItemViewModel? _colorPickerTarget;
     private Border? _noColorSwatch;
