@@ -137,14 +137,14 @@ public partial class BoardItemViewModel
         else if (Type == BoardItemType.Gif) RequestGif();
     }
 
-    /// <summary>Drops every decode this card has queued, so nothing lands for a card that left.</summary>
+    /// <summary>
+    /// Drops every decode this card has queued, so nothing lands for a card that left, and lets
+    /// go of its regional window, which only serves a card on screen.
+    /// </summary>
     public void ReleaseImageRequests()
     {
         ImageDecodeService.Instance.CancelOwner(this);
-        PhotoRegionService.Instance.CancelOwner(this);
-        // Whatever was still on its way is asked for again next time; the window held stays.
-        _regionKey = _regionLease?.Frame.Plan.Key;
-        _regionAsked = _regionLease is not null;
+        DropRegion();
         if (_shownKey != _wantedKey) _wantedKey = null;
     }
 
@@ -157,7 +157,6 @@ public partial class BoardItemViewModel
         if (IsInView || DateTime.UtcNow - _lastSeenUtc < grace) return;
         KeepDecoderOpen = false;
         ReleaseImageRequests();
-        DropRegion();
         _wantedKey = _shownKey = null;
         Image = null;
         GifSource = null;

@@ -216,7 +216,8 @@ public partial class BoardItemViewModel : ObservableObject
         ZIndex = other.ZIndex;
         Rotation = other.Rotation;
         Crop = other.Crop;
-        Connections = [.. other.Connections];
+        // Lists are taken only when they differ, so an undo that leaves them alone redraws no wires.
+        if (!Connections.SequenceEqual(other.Connections)) Connections = [.. other.Connections];
 
         NoteText = other.NoteText;
         FontSize = other.FontSize;
@@ -229,7 +230,7 @@ public partial class BoardItemViewModel : ObservableObject
         TextColorHex = other.TextColorHex;
         NoteColorHex = other.NoteColorHex;
         GroupColorHex = other.GroupColorHex;
-        MemberIds = [.. other.MemberIds];
+        if (!MemberIds.SequenceEqual(other.MemberIds)) MemberIds = [.. other.MemberIds];
         IsReferenceSet = other.IsReferenceSet;
 
         LinkUrl = other.LinkUrl;
