@@ -319,7 +319,9 @@ public partial class BoardItemViewModel
         var ceiling = _nativeWidth > 0 ? _nativeWidth : MaxDetailWidth;
         var step = DetailLadder.StepFor(Math.Max(1, _detailWidth), ceiling);
         var key = PictureKey(asset, step);
-        if (key == _wantedKey && (Image is not null || _pictureFailed)) return;
+        // Showing already. Anything short of that is asked for again: the canvas drops queued
+        // decodes whenever the view moves, and a request already queued is only joined.
+        if (key == _wantedKey && (_shownKey == key || _pictureFailed)) return;
         _wantedKey = key;
         _pictureFailed = false;
         var bytes = _mediaBytes;
