@@ -266,7 +266,7 @@ public partial class BoardItemViewModel
             try
             {
                 if (ReadMediaBytes() is not { } bytes) return null;
-                BitmapSource picture = DecodeBytes(bytes, 0) ?? throw new InvalidDataException("The picture did not decode.");
+                BitmapSource picture = DecodeUpright(new MemoryStream(bytes, false), 0);
                 if (crop is { } c)
                 {
                     var pixels = new Int32Rect(
@@ -302,17 +302,10 @@ public partial class BoardItemViewModel
         if (ReadMediaBytes() is not { } bytes) return null;
         try
         {
-            using var stream = new MemoryStream(bytes, false);
-            var frame = BitmapDecoder.Create(stream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Frames[0];
-            var image = new BitmapImage();
-            image.BeginInit();
-            image.CacheOption = BitmapCacheOption.OnLoad;
-            image.StreamSource = new MemoryStream(bytes, false);
-            if (frame.PixelWidth >= frame.PixelHeight && frame.PixelWidth > maxSide) image.DecodePixelWidth = maxSide;
-            else if (frame.PixelHeight > frame.PixelWidth && frame.PixelHeight > maxSide) image.DecodePixelHeight = maxSide;
-            image.EndInit();
-            image.Freeze();
-            return image;
+            var (width, height) = PixelSizeOf(bytes, null);
+            // The longer side is held to maxSide; the decode is asked for by width.
+            var scale = Math.Min(1, maxSide / (double)Math.Max(1, Math.Max(width, height)));
+            return DecodeUpright(new MemoryStream(bytes, false), scale < 1 ? Math.Max(1, (int)Math.Round(width * scale)) : 0);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Windows;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Corkboard.Media;
@@ -301,14 +302,14 @@ public partial class BoardItemViewModel
         return null;
     }
 
-    /// <summary>The picture's pixel size from its header, or (0, 0) when it can't be read.</summary>
+    /// <summary>The picture's pixel size, upright, from its header; (0, 0) when it can't be read.</summary>
     private static (int Width, int Height) PixelSizeOf(byte[]? bytes, string? path)
     {
         try
         {
             using Stream stream = bytes is not null ? new MemoryStream(bytes, false) : File.OpenRead(path!);
             var frame = BitmapDecoder.Create(stream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Frames[0];
-            return (frame.PixelWidth, frame.PixelHeight);
+            return OrientationOf(frame) >= 5 ? (frame.PixelHeight, frame.PixelWidth) : (frame.PixelWidth, frame.PixelHeight);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException) { return (0, 0); }
     }
@@ -358,16 +359,57 @@ public partial class BoardItemViewModel
     {
         if (bytes is null && path is null) return null;
         using Stream stream = bytes is not null ? new MemoryStream(bytes, false) : File.OpenRead(path!);
-        var nativeWidth = BitmapDecoder.Create(stream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Frames[0].PixelWidth;
+        return DecodeUpright(stream, width);
+    }
+
+    /// <summary>
+    /// Decodes a picture turned upright by its EXIF orientation, as the regional decoder turns
+    /// it, at <paramref name="width"/> upright pixels wide when that is above zero and smaller
+    /// than its own width. The result is frozen.
+    /// </summary>
+    private static BitmapSource DecodeUpright(Stream stream, int width)
+    {
+        var orientation = OrientationOf(BitmapDecoder.Create(stream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Frames[0], out var storedWidth, out var storedHeight);
+        var turned = orientation >= 5;
         stream.Position = 0;
         var image = new BitmapImage();
         image.BeginInit();
         image.CacheOption = BitmapCacheOption.OnLoad;
         image.StreamSource = stream;
-        if (width < nativeWidth) image.DecodePixelWidth = width;
+        // A picture stored on its side is upright-wide along its stored height.
+        if (width > 0 && width < (turned ? storedHeight : storedWidth))
+        {
+            if (turned) image.DecodePixelHeight = width;
+            else image.DecodePixelWidth = width;
+        }
         image.EndInit();
-        image.Freeze();
-        return image;
+        if (orientation <= 1)
+        {
+            image.Freeze();
+            return image;
+        }
+        var steps = new TransformGroup();
+        // Mirrored orientations (2, 4, 5, 7) turn, then flip across.
+        steps.Children.Add(new RotateTransform(orientation switch { 3 or 4 => 180, 5 or 6 => 90, 7 or 8 => 270, _ => 0 }));
+        if (orientation is 2 or 4 or 5 or 7) steps.Children.Add(new ScaleTransform(-1, 1));
+        var upright = new CachedBitmap(new TransformedBitmap(image, steps), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+        upright.Freeze();
+        return upright;
+    }
+
+    /// <summary>The EXIF orientation (1 to 8) a frame is stored with; 1 when it names none.</summary>
+    private static int OrientationOf(BitmapFrame frame) => OrientationOf(frame, out _, out _);
+
+    private static int OrientationOf(BitmapFrame frame, out int width, out int height)
+    {
+        width = frame.PixelWidth;
+        height = frame.PixelHeight;
+        try
+        {
+            return frame.Metadata is BitmapMetadata metadata && metadata.GetQuery("/app1/ifd/{ushort=274}") is ushort orientation
+                && orientation is >= 1 and <= 8 ? orientation : 1;
+        }
+        catch (Exception ex) when (ex is NotSupportedException or InvalidOperationException or ArgumentException) { return 1; }
     }
 
     private void RequestGif()
