@@ -134,6 +134,7 @@ public partial class BoardItemViewModel
         // Notified even when it stays true: replaced media is a document change.
         OnPropertyChanged(nameof(HasMedia));
         ResetPicture();
+        if (IsInView) SetInView(true, OnScreenWidth);
     }
 
     private void VideoReplaced()
@@ -143,6 +144,8 @@ public partial class BoardItemViewModel
         OnPropertyChanged(nameof(LinkedVideoPath));
         OnPropertyChanged(nameof(PosterCacheKey));
         OnPropertyChanged(nameof(HasVideo));
+        // A card on screen learns at once whether its new video plays.
+        if (IsInView) SetInView(true, OnScreenWidth);
     }
 
     private void PdfReplaced()

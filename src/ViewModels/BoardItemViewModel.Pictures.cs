@@ -21,7 +21,7 @@ public partial class BoardItemViewModel
     /// <summary>Widest decode when the picture's own width is not known yet.</summary>
     private const int MaxDetailWidth = 8192;
 
-    /// <summary>The photo (or GIF still) decoded at the current detail step.</summary>
+    /// <summary>The photo decoded at the current detail step.</summary>
     [ObservableProperty] private BitmapSource? image;
 
     /// <summary>A GIF's picture, loaded from its file: <c>UriSource.LocalPath</c> is where its frames are read from.</summary>
@@ -293,9 +293,12 @@ public partial class BoardItemViewModel
         Task.Run(() => (Key: AssetKey(), Size: PixelSizeOf(bytes, path))).ContinueWith(found => OnUi(() =>
         {
             _assetKeyPending = false;
-            if (_assetKey is null || found.Result.Key != _assetKey) return;
+            // New media that arrived meanwhile is asked for below; the same media that gave no
+            // identity is left alone.
+            var replaced = !ReferenceEquals(bytes, _mediaBytes) || path != _linkedMediaPath;
+            if (!replaced && _assetKey is null) return;
             // The picture's own size caps the ladder, so a small picture is never decoded larger.
-            (_nativeWidth, _nativeHeight) = found.Result.Size;
+            if (!replaced && found.IsCompletedSuccessfully) (_nativeWidth, _nativeHeight) = found.Result.Size;
             if (Type == BoardItemType.Photo) RequestPicture();
             UpdatePhotoView(_viewport, _physicalScale);
         }), TaskScheduler.Default);
