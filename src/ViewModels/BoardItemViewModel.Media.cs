@@ -49,12 +49,16 @@ public partial class BoardItemViewModel
     public bool HasVideo => _videoBytes is not null || _linkedVideoPath is not null;
     public bool HasPdf => _pdfBytes is not null || _linkedPdfPath is not null;
 
-    /// <summary>Holds a picture (photo or GIF) in the board itself.</summary>
+    /// <summary>
+    /// Holds a picture (photo or GIF) in the board itself. Where the bytes came from is not
+    /// known here: the caller sets <see cref="SourceFilePath"/> afterwards when it knows.
+    /// </summary>
     public void SetMedia(byte[] bytes, string extension)
     {
         _mediaBytes = bytes;
         _linkedMediaPath = null;
         _mediaExtension = NormalizeExtension(extension);
+        SourceFilePath = null;
         MediaReplaced();
     }
 
@@ -73,6 +77,7 @@ public partial class BoardItemViewModel
         _videoBytes = bytes;
         _linkedVideoPath = null;
         _videoExtension = NormalizeExtension(extension);
+        SourceFilePath = null;
         VideoReplaced();
     }
 
