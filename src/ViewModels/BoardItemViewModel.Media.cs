@@ -333,20 +333,10 @@ public partial class BoardItemViewModel
         _ => Image ?? (_assetKey is { } asset ? ImageDecodeService.Instance.Get(PictureKey(asset, ImageDecodeService.BaseLevelWidth)) : null),
     };
 
-    /// <summary>Decodes encoded picture bytes to a frozen bitmap, at <paramref name="width"/> pixels wide when above zero.</summary>
+    /// <summary>Decodes encoded picture bytes to a frozen bitmap, at <paramref name="width"/> pixels wide when above zero; null when they don't decode.</summary>
     private static BitmapSource? DecodeBytes(byte[] bytes, int width)
     {
-        try
-        {
-            var image = new BitmapImage();
-            image.BeginInit();
-            image.CacheOption = BitmapCacheOption.OnLoad;
-            image.StreamSource = new MemoryStream(bytes, false);
-            if (width > 0) image.DecodePixelWidth = width;
-            image.EndInit();
-            image.Freeze();
-            return image;
-        }
+        try { return DecodeUpright(new MemoryStream(bytes, false), width); }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
             AppLog.Failure("media.image", "Could not decode a picture", ex);
