@@ -1,5 +1,6 @@
 using System.IO;
 using System.Windows;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Corkboard.Media;
@@ -20,7 +21,7 @@ public partial class BoardItemViewModel
     /// <summary>Widest decode when the picture's own width is not known yet.</summary>
     private const int MaxDetailWidth = 8192;
 
-    /// <summary>The photo (or GIF still) decoded at the current detail step.</summary>
+    /// <summary>The photo decoded at the current detail step.</summary>
     [ObservableProperty] private BitmapSource? image;
 
     /// <summary>A GIF's picture, loaded from its file: <c>UriSource.LocalPath</c> is where its frames are read from.</summary>
@@ -137,14 +138,14 @@ public partial class BoardItemViewModel
         else if (Type == BoardItemType.Gif) RequestGif();
     }
 
-    /// <summary>Drops every decode this card has queued, so nothing lands for a card that left.</summary>
+    /// <summary>
+    /// Drops every decode this card has queued, so nothing lands for a card that left, and lets
+    /// go of its regional window, which only serves a card on screen.
+    /// </summary>
     public void ReleaseImageRequests()
     {
         ImageDecodeService.Instance.CancelOwner(this);
-        PhotoRegionService.Instance.CancelOwner(this);
-        // Whatever was still on its way is asked for again next time; the window held stays.
-        _regionKey = _regionLease?.Frame.Plan.Key;
-        _regionAsked = _regionLease is not null;
+        DropRegion();
         if (_shownKey != _wantedKey) _wantedKey = null;
     }
 
@@ -157,7 +158,6 @@ public partial class BoardItemViewModel
         if (IsInView || DateTime.UtcNow - _lastSeenUtc < grace) return;
         KeepDecoderOpen = false;
         ReleaseImageRequests();
-        DropRegion();
         _wantedKey = _shownKey = null;
         Image = null;
         GifSource = null;
@@ -293,23 +293,26 @@ public partial class BoardItemViewModel
         Task.Run(() => (Key: AssetKey(), Size: PixelSizeOf(bytes, path))).ContinueWith(found => OnUi(() =>
         {
             _assetKeyPending = false;
-            if (_assetKey is null || found.Result.Key != _assetKey) return;
+            // New media that arrived meanwhile is asked for below; the same media that gave no
+            // identity is left alone.
+            var replaced = !ReferenceEquals(bytes, _mediaBytes) || path != _linkedMediaPath;
+            if (!replaced && _assetKey is null) return;
             // The picture's own size caps the ladder, so a small picture is never decoded larger.
-            (_nativeWidth, _nativeHeight) = found.Result.Size;
+            if (!replaced && found.IsCompletedSuccessfully) (_nativeWidth, _nativeHeight) = found.Result.Size;
             if (Type == BoardItemType.Photo) RequestPicture();
             UpdatePhotoView(_viewport, _physicalScale);
         }), TaskScheduler.Default);
         return null;
     }
 
-    /// <summary>The picture's pixel size from its header, or (0, 0) when it can't be read.</summary>
+    /// <summary>The picture's pixel size, upright, from its header; (0, 0) when it can't be read.</summary>
     private static (int Width, int Height) PixelSizeOf(byte[]? bytes, string? path)
     {
         try
         {
             using Stream stream = bytes is not null ? new MemoryStream(bytes, false) : File.OpenRead(path!);
             var frame = BitmapDecoder.Create(stream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Frames[0];
-            return (frame.PixelWidth, frame.PixelHeight);
+            return OrientationOf(frame) >= 5 ? (frame.PixelHeight, frame.PixelWidth) : (frame.PixelWidth, frame.PixelHeight);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException) { return (0, 0); }
     }
@@ -320,7 +323,9 @@ public partial class BoardItemViewModel
         var ceiling = _nativeWidth > 0 ? _nativeWidth : MaxDetailWidth;
         var step = DetailLadder.StepFor(Math.Max(1, _detailWidth), ceiling);
         var key = PictureKey(asset, step);
-        if (key == _wantedKey && (Image is not null || _pictureFailed)) return;
+        // Showing already. Anything short of that is asked for again: the canvas drops queued
+        // decodes whenever the view moves, and a request already queued is only joined.
+        if (key == _wantedKey && (_shownKey == key || _pictureFailed)) return;
         _wantedKey = key;
         _pictureFailed = false;
         var bytes = _mediaBytes;
@@ -357,16 +362,57 @@ public partial class BoardItemViewModel
     {
         if (bytes is null && path is null) return null;
         using Stream stream = bytes is not null ? new MemoryStream(bytes, false) : File.OpenRead(path!);
-        var nativeWidth = BitmapDecoder.Create(stream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Frames[0].PixelWidth;
+        return DecodeUpright(stream, width);
+    }
+
+    /// <summary>
+    /// Decodes a picture turned upright by its EXIF orientation, as the regional decoder turns
+    /// it, at <paramref name="width"/> upright pixels wide when that is above zero and smaller
+    /// than its own width. The result is frozen.
+    /// </summary>
+    private static BitmapSource DecodeUpright(Stream stream, int width)
+    {
+        var orientation = OrientationOf(BitmapDecoder.Create(stream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Frames[0], out var storedWidth, out var storedHeight);
+        var turned = orientation >= 5;
         stream.Position = 0;
         var image = new BitmapImage();
         image.BeginInit();
         image.CacheOption = BitmapCacheOption.OnLoad;
         image.StreamSource = stream;
-        if (width < nativeWidth) image.DecodePixelWidth = width;
+        // A picture stored on its side is upright-wide along its stored height.
+        if (width > 0 && width < (turned ? storedHeight : storedWidth))
+        {
+            if (turned) image.DecodePixelHeight = width;
+            else image.DecodePixelWidth = width;
+        }
         image.EndInit();
-        image.Freeze();
-        return image;
+        if (orientation <= 1)
+        {
+            image.Freeze();
+            return image;
+        }
+        var steps = new TransformGroup();
+        // Mirrored orientations (2, 4, 5, 7) turn, then flip across.
+        steps.Children.Add(new RotateTransform(orientation switch { 3 or 4 => 180, 5 or 6 => 90, 7 or 8 => 270, _ => 0 }));
+        if (orientation is 2 or 4 or 5 or 7) steps.Children.Add(new ScaleTransform(-1, 1));
+        var upright = new CachedBitmap(new TransformedBitmap(image, steps), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+        upright.Freeze();
+        return upright;
+    }
+
+    /// <summary>The EXIF orientation (1 to 8) a frame is stored with; 1 when it names none.</summary>
+    private static int OrientationOf(BitmapFrame frame) => OrientationOf(frame, out _, out _);
+
+    private static int OrientationOf(BitmapFrame frame, out int width, out int height)
+    {
+        width = frame.PixelWidth;
+        height = frame.PixelHeight;
+        try
+        {
+            return frame.Metadata is BitmapMetadata metadata && metadata.GetQuery("/app1/ifd/{ushort=274}") is ushort orientation
+                && orientation is >= 1 and <= 8 ? orientation : 1;
+        }
+        catch (Exception ex) when (ex is NotSupportedException or InvalidOperationException or ArgumentException) { return 1; }
     }
 
     private void RequestGif()
