@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace Corkboard.Services;
 
@@ -67,6 +68,54 @@ internal static class PinterestPin
         // stays empty when it has none.
         Append(data, ref items);
         return items;
+    }
+
+    /// The server data a Pinterest page carries.
+    private static readonly Regex PageData = new(
+        "<script\\b[^>]*id\\s*=\\s*[\"']__PWS_DATA__[\"'][^>]*>([\\s\\S]*?)</script>",
+        RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
+    /// The media of the pin <paramref name="id"/> in a Pinterest page's <c>__PWS_DATA__</c>, read
+    /// as <see cref="ReadItems"/> reads it; empty when the page holds no such pin.
+    internal static IReadOnlyList<Media> ReadPage(string html, string id)
+    {
+        var data = PageData.Match(html);
+        if (!data.Success)
+            return [];
+        try
+        {
+            using var document = JsonDocument.Parse(data.Groups[1].Value);
+            return Find(document.RootElement, id, 0) is { } pin ? ReadItems(pin) : [];
+        }
+        catch (JsonException)
+        {
+            return [];
+        }
+    }
+
+    /// The object of the page data that is the pin <paramref name="id"/>: the one with that id
+    /// that holds media, wherever the page keeps it.
+    private static JsonElement? Find(JsonElement value, string id, int depth)
+    {
+        if (depth > 32)
+            return null;
+        if (value.ValueKind == JsonValueKind.Object)
+        {
+            if (value.TryGetProperty("id", out var own) && own.ValueKind == JsonValueKind.String && own.GetString() == id
+                && (value.TryGetProperty("images", out _) || value.TryGetProperty("videos", out _)
+                    || value.TryGetProperty("carousel_data", out _) || value.TryGetProperty("story_pin_data", out _)))
+                return value;
+            foreach (var property in value.EnumerateObject())
+                if (Find(property.Value, id, depth + 1) is { } found)
+                    return found;
+        }
+        else if (value.ValueKind == JsonValueKind.Array)
+        {
+            foreach (var entry in value.EnumerateArray())
+                if (Find(entry, id, depth + 1) is { } found)
+                    return found;
+        }
+        return null;
     }
 
     /// Whether <paramref name="uri"/> leads to Pinterest.
