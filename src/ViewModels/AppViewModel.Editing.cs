@@ -335,17 +335,22 @@ public partial class AppViewModel
 
     private void InsertPalette(BoardViewModel board, IReadOnlyList<BoardPaletteColor> colors)
     {
-        // Beside what is already there, level with its top.
-        var origin = board.Items.Count == 0 ? new Point(0, 0)
-            : new Point(board.Items.Max(item => item.X + item.Width) + ImportPlacement.Gap * 2, board.Items.Min(item => item.Y));
-        var cards = BoardPaletteCards.Build(colors, origin, board.NextZIndex());
+        var cards = BoardPaletteCards.Build(colors, new Point(), board.NextZIndex());
         if (cards.Count == 0) return;
+        // Built at the origin, then moved as one to the middle of the view, clear of the cards
+        // already there; the group frame is the first card and spans them all.
+        var occupied = board.Items.Select(GroupFit.Bounds).ToList();
+        var at = ImportPlacement.TopLeftFor(occupied, GroupFit.Bounds(cards[0]).Size, ViewCentre(), VisibleWorld());
         board.PushUndoSnapshot();
         board.ClearSelection();
-        foreach (var card in cards) board.Items.Add(card);
-        // The group frame is the first card; selecting it carries the swatches.
+        foreach (var card in cards)
+        {
+            card.X += at.X;
+            card.Y += at.Y;
+            board.Items.Add(card);
+        }
+        // Selecting the frame carries the swatches.
         cards[0].IsSelected = true;
-        if (ReferenceEquals(board, ActiveBoard)) ItemFocusRequested?.Invoke(cards[0]);
     }
 
     // ---- layout animation ----
