@@ -1,0 +1,210 @@
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Input;
+using System.Windows.Media.Animation;
+using Corkboard.Controls;
+using Corkboard.Dialogs;
+using Corkboard.Services;
+using Corkboard.ViewModels;
+
+namespace Corkboard;
+
+/// <summary>
+/// The one main window: the sidebar, the board with the dock over it, the image picker and the
+/// import bar, joined to the app's view model.
+/// </summary>
+public partial class MainWindow : Window
+{
+    /// <summary>The sidebar's width when it is shown.</summary>
+    private const double SidebarWidth = 220;
+
+    private readonly AppViewModel _app = new();
+
+    /// <summary>The board shared on the local network, kept serving after its dialog closes.</summary>
+    private LocalSharePreviewHost? _shareHost;
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        DataContext = _app;
+
+        // Menus and the search sheet draw their glass over the window's own content.
+        GlassSurface.WindowLayer = WindowLayer;
+        GlassLook.Apply(_app.Settings);
+        ApplyTheme();
+        _app.PropertyChanged += App_PropertyChanged;
+
+        Board.ItemFocusModeChanged += DockBar.SetItemFocusMode;
+        var isolation = new IsolationHost(this, Board);
+        Board.FocusStarting += isolation.Starting;
+        Board.IsolationChanged += isolation.Changed;
+        DockBar.SidebarRequested += (_, _) => ToggleSidebar();
+
+        Loaded += MainWindow_Loaded;
+    }
+
+    private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
+    {
+        DockBar.AttachBlurSource(Board);
+        if (App.LaunchFilePath is { } path)
+            await _app.OpenBoardFileFromPath(path);
+        await _app.OfferRecoveryAsync(this);
+    }
+
+    private void App_PropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(AppViewModel.IsDarkMode))
+            ApplyTheme();
+        else if (e.PropertyName == nameof(AppViewModel.DockAutoHideEnabled))
+            DockBar.ApplyAutoHidePreference();
+    }
+
+    /// <summary>
+    /// Swaps the application's theme colours for the setting's, and matches the glass to them.
+    /// </summary>
+    private void ApplyTheme()
+    {
+        var name = _app.IsDarkMode ? "Dark" : "Light";
+        Application.Current.Resources.MergedDictionaries[0] = new ResourceDictionary
+        {
+            Source = new Uri($"pack://application:,,,/Tabletop;component/Themes/{name}.xaml")
+        };
+        GlassLook.FollowTheme(_app.IsDarkMode);
+    }
+
+    /// <summary>Shows or hides the sidebar, sliding its column.</summary>
+    private void ToggleSidebar()
+    {
+        var from = SidebarColumn.ActualWidth;
+        SidebarColumn.BeginAnimation(ColumnDefinition.WidthProperty, new GridLengthAnimation
+        {
+            From = from,
+            To = from > 0 ? 0 : SidebarWidth,
+            Duration = TimeSpan.FromMilliseconds(_app.AnimationsEnabled ? 220 : 0),
+            EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut },
+        });
+    }
+
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+        // Only what the board and the focused control left unhandled.
+        if (!e.Handled && WindowShortcut(e))
+            e.Handled = true;
+        base.OnKeyDown(e);
+    }
+
+    /// <summary>
+    /// The window's own chords (see the shortcut table in the settings); returns true when the
+    /// key was one of them.
+    /// </summary>
+    internal bool WindowShortcut(KeyEventArgs e)
+    {
+        var mods = Keyboard.Modifiers;
+        var board = _app.ActiveBoard;
+        switch (e.Key)
+        {
+            case Key.Z when mods == ModifierKeys.Control:
+                board?.Undo();
+                return true;
+            case Key.Y when mods == ModifierKeys.Control:
+                board?.Redo();
+                return true;
+            case Key.C when mods == ModifierKeys.Control:
+                _app.CopySelectedCommand.Execute(null);
+                return true;
+            case Key.X when mods == ModifierKeys.Control:
+                _app.CutSelectedCommand.Execute(null);
+                return true;
+            case Key.V when mods == ModifierKeys.Control:
+                _app.PasteFromClipboardCommand.Execute(null);
+                return true;
+            case Key.A when mods == ModifierKeys.Control:
+                board?.SetAllSelected(true);
+                return true;
+            case Key.N when mods == ModifierKeys.Control:
+                _app.NewBoardCommand.Execute(null);
+                return true;
+            case Key.O when mods == ModifierKeys.Control:
+                _app.OpenBoardCommand.Execute(null);
+                return true;
+            case Key.S when mods == ModifierKeys.Control:
+                _app.SaveBoardCommand.Execute(null);
+                return true;
+            case Key.S when mods == (ModifierKeys.Control | ModifierKeys.Shift):
+                _app.SaveBoardAsCommand.Execute(null);
+                return true;
+            case Key.W when mods == ModifierKeys.Control:
+                if (board is not null) _app.CloseBoardCommand.Execute(board);
+                return true;
+            case Key.F or Key.Space when mods == ModifierKeys.Control:
+                OpenSearch(library: false);
+                return true;
+            case Key.Space when mods == (ModifierKeys.Control | ModifierKeys.Shift):
+                OpenSearch(library: true);
+                return true;
+            case Key.OemComma when mods == ModifierKeys.Control:
+                OpenSettings();
+                return true;
+        }
+        return false;
+    }
+
+    private void OpenSearch(bool library) =>
+        new BoardSearchDialog(_app, library) { Owner = this }.Show();
+
+    private void OpenSettings() =>
+        new SettingsDialog(_app.Settings, _app.ApplySettings) { Owner = this }.Show();
+
+    private void Settings_Click(object sender, RoutedEventArgs e) => OpenSettings();
+
+    /// <summary>
+    /// Saves a bug report with the board's state, puts its archive on the clipboard and shows it
+    /// in its folder.
+    /// </summary>
+    private void BugReport_Click(object sender, RoutedEventArgs e)
+    {
+        var dialog = new BugReportDialog { Owner = this };
+        if (dialog.ShowDialog() != true)
+            return;
+        if (BugReportService.Save(dialog.Description, this, Board.CaptureReportState()) is not { } report)
+            return;
+        try
+        {
+            Clipboard.SetFileDropList([report.Archive ?? report.Folder]);
+        }
+        catch (Exception ex)
+        {
+            AppLog.Failure("report", "Could not put the report on the clipboard", ex);
+        }
+        BugReportService.OpenFolder(report.Archive ?? report.Folder);
+    }
+
+    /// <summary>Shares the active board's read-only preview on the local network.</summary>
+    private void Share_Click(object sender, RoutedEventArgs e)
+    {
+        if (_app.ActiveBoard is not { } board)
+            return;
+        // One board is shared at a time.
+        _shareHost?.Dispose();
+        _shareHost = new LocalSharePreviewHost();
+        var session = _shareHost.Start(board.Name, EsFileService.CreateSharePreviewDocument(board));
+        var dialog = new LocalShareDialog(_shareHost, session) { Owner = this };
+        dialog.ShowDialog();
+        if (dialog.WasStopped)
+            _shareHost = null;
+    }
+
+    protected override void OnClosing(CancelEventArgs e)
+    {
+        // Dirty boards are asked about first; cancelling keeps the window open.
+        if (!_app.ConfirmCloseAll())
+            e.Cancel = true;
+        base.OnClosing(e);
+    }
+
+    protected override void OnClosed(EventArgs e)
+    {
+        _shareHost?.Dispose();
+        base.OnClosed(e);
+    }
+}
