@@ -18,10 +18,19 @@ public partial class MainWindow : Window
     /// <summary>The sidebar's width when it is shown.</summary>
     private const double SidebarWidth = 220;
 
+    /// <summary>How near the bottom of the board the pointer brings a hidden dock back.</summary>
+    private const double DockRevealBand = 96;
+
+    /// <summary>The board width under which the dock takes its narrow layout.</summary>
+    private const double CompactDockBelow = 640;
+
     private readonly AppViewModel _app = new();
 
     /// <summary>The board shared on the local network, kept serving after its dialog closes.</summary>
     private LocalSharePreviewHost? _shareHost;
+
+    /// <summary>Set once the unsaved boards were asked about, so the close can go through.</summary>
+    private bool _closeConfirmed;
 
     public MainWindow()
     {
@@ -30,15 +39,25 @@ public partial class MainWindow : Window
 
         // Menus and the search sheet draw their glass over the window's own content.
         GlassSurface.WindowLayer = WindowLayer;
-        GlassLook.Apply(_app.Settings);
         ApplyTheme();
         _app.PropertyChanged += App_PropertyChanged;
 
+        // The recent list's pictures are taken of the board as it is saved.
+        _app.CaptureBoardPicture = () => Board.CapturePicture(320, 240);
         Board.ItemFocusModeChanged += DockBar.SetItemFocusMode;
+        Board.ItemsHost.PlayerBarRefreshRequested += Board.PlayerBar.Refresh;
         var isolation = new IsolationHost(this, Board);
         Board.FocusStarting += isolation.Starting;
         Board.IsolationChanged += isolation.Changed;
         DockBar.SidebarRequested += (_, _) => ToggleSidebar();
+        // A hidden dock comes back when the pointer nears the bottom of the board; a narrow board
+        // gets the narrow dock.
+        BoardArea.PreviewMouseMove += (_, e) =>
+        {
+            if (e.GetPosition(BoardArea).Y > BoardArea.ActualHeight - DockRevealBand)
+                DockBar.Reveal();
+        };
+        BoardArea.SizeChanged += (_, e) => DockBar.SetCompact(e.NewSize.Width < CompactDockBelow);
 
         Loaded += MainWindow_Loaded;
     }
@@ -46,9 +65,7 @@ public partial class MainWindow : Window
     private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
     {
         DockBar.AttachBlurSource(Board);
-        if (App.LaunchFilePath is { } path)
-            await _app.OpenBoardFileFromPath(path);
-        await _app.OfferRecoveryAsync(this);
+        await _app.StartAsync(App.LaunchFilePath);
     }
 
     private void App_PropertyChanged(object? sender, PropertyChangedEventArgs e)
@@ -100,14 +117,13 @@ public partial class MainWindow : Window
     internal bool WindowShortcut(KeyEventArgs e)
     {
         var mods = Keyboard.Modifiers;
-        var board = _app.ActiveBoard;
         switch (e.Key)
         {
             case Key.Z when mods == ModifierKeys.Control:
-                board?.Undo();
+                _app.UndoCommand.Execute(null);
                 return true;
             case Key.Y when mods == ModifierKeys.Control:
-                board?.Redo();
+                _app.RedoCommand.Execute(null);
                 return true;
             case Key.C when mods == ModifierKeys.Control:
                 _app.CopySelectedCommand.Execute(null);
@@ -119,7 +135,7 @@ public partial class MainWindow : Window
                 _app.PasteFromClipboardCommand.Execute(null);
                 return true;
             case Key.A when mods == ModifierKeys.Control:
-                board?.SetAllSelected(true);
+                _app.SelectAllCommand.Execute(null);
                 return true;
             case Key.N when mods == ModifierKeys.Control:
                 _app.NewBoardCommand.Execute(null);
@@ -128,13 +144,13 @@ public partial class MainWindow : Window
                 _app.OpenBoardCommand.Execute(null);
                 return true;
             case Key.S when mods == ModifierKeys.Control:
-                _app.SaveBoardCommand.Execute(null);
+                _app.SaveCommand.Execute(null);
                 return true;
             case Key.S when mods == (ModifierKeys.Control | ModifierKeys.Shift):
-                _app.SaveBoardAsCommand.Execute(null);
+                _app.SaveAsCommand.Execute(null);
                 return true;
             case Key.W when mods == ModifierKeys.Control:
-                if (board is not null) _app.CloseBoardCommand.Execute(board);
+                _app.CloseBoardCommand.Execute(null);
                 return true;
             case Key.F or Key.Space when mods == ModifierKeys.Control:
                 OpenSearch(library: false);
@@ -194,12 +210,19 @@ public partial class MainWindow : Window
             _shareHost = null;
     }
 
-    protected override void OnClosing(CancelEventArgs e)
+    protected override async void OnClosing(CancelEventArgs e)
     {
-        // Dirty boards are asked about first; cancelling keeps the window open.
-        if (!_app.ConfirmCloseAll())
-            e.Cancel = true;
         base.OnClosing(e);
+        if (_closeConfirmed)
+            return;
+        // Dirty boards are asked about first. The asking is awaited, so this close is cancelled
+        // and made again once every board may go; Cancel keeps the window open.
+        e.Cancel = true;
+        if (!await _app.ConfirmCloseAllAsync())
+            return;
+        _app.FinishSession();
+        _closeConfirmed = true;
+        Close();
     }
 
     protected override void OnClosed(EventArgs e)
