@@ -45,6 +45,8 @@ public partial class MainWindow : Window
 
         // The recent list's pictures are taken of the board as it is saved.
         _app.CaptureBoardPicture = () => Board.CapturePicture(320, 240);
+        // Imports land in the part of the board that is on screen.
+        _app.VisibleBoardArea = Board.GetViewportContentRect;
         Board.ItemFocusModeChanged += DockBar.SetItemFocusMode;
         Board.ItemsHost.PlayerBarRefreshRequested += Board.PlayerBar.Refresh;
         var isolation = new IsolationHost(this, Board);
