@@ -206,7 +206,18 @@ public partial class MainWindow : Window
         // One board is shared at a time.
         _shareHost?.Dispose();
         _shareHost = new LocalSharePreviewHost();
-        var session = _shareHost.Start(board.Name, EsFileService.CreateSharePreviewDocument(board));
+        LocalSharePreviewSession session;
+        try
+        {
+            session = _shareHost.Start(board.Name, EsFileService.CreateSharePreviewDocument(board));
+        }
+        catch (Exception ex)
+        {
+            AppLog.Failure("share", "Could not start sharing", ex);
+            _shareHost.Dispose();
+            _shareHost = null;
+            return;
+        }
         var dialog = new LocalShareDialog(_shareHost, session) { Owner = this };
         dialog.ShowDialog();
         if (dialog.WasStopped)
