@@ -120,7 +120,10 @@ public partial class MainWindow : Window
     internal bool WindowShortcut(KeyEventArgs e)
     {
         var mods = Keyboard.Modifiers;
-        switch (e.Key)
+        // A bare letter typed into a text box is text, not a shortcut.
+        if (mods == ModifierKeys.None && Keyboard.FocusedElement is TextBox)
+            return false;
+        switch (e.Key == Key.System ? e.SystemKey : e.Key)
         {
             case Key.Z when mods == ModifierKeys.Control:
                 _app.UndoCommand.Execute(null);
@@ -163,6 +166,41 @@ public partial class MainWindow : Window
                 return true;
             case Key.OemComma when mods == ModifierKeys.Control:
                 OpenSettings();
+                return true;
+            case Key.D when mods == ModifierKeys.Control:
+                _app.DuplicateSelectedCommand.Execute(null);
+                return true;
+            case Key.G when mods == ModifierKeys.Control:
+                _app.GroupSelectedCommand.Execute(null);
+                return true;
+            case Key.N when mods == (ModifierKeys.Control | ModifierKeys.Shift):
+                _app.AddNoteCommand.Execute(null);
+                return true;
+            case Key.A when mods == ModifierKeys.None:
+                _app.ArrangeSelectedCommand.Execute(null);
+                return true;
+            case Key.T when mods == ModifierKeys.None:
+                ToggleSidebar();
+                return true;
+            case Key.P when mods == ModifierKeys.None:
+                Topmost = !Topmost;
+                return true;
+            case Key.F2 when mods == ModifierKeys.None && _app.ActiveBoard is { } board:
+                SidebarPanel.BeginRename(board);
+                return true;
+            case Key.F11 when mods == ModifierKeys.None:
+            case Key.L when mods == ModifierKeys.Control:
+                // Full screen is a borderless maximised window; again, the framed window it was.
+                var full = WindowStyle != WindowStyle.None;
+                WindowState = WindowState.Normal;
+                WindowStyle = full ? WindowStyle.None : WindowStyle.SingleBorderWindow;
+                WindowState = full ? WindowState.Maximized : WindowState.Normal;
+                return true;
+            case Key.M when mods == ModifierKeys.Control:
+                WindowState = WindowState.Minimized;
+                return true;
+            case Key.X when mods == ModifierKeys.Alt:
+                Close();
                 return true;
         }
         return false;
