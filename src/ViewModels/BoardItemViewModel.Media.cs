@@ -49,12 +49,16 @@ public partial class BoardItemViewModel
     public bool HasVideo => _videoBytes is not null || _linkedVideoPath is not null;
     public bool HasPdf => _pdfBytes is not null || _linkedPdfPath is not null;
 
-    /// <summary>Holds a picture (photo or GIF) in the board itself.</summary>
+    /// <summary>
+    /// Holds a picture (photo or GIF) in the board itself. Where the bytes came from is not
+    /// known here: the caller sets <see cref="SourceFilePath"/> afterwards when it knows.
+    /// </summary>
     public void SetMedia(byte[] bytes, string extension)
     {
         _mediaBytes = bytes;
         _linkedMediaPath = null;
         _mediaExtension = NormalizeExtension(extension);
+        SourceFilePath = null;
         MediaReplaced();
     }
 
@@ -73,6 +77,7 @@ public partial class BoardItemViewModel
         _videoBytes = bytes;
         _linkedVideoPath = null;
         _videoExtension = NormalizeExtension(extension);
+        SourceFilePath = null;
         VideoReplaced();
     }
 
@@ -134,6 +139,7 @@ public partial class BoardItemViewModel
         // Notified even when it stays true: replaced media is a document change.
         OnPropertyChanged(nameof(HasMedia));
         ResetPicture();
+        if (IsInView) SetInView(true, OnScreenWidth);
     }
 
     private void VideoReplaced()
@@ -143,6 +149,8 @@ public partial class BoardItemViewModel
         OnPropertyChanged(nameof(LinkedVideoPath));
         OnPropertyChanged(nameof(PosterCacheKey));
         OnPropertyChanged(nameof(HasVideo));
+        // A card on screen learns at once whether its new video plays.
+        if (IsInView) SetInView(true, OnScreenWidth);
     }
 
     private void PdfReplaced()
@@ -266,7 +274,7 @@ public partial class BoardItemViewModel
             try
             {
                 if (ReadMediaBytes() is not { } bytes) return null;
-                BitmapSource picture = DecodeBytes(bytes, 0) ?? throw new InvalidDataException("The picture did not decode.");
+                BitmapSource picture = DecodeUpright(new MemoryStream(bytes, false), 0);
                 if (crop is { } c)
                 {
                     var pixels = new Int32Rect(
@@ -302,17 +310,10 @@ public partial class BoardItemViewModel
         if (ReadMediaBytes() is not { } bytes) return null;
         try
         {
-            using var stream = new MemoryStream(bytes, false);
-            var frame = BitmapDecoder.Create(stream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Frames[0];
-            var image = new BitmapImage();
-            image.BeginInit();
-            image.CacheOption = BitmapCacheOption.OnLoad;
-            image.StreamSource = new MemoryStream(bytes, false);
-            if (frame.PixelWidth >= frame.PixelHeight && frame.PixelWidth > maxSide) image.DecodePixelWidth = maxSide;
-            else if (frame.PixelHeight > frame.PixelWidth && frame.PixelHeight > maxSide) image.DecodePixelHeight = maxSide;
-            image.EndInit();
-            image.Freeze();
-            return image;
+            var (width, height) = PixelSizeOf(bytes, null);
+            // The longer side is held to maxSide; the decode is asked for by width.
+            var scale = Math.Min(1, maxSide / (double)Math.Max(1, Math.Max(width, height)));
+            return DecodeUpright(new MemoryStream(bytes, false), scale < 1 ? Math.Max(1, (int)Math.Round(width * scale)) : 0);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
@@ -332,20 +333,10 @@ public partial class BoardItemViewModel
         _ => Image ?? (_assetKey is { } asset ? ImageDecodeService.Instance.Get(PictureKey(asset, ImageDecodeService.BaseLevelWidth)) : null),
     };
 
-    /// <summary>Decodes encoded picture bytes to a frozen bitmap, at <paramref name="width"/> pixels wide when above zero.</summary>
+    /// <summary>Decodes encoded picture bytes to a frozen bitmap, at <paramref name="width"/> pixels wide when above zero; null when they don't decode.</summary>
     private static BitmapSource? DecodeBytes(byte[] bytes, int width)
     {
-        try
-        {
-            var image = new BitmapImage();
-            image.BeginInit();
-            image.CacheOption = BitmapCacheOption.OnLoad;
-            image.StreamSource = new MemoryStream(bytes, false);
-            if (width > 0) image.DecodePixelWidth = width;
-            image.EndInit();
-            image.Freeze();
-            return image;
-        }
+        try { return DecodeUpright(new MemoryStream(bytes, false), width); }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
             AppLog.Failure("media.image", "Could not decode a picture", ex);
