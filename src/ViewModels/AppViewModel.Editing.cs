@@ -88,7 +88,7 @@ public partial class AppViewModel
         FinishLayoutAnimation();
         board.PushUndoSnapshot();
         var group = new BoardItemViewModel(Guid.NewGuid().ToString("N"), BoardItemType.Group,
-            frame.X, frame.Y, frame.Width, frame.Height, board.Items.Min(item => item.ZIndex) - 1)
+            frame.X, frame.Y, frame.Width, frame.Height, members.Min(item => item.ZIndex) - 1)
         {
             MemberIds = members.Select(item => item.Id).ToList(),
             GroupColorHex = Settings.DefaultGroupColorHex,
@@ -139,7 +139,7 @@ public partial class AppViewModel
         FinishLayoutAnimation();
         var height = media.Average(item => item.Height);
         board.PushUndoSnapshot();
-        AnimateLayout(media.ToDictionary(item => item, item =>
+        AnimateLayout(board, media.ToDictionary(item => item, item =>
             new Rect(item.X, item.Y, item.Width * height / item.Height, height)));
     }
 
@@ -155,10 +155,10 @@ public partial class AppViewModel
         if (cards.Count < 2) return;
         FinishLayoutAnimation();
         var anchor = new Point(cards.Min(item => item.X), cards.Min(item => item.Y));
-        var spots = TidyLayout.Pack(cards.Select(item => new Size(Math.Max(0, item.Width), Math.Max(0, item.Height))).ToList(), anchor);
+        var spots = TidyLayout.Pack(cards.Select(item => GroupFit.Bounds(item).Size).ToList(), anchor);
         board.PushUndoSnapshot();
-        AnimateLayout(cards.Select((item, i) => (item, i)).ToDictionary(pair => pair.item,
-            pair => new Rect(spots[pair.i], new Size(pair.item.Width, pair.item.Height))));
+        AnimateLayout(board, cards.Select((item, i) => (item, i)).ToDictionary(pair => pair.item,
+            pair => new Rect(spots[pair.i], GroupFit.Bounds(pair.item).Size)));
     }
 
     /// <summary>Turns every selected card that can turn by quarter turns (negative is anticlockwise).</summary>
@@ -352,20 +352,24 @@ public partial class AppViewModel
 
     /// <summary>Where each animated card is heading, and where it started.</summary>
     private Dictionary<BoardItemViewModel, (Rect From, Rect To)>? _layout;
+    private BoardViewModel? _layoutBoard;
     private DateTime _layoutStarted;
     private static readonly TimeSpan LayoutDuration = TimeSpan.FromMilliseconds(220);
 
-    /// <summary>Moves cards to new bounds, gliding there when animations are on.</summary>
-    private void AnimateLayout(Dictionary<BoardItemViewModel, Rect> targets)
+    /// <summary>
+    /// Moves cards of a board to new bounds, gliding there when animations are on; the groups
+    /// holding them grow to keep them once they arrive.
+    /// </summary>
+    private void AnimateLayout(BoardViewModel board, Dictionary<BoardItemViewModel, Rect> targets)
     {
         if (targets.Count == 0) return;
+        _layoutBoard = board;
+        _layout = targets.ToDictionary(pair => pair.Key, pair => (GroupFit.Bounds(pair.Key), pair.Value));
         if (!AnimationsEnabled)
         {
-            foreach (var (item, to) in targets) Place(item, to);
-            ItemsLayoutChanged?.Invoke(targets.Keys.ToList());
+            FinishLayoutAnimation();
             return;
         }
-        _layout = targets.ToDictionary(pair => pair.Key, pair => (GroupFit.Bounds(pair.Key), pair.Value));
         _layoutStarted = DateTime.UtcNow;
         CompositionTarget.Rendering -= LayoutFrame;
         CompositionTarget.Rendering += LayoutFrame;
@@ -406,6 +410,8 @@ public partial class AppViewModel
         _layout = null;
         CompositionTarget.Rendering -= LayoutFrame;
         foreach (var (item, (_, to)) in layout) Place(item, to);
+        if (_layoutBoard is { } board) GroupFit.Grow(board, layout.Keys);
+        _layoutBoard = null;
         ItemsLayoutChanged?.Invoke(layout.Keys.ToList());
     }
 }

@@ -1,5 +1,5 @@
-using Xunit;
 using Corkboard.Services;
+using Xunit;
 
 namespace Corkboard.Tests;
 
