@@ -42,7 +42,7 @@ public partial class BoardCanvas : UserControl
     internal Rectangle GridRect = new() { IsHitTestVisible = false };
     internal LogoPlayer EmptyBoardLogo = new() { IsHitTestVisible = false };
     internal StackPanel HomeRecent = new() { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom };
-    internal RecentBoardsList HomeRecentList = new();
+    internal RecentBoardsList HomeRecentList = new() { ShowKeys = true };
     internal Canvas WorldCanvas = new();
     internal ScaleTransform ScaleTransformPart = new();
     internal TranslateTransform TranslateTransformPart = new();
@@ -166,6 +166,8 @@ public partial class BoardCanvas : UserControl
         NoteCardColorButton.Click += NoteCardColor_Click;
 
         HomeRecent.Children.Add(HomeRecentList);
+        // A change of which clip is heard shows on the player bar at once.
+        ItemsHost.PlayerBarRefreshRequested += PlayerBar.Refresh;
 
         // Each selected item gets its own control, laid over its frame, carrying the handles and
         // the editor.
