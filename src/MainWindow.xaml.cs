@@ -48,8 +48,7 @@ public partial class MainWindow : Window
         // Imports land in the part of the board that is on screen.
         _app.VisibleBoardArea = Board.GetViewportContentRect;
         Board.ItemFocusModeChanged += DockBar.SetItemFocusMode;
-        Board.ItemsHost.PlayerBarRefreshRequested += Board.PlayerBar.Refresh;
-        var isolation = new IsolationHost(this, Board);
+        var isolation = new IsolationHost(this, Board, WindowShortcut);
         Board.FocusStarting += isolation.Starting;
         Board.IsolationChanged += isolation.Changed;
         DockBar.SidebarRequested += (_, _) => ToggleSidebar();
