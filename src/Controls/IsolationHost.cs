@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 
 namespace Corkboard.Controls;
 
@@ -38,10 +39,9 @@ internal sealed class IsolationHost(Window main, BoardCanvas canvas, Func<KeyEve
             _window.TakeBoard();
             var (left, top, right, bottom) = _startOnScreen;
             _window.ShowAt(left, top, right, bottom);
-            // The canvas now starts where the items did, so the view moves by that much to keep
-            // them in place; leaving the focus restores the view from before.
-            canvas.OffsetX -= _start.X;
-            canvas.OffsetY -= _start.Y;
+            // The canvas now starts where the items did, so they fill it from its corner at the
+            // zoom they had, which the wheel then steps from; leaving the focus restores the view.
+            canvas.PlaceIsolated(new Rect(_start.Size));
             canvas.Focus();
         }
         else if (!isolating && _window is { } window)
@@ -83,19 +83,14 @@ internal sealed class IsolationHost(Window main, BoardCanvas canvas, Func<KeyEve
         }
     }
 
-    /// <summary>The wheel over the window grows or shrinks the window and the items together,
-    /// about the window's middle.</summary>
+    /// <summary>The wheel over the window steps the items' zoom, and the window takes their new
+    /// size from its top left corner, which the items keep.</summary>
     private void Zoom(int delta)
     {
         if (_window is not { } window) return;
-        double factor = Math.Pow(1.1, delta / 120.0);
-        var (left, top, right, bottom) = window.Bounds;
-        double width = (right - left) * factor, height = (bottom - top) * factor;
-        double middleX = (left + right) / 2.0, middleY = (top + bottom) / 2.0;
-        window.Place((int)Math.Round(middleX - width / 2), (int)Math.Round(middleY - height / 2),
-            (int)Math.Round(middleX + width / 2), (int)Math.Round(middleY + height / 2));
-        canvas.Zoom *= factor;
-        canvas.OffsetX *= factor;
-        canvas.OffsetY *= factor;
+        canvas.ZoomIsolated(delta);
+        Rect items = canvas.FocusedRect;
+        DpiScale dpi = VisualTreeHelper.GetDpi(canvas);
+        window.Resize((int)Math.Round(items.Right * dpi.DpiScaleX), (int)Math.Round(items.Bottom * dpi.DpiScaleY));
     }
 }
