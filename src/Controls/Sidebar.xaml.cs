@@ -26,6 +26,14 @@ public partial class Sidebar : UserControl
             LogoMark.Play(false, false);
     }
 
+    // A chosen row becomes the open board. A row that goes away leaves the list with no choice,
+    // which must not close the board: CloseBoardAsync picks the next one itself.
+    private void Boards_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (DataContext is AppViewModel app && (sender as ListBox)?.SelectedItem is BoardViewModel board)
+            app.ActiveBoard = board;
+    }
+
     // A new board is named straight away.
     private void NewBoard_Click(object sender, RoutedEventArgs e)
     {
