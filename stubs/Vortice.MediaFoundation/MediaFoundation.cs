@@ -170,9 +170,9 @@ public sealed class IMFMediaEngine : MFObject
 {
     private IMFMediaEngine() { }
 
-    public bool Muted { get => throw NoEngine(); set => throw NoEngine(); }
+    public bool Muted { set => throw NoEngine(); }
 
-    public bool Loop { get => throw NoEngine(); set => throw NoEngine(); }
+    public bool Loop { set => throw NoEngine(); }
 
     public double CurrentTime { get => throw NoEngine(); set => throw NoEngine(); }
 
