@@ -267,13 +267,14 @@ public partial class MainWindow : Window
         if (_closeConfirmed)
             return;
         // Dirty boards are asked about first. The asking is awaited, so this close is cancelled
-        // and made again once every board may go; Cancel keeps the window open.
+        // and made again once every board may go (after this Closing has returned: a window
+        // can't be closed from inside its own Closing); Cancel keeps the window open.
         e.Cancel = true;
         if (!await _app.ConfirmCloseAllAsync())
             return;
         _app.FinishSession();
         _closeConfirmed = true;
-        Close();
+        Dispatcher.InvokeAsync(Close);
     }
 
     protected override void OnClosed(EventArgs e)
