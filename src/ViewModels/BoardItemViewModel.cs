@@ -134,7 +134,7 @@ public partial class BoardItemViewModel : ObservableObject
     /// <summary>"Left", "Center" or "Right".</summary>
     [ObservableProperty] private string textAlign = "Left";
     /// <summary>A text label whose width follows its words rather than wrapping inside a pinned width.</summary>
-    [ObservableProperty] private bool textAutoWidth = true;
+    [ObservableProperty] private bool textAutoWidth;
     /// <summary>The card's own typeface; empty takes the theme's.</summary>
     [ObservableProperty] private string fontFamilyName = "";
     /// <summary>The card's own ink; empty takes the theme's.</summary>
