@@ -275,15 +275,7 @@ public partial class BoardItemViewModel
             {
                 if (ReadMediaBytes() is not { } bytes) return null;
                 BitmapSource picture = DecodeUpright(new MemoryStream(bytes, false), 0);
-                if (crop is { } c)
-                {
-                    var pixels = new Int32Rect(
-                        (int)Math.Round(c.X * picture.PixelWidth), (int)Math.Round(c.Y * picture.PixelHeight),
-                        Math.Max(1, (int)Math.Round(c.Width * picture.PixelWidth)), Math.Max(1, (int)Math.Round(c.Height * picture.PixelHeight)));
-                    pixels.Width = Math.Min(pixels.Width, picture.PixelWidth - pixels.X);
-                    pixels.Height = Math.Min(pixels.Height, picture.PixelHeight - pixels.Y);
-                    picture = new CroppedBitmap(picture, pixels);
-                }
+                if (crop is { } c) picture = new CroppedBitmap(picture, c.Pixels(picture.PixelWidth, picture.PixelHeight));
                 if (rotation != 0) picture = new TransformedBitmap(picture, new RotateTransform(rotation));
                 var jpeg = _mediaExtension is ".jpg" or ".jpeg";
                 BitmapEncoder encoder = jpeg ? new JpegBitmapEncoder { QualityLevel = 92 } : new PngBitmapEncoder();
