@@ -365,7 +365,8 @@ public partial class BoardItemViewModel
             _linkedPdfPath = other._linkedPdfPath;
             PdfReplaced();
         }
-        if (PdfPageIndex != other.PdfPageIndex || !ReferenceEquals(PdfPageImage, other.PdfPageImage))
+        // A copy whose page was never drawn or was let go leaves the same page drawn here.
+        if (PdfPageIndex != other.PdfPageIndex || other.PdfPageImage is not null && !ReferenceEquals(PdfPageImage, other.PdfPageImage))
         {
             PdfPageCount = other.PdfPageCount;
             PdfPageIndex = other.PdfPageIndex;
