@@ -147,7 +147,6 @@ public partial class BoardItemViewModel
         OnPropertyChanged(nameof(VideoBytes));
         OnPropertyChanged(nameof(VideoExtension));
         OnPropertyChanged(nameof(LinkedVideoPath));
-        OnPropertyChanged(nameof(PosterCacheKey));
         OnPropertyChanged(nameof(HasVideo));
         // A card on screen learns at once whether its new video plays.
         if (IsInView) SetInView(true, OnScreenWidth);
@@ -165,11 +164,6 @@ public partial class BoardItemViewModel
     /// the same file shares a poster; otherwise the card itself.
     /// </summary>
     public string PosterCacheKey => _linkedVideoPath ?? SourceFilePath ?? "item:" + Id;
-
-    partial void OnSourceFilePathChanged(string? value)
-    {
-        if (Type == BoardItemType.Video) OnPropertyChanged(nameof(PosterCacheKey));
-    }
 
     // ---- Link previews ----------------------------------------------------------
 

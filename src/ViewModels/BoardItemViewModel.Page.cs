@@ -51,7 +51,6 @@ public partial class BoardItemViewModel
         OnPropertyChanged(nameof(PageWidth));
         OnPropertyChanged(nameof(PageHeight));
         OnPropertyChanged(nameof(PageTileHeight));
-        OnPageGeometryChanged();
         OnPropertyChanged(nameof(HasPage));
     }
 
@@ -109,17 +108,6 @@ public partial class BoardItemViewModel
             return null;
         }
     }
-
-    /// <summary>The card's shape or the page changed: how much of the page shows, and how far it scrolls.</summary>
-    private void OnPageGeometryChanged()
-    {
-        if (Type != Models.BoardItemType.Page) return;
-        OnPropertyChanged(nameof(PageViewHeight));
-        OnPropertyChanged(nameof(MaxPageScroll));
-        OnPropertyChanged(nameof(PageScrollClamped));
-    }
-
-    partial void OnPageScrollYChanged(double value) => OnPropertyChanged(nameof(PageScrollClamped));
 
     private void CopyPageFrom(BoardItemViewModel other)
     {

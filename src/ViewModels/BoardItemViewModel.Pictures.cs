@@ -469,14 +469,11 @@ public partial class BoardItemViewModel
         if (IsInView) SetDetail(_detailWidth, _detailDistance);
     }
 
-    /// <summary>The card's frame, crop or turn changed: the picture is laid out anew.</summary>
+    /// <summary>The card's frame, crop or turn changed: the regional window is laid out anew.</summary>
     private void OnPictureGeometryChanged()
     {
-        OnPropertyChanged(nameof(PictureWidth));
         if (_regionKey is not null || _regionLease is not null) UpdatePhotoView(_viewport, _physicalScale);
     }
-
-    partial void OnImageChanged(BitmapSource? value) => OnPropertyChanged(nameof(PictureWidth));
 
     /// <summary>Runs <paramref name="action"/> on the UI thread: at once when already there, queued otherwise.</summary>
     private static void OnUi(Action action)

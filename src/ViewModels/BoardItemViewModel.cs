@@ -46,17 +46,9 @@ public partial class BoardItemViewModel : ObservableObject
 
     partial void OnCropChanged(ImageCrop? value) => OnPictureGeometryChanged();
 
-    partial void OnWidthChanged(double value)
-    {
-        OnPageGeometryChanged();
-        OnPictureGeometryChanged();
-    }
+    partial void OnWidthChanged(double value) => OnPictureGeometryChanged();
 
-    partial void OnHeightChanged(double value)
-    {
-        OnPageGeometryChanged();
-        OnPictureGeometryChanged();
-    }
+    partial void OnHeightChanged(double value) => OnPictureGeometryChanged();
 
     /// <summary>
     /// Any angle as a quarter turn in 0..270: 450 gives 90, -90 gives 270, and an angle
