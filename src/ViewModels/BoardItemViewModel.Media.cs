@@ -1,5 +1,4 @@
 using System.IO;
-using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -147,7 +146,6 @@ public partial class BoardItemViewModel
         OnPropertyChanged(nameof(VideoBytes));
         OnPropertyChanged(nameof(VideoExtension));
         OnPropertyChanged(nameof(LinkedVideoPath));
-        OnPropertyChanged(nameof(PosterCacheKey));
         OnPropertyChanged(nameof(HasVideo));
         // A card on screen learns at once whether its new video plays.
         if (IsInView) SetInView(true, OnScreenWidth);
@@ -165,11 +163,6 @@ public partial class BoardItemViewModel
     /// the same file shares a poster; otherwise the card itself.
     /// </summary>
     public string PosterCacheKey => _linkedVideoPath ?? SourceFilePath ?? "item:" + Id;
-
-    partial void OnSourceFilePathChanged(string? value)
-    {
-        if (Type == BoardItemType.Video) OnPropertyChanged(nameof(PosterCacheKey));
-    }
 
     // ---- Link previews ----------------------------------------------------------
 
@@ -275,15 +268,7 @@ public partial class BoardItemViewModel
             {
                 if (ReadMediaBytes() is not { } bytes) return null;
                 BitmapSource picture = DecodeUpright(new MemoryStream(bytes, false), 0);
-                if (crop is { } c)
-                {
-                    var pixels = new Int32Rect(
-                        (int)Math.Round(c.X * picture.PixelWidth), (int)Math.Round(c.Y * picture.PixelHeight),
-                        Math.Max(1, (int)Math.Round(c.Width * picture.PixelWidth)), Math.Max(1, (int)Math.Round(c.Height * picture.PixelHeight)));
-                    pixels.Width = Math.Min(pixels.Width, picture.PixelWidth - pixels.X);
-                    pixels.Height = Math.Min(pixels.Height, picture.PixelHeight - pixels.Y);
-                    picture = new CroppedBitmap(picture, pixels);
-                }
+                if (crop is { } c) picture = new CroppedBitmap(picture, c.Pixels(picture.PixelWidth, picture.PixelHeight));
                 if (rotation != 0) picture = new TransformedBitmap(picture, new RotateTransform(rotation));
                 var jpeg = _mediaExtension is ".jpg" or ".jpeg";
                 BitmapEncoder encoder = jpeg ? new JpegBitmapEncoder { QualityLevel = 92 } : new PngBitmapEncoder();
@@ -373,7 +358,8 @@ public partial class BoardItemViewModel
             _linkedPdfPath = other._linkedPdfPath;
             PdfReplaced();
         }
-        if (PdfPageIndex != other.PdfPageIndex || !ReferenceEquals(PdfPageImage, other.PdfPageImage))
+        // A copy whose page was never drawn or was let go leaves the same page drawn here.
+        if (PdfPageIndex != other.PdfPageIndex || other.PdfPageImage is not null && !ReferenceEquals(PdfPageImage, other.PdfPageImage))
         {
             PdfPageCount = other.PdfPageCount;
             PdfPageIndex = other.PdfPageIndex;

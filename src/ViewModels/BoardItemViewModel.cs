@@ -46,17 +46,9 @@ public partial class BoardItemViewModel : ObservableObject
 
     partial void OnCropChanged(ImageCrop? value) => OnPictureGeometryChanged();
 
-    partial void OnWidthChanged(double value)
-    {
-        OnPageGeometryChanged();
-        OnPictureGeometryChanged();
-    }
+    partial void OnWidthChanged(double value) => OnPictureGeometryChanged();
 
-    partial void OnHeightChanged(double value)
-    {
-        OnPageGeometryChanged();
-        OnPictureGeometryChanged();
-    }
+    partial void OnHeightChanged(double value) => OnPictureGeometryChanged();
 
     /// <summary>
     /// Any angle as a quarter turn in 0..270: 450 gives 90, -90 gives 270, and an angle
@@ -134,7 +126,7 @@ public partial class BoardItemViewModel : ObservableObject
     /// <summary>"Left", "Center" or "Right".</summary>
     [ObservableProperty] private string textAlign = "Left";
     /// <summary>A text label whose width follows its words rather than wrapping inside a pinned width.</summary>
-    [ObservableProperty] private bool textAutoWidth = true;
+    [ObservableProperty] private bool textAutoWidth;
     /// <summary>The card's own typeface; empty takes the theme's.</summary>
     [ObservableProperty] private string fontFamilyName = "";
     /// <summary>The card's own ink; empty takes the theme's.</summary>
