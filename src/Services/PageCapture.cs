@@ -16,7 +16,7 @@ internal static class PageCapture
     /// <summary>How far down a page is kept; anything longer is cut off there.</summary>
     internal const int MaxHeight = 30000;
 
-    internal sealed record Result(string Title, string Url, byte[]? Archive, IReadOnlyList<byte[]> Tiles,
+    internal sealed record Result(string Title, byte[]? Archive, IReadOnlyList<byte[]> Tiles,
         int Width, int Height, int TileHeight);
 
     /// <summary>Whether a page can be saved at all: the browser job needs the runtime.</summary>
@@ -26,12 +26,12 @@ internal static class PageCapture
     /// The top and height of each tile of a page <paramref name="height"/> rows tall, cut at
     /// <see cref="MaxHeight"/>; the last tile holds what is left.
     /// </summary>
-    internal static IReadOnlyList<(int Top, int Height)> Tiles(int height, int tileHeight = TileHeight)
+    internal static IReadOnlyList<(int Top, int Height)> Tiles(int height)
     {
         var kept = Math.Min(height, MaxHeight);
         var tiles = new List<(int, int)>();
-        for (var top = 0; top < kept; top += tileHeight)
-            tiles.Add((top, Math.Min(tileHeight, kept - top)));
+        for (var top = 0; top < kept; top += TileHeight)
+            tiles.Add((top, Math.Min(TileHeight, kept - top)));
         return tiles;
     }
 
@@ -41,7 +41,7 @@ internal static class PageCapture
             await session.NavigateAsync(page, cancel);
             await Task.Delay(1500, cancel); // let late page scripts settle, as discovery does
             // The discovery script scrolls the page through once, so lazy pictures are loaded
-            // before the tiles are taken; it also reports the title and the address reached.
+            // before the tiles are taken; it also reports the title.
             var found = await session.EvaluateAsync(DynamicImageDiscovery.Script, cancel);
             var metrics = await session.SendAsync("Page.getLayoutMetrics", null, cancel);
             var viewport = metrics["cssLayoutViewport"];
@@ -64,8 +64,7 @@ internal static class PageCapture
                 tiles.Add(Convert.FromBase64String((string?)shot["data"] ?? ""));
             }
             var mhtml = (string?)archive["data"];
-            return new Result((string?)found["title"] ?? "", (string?)found["url"] ?? page.AbsoluteUri,
-                mhtml is { Length: > 0 } ? Encoding.UTF8.GetBytes(mhtml) : null, tiles,
+            return new Result((string?)found["title"] ?? "", mhtml is { Length: > 0 } ? Encoding.UTF8.GetBytes(mhtml) : null, tiles,
                 width, Math.Min(height, MaxHeight), TileHeight);
         }, token, TimeSpan.FromSeconds(120));
 }
