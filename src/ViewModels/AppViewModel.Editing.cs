@@ -196,11 +196,19 @@ public partial class AppViewModel
         _ => false,
     }).ToList();
 
-    private static (byte[]? Bytes, string Extension) MediaOf(BoardItemViewModel item) => item.Type switch
+    private static string ExtensionOf(BoardItemViewModel item) => item.Type switch
     {
-        BoardItemType.Video => (item.ReadVideoBytes(), item.VideoExtension ?? ".mp4"),
-        BoardItemType.Pdf => (item.ReadPdfBytes(), ".pdf"),
-        _ => (item.ReadMediaBytes(), item.MediaExtension ?? ".png"),
+        BoardItemType.Video => item.VideoExtension ?? ".mp4",
+        BoardItemType.Pdf => ".pdf",
+        _ => item.MediaExtension ?? ".png",
+    };
+
+    /// <summary>The card's media as a file holds it; a linked file is read from disk, so not on the UI thread.</summary>
+    private static byte[]? BytesOf(BoardItemViewModel item) => item.Type switch
+    {
+        BoardItemType.Video => item.ReadVideoBytes(),
+        BoardItemType.Pdf => item.ReadPdfBytes(),
+        _ => item.ReadMediaBytes(),
     };
 
     /// <summary>
@@ -216,7 +224,7 @@ public partial class AppViewModel
         var targets = new List<(BoardItemViewModel Item, string Path)>();
         if (items.Count == 1)
         {
-            var extension = MediaOf(items[0]).Extension;
+            var extension = ExtensionOf(items[0]);
             var picker = new Microsoft.Win32.SaveFileDialog
             {
                 FileName = MediaNaming.Suggest(items[0].SourceFilePath, board.Name, 1, extension),
@@ -233,7 +241,7 @@ public partial class AppViewModel
             var taken = new HashSet<string>(Directory.EnumerateFiles(folder).Select(Path.GetFileName)!, StringComparer.OrdinalIgnoreCase);
             for (var i = 0; i < items.Count; i++)
             {
-                var name = MediaNaming.MakeUnique(MediaNaming.Suggest(items[i].SourceFilePath, board.Name, i + 1, MediaOf(items[i]).Extension), taken);
+                var name = MediaNaming.MakeUnique(MediaNaming.Suggest(items[i].SourceFilePath, board.Name, i + 1, ExtensionOf(items[i])), taken);
                 targets.Add((items[i], Path.Combine(folder, name)));
             }
         }
@@ -243,7 +251,7 @@ public partial class AppViewModel
             await Task.Run(() =>
             {
                 foreach (var (item, path) in targets)
-                    if (MediaOf(item).Bytes is { } bytes) File.WriteAllBytes(path, bytes);
+                    if (BytesOf(item) is { } bytes) File.WriteAllBytes(path, bytes);
             });
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
