@@ -85,7 +85,7 @@ internal static class PinterestPin
         try
         {
             using var document = JsonDocument.Parse(data.Groups[1].Value);
-            return Find(document.RootElement, id, 0) is { } pin ? ReadItems(pin) : [];
+            return Find(document.RootElement, id) is { } pin ? ReadItems(pin) : [];
         }
         catch (JsonException)
         {
@@ -95,10 +95,8 @@ internal static class PinterestPin
 
     /// The object of the page data that is the pin <paramref name="id"/>: the one with that id
     /// that holds media, wherever the page keeps it.
-    private static JsonElement? Find(JsonElement value, string id, int depth)
+    private static JsonElement? Find(JsonElement value, string id)
     {
-        if (depth > 32)
-            return null;
         if (value.ValueKind == JsonValueKind.Object)
         {
             if (value.TryGetProperty("id", out var own) && own.ValueKind == JsonValueKind.String && own.GetString() == id
@@ -106,13 +104,13 @@ internal static class PinterestPin
                     || value.TryGetProperty("carousel_data", out _) || value.TryGetProperty("story_pin_data", out _)))
                 return value;
             foreach (var property in value.EnumerateObject())
-                if (Find(property.Value, id, depth + 1) is { } found)
+                if (Find(property.Value, id) is { } found)
                     return found;
         }
         else if (value.ValueKind == JsonValueKind.Array)
         {
             foreach (var entry in value.EnumerateArray())
-                if (Find(entry, id, depth + 1) is { } found)
+                if (Find(entry, id) is { } found)
                     return found;
         }
         return null;
