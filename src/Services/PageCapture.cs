@@ -39,6 +39,12 @@ internal static class PageCapture
         => WebViewBrowser.RunAsync(async (session, cancel) =>
         {
             await session.NavigateAsync(page, cancel);
+            // The tiles are cut in the page's own pixels (a card's PageTileHeight rows each),
+            // whatever the screen's scaling; width and height 0 leave the window's size alone.
+            await session.SendAsync("Emulation.setDeviceMetricsOverride", new JsonObject
+            {
+                ["width"] = 0, ["height"] = 0, ["deviceScaleFactor"] = 1, ["mobile"] = false,
+            }, cancel);
             await Task.Delay(1500, cancel); // let late page scripts settle, as discovery does
             // The discovery script scrolls the page through once, so lazy pictures are loaded
             // before the tiles are taken; it also reports the title.
