@@ -144,11 +144,9 @@ public partial class AppViewModel
     {
         if (!await ConfirmDiscardAsync(board)) return false;
         var index = Boards.IndexOf(board);
-        // Taken first: the sidebar's list, bound to ActiveBoard, clears it as the board leaves.
-        var wasActive = ReferenceEquals(ActiveBoard, board);
         Boards.Remove(board);
         ForgetCheckpoint(board);
-        if (wasActive)
+        if (ReferenceEquals(ActiveBoard, board))
             ActiveBoard = Boards.Count == 0 ? null : Boards[Math.Min(index, Boards.Count - 1)];
         return true;
     }
