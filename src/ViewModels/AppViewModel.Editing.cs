@@ -198,9 +198,9 @@ public partial class AppViewModel
 
     private static string ExtensionOf(BoardItemViewModel item) => item.Type switch
     {
-        BoardItemType.Video => item.VideoExtension ?? ".mp4",
+        BoardItemType.Video => item.VideoExtension is { Length: > 0 } video ? video : ".mp4",
         BoardItemType.Pdf => ".pdf",
-        _ => item.MediaExtension ?? ".png",
+        _ => item.MediaExtension is { Length: > 0 } picture ? picture : ".png",
     };
 
     /// <summary>The card's media as a file holds it; a linked file is read from disk, so not on the UI thread.</summary>
