@@ -269,8 +269,10 @@ public partial class AppViewModel
             if (!File.Exists(file)) return null;
             var image = new BitmapImage();
             image.BeginInit();
-            // Loaded whole, so the file is not held open and can be replaced by the next save.
+            // Loaded whole, so the file is not held open and can be replaced by the next save; read
+            // afresh, as WPF would otherwise hand back the picture it decoded from this path before.
             image.CacheOption = BitmapCacheOption.OnLoad;
+            image.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
             image.UriSource = new Uri(file);
             image.EndInit();
             image.Freeze();
