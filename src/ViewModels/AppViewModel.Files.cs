@@ -227,7 +227,7 @@ public partial class AppViewModel
             var start = File.Exists(path)
                 ? new ProcessStartInfo("explorer.exe", $"/select,\"{path}\"")
                 : new ProcessStartInfo(Path.GetDirectoryName(path)!) { UseShellExecute = true };
-            Process.Start(start);
+            Process.Start(start)?.Dispose();
         }
         catch (Exception ex)
         {
