@@ -286,8 +286,17 @@ public partial class BoardCanvas : UserControl
         }
         RecomputeVisible(board);
         SyncSelectionOverlay();
-        // The logo and the recent boards belong to the home screen, where no board is open.
-        EmptyBoardLogo.Visibility = HomeRecent.Visibility = board is null ? Visibility.Visible : Visibility.Collapsed;
+        ShowHome(board is null);
+    }
+
+    /// <summary>
+    /// The logo, and the recent boards unless the settings turned them off, belong to the home
+    /// screen, where no board is open.
+    /// </summary>
+    void ShowHome(bool home)
+    {
+        EmptyBoardLogo.Visibility = home ? Visibility.Visible : Visibility.Collapsed;
+        HomeRecent.Visibility = home && App?.Settings.RecentOnEmptyBoard != false ? Visibility.Visible : Visibility.Collapsed;
     }
 
     void EnsureViewportShowsContent(BoardViewModel board)

@@ -333,6 +333,11 @@ public partial class BoardCanvas : UserControl
             UpdateGridBrush();
         }
 
+        if (e.PropertyName == nameof(AppViewModel.Settings))
+        {
+            ShowHome(App?.ActiveBoard is null);
+        }
+
         if (e.PropertyName == nameof(AppViewModel.IsDarkMode))
         {
             // The brush cache holds colours frozen at clone time; drop it so a redraw re-clones from

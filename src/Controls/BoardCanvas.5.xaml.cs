@@ -294,8 +294,8 @@ public partial class BoardCanvas : UserControl
 
         if (CropKeyDown(e)) return;
         if (PageKeyDown(e)) return;
-        // On the home screen the arrows, Enter and the digits choose a recent board.
-        if (App is { ActiveBoard: null } && HomeRecentList.HandleKey(e.Key)) { e.Handled = true; return; }
+        // On the home screen the arrows, Enter and the digits choose a recent board, when it shows them.
+        if (App is { ActiveBoard: null } && HomeRecent.IsVisible && HomeRecentList.HandleKey(e.Key)) { e.Handled = true; return; }
 
         if (e.Key == Key.F12)
         {
