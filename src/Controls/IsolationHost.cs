@@ -35,6 +35,14 @@ internal sealed class IsolationHost(Window main, BoardCanvas canvas, Func<KeyEve
             // The canvas reads the app from its inherited DataContext, which the new window passes on.
             _window = new IsolationWindow(canvas) { DataContext = canvas.DataContext, WindowShortcut = shortcut };
             _window.ZoomRequested += Zoom;
+            // Closed by its own keys (Alt+F4) the window would take the canvas with it: the focus is
+            // left instead, which brings the canvas back and closes the window after this Closing.
+            _window.Closing += (_, e) =>
+            {
+                if (_window is null || !main.IsVisible) return;
+                e.Cancel = true;
+                main.Dispatcher.InvokeAsync(canvas.LeaveFocus);
+            };
             SetHome(null);
             _window.TakeBoard();
             var (left, top, right, bottom) = _startOnScreen;
