@@ -235,11 +235,9 @@ public partial class BoardCanvas : UserControl
         if (board is not null)
         {
             // A zero or negative stored scale would divide by zero in the world-space maths, so it
-            // falls back to 1.
-            Zoom = board.Scale <= 0 ? 1 : board.Scale;
-            OffsetX = board.PanX;
-            OffsetY = board.PanY;
-            SyncAnimationTargets();
+            // falls back to 1. Set through SetViewNow, as a view tween left holding from the last
+            // board would outrank plain assignments.
+            SetViewNow(board.Scale <= 0 ? 1 : board.Scale, board.PanX, board.PanY);
             // A board could arrive with a view that shows none of it (saved
             // while off-screen, or written by an older build).
             EnsureViewportShowsContent(board);
