@@ -80,10 +80,10 @@ public partial class BoardCanvas : UserControl
     internal Border NoteCardBar = new() { Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
     internal Button NoteCardColorButton = new();
     internal Border NoteCardColorChip = new() { Width = 14, Height = 14 };
-    internal MediaPlayerBar PlayerBar = new();
-    internal ScrubOverlay ScrubBar = new();
-    internal GroupColourBar GroupBar = new();
-    internal PdfPageBar PdfBar = new();
+    internal MediaPlayerBar PlayerBar = new() { HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
+    internal ScrubOverlay ScrubBar = new() { HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
+    internal GroupColourBar GroupBar = new() { HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
+    internal PdfPageBar PdfBar = new() { HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
     internal Border MinimapOverlay = new() { Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom };
     internal Canvas MinimapCanvas = new();
     internal Border DebugOverlay = new() { IsHitTestVisible = false, Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Bottom };
