@@ -196,6 +196,8 @@ public partial class BoardCanvas : UserControl
         WorldCanvas.Children.Add(GroupHandleSw);
         WorldCanvas.Children.Add(GroupHandleSe);
         WorldCanvas.Children.Add(WireFeedbackLayer);
+        // The crop overlay paints in board units, so it rides the world transform.
+        WorldCanvas.Children.Add(CropLayer);
 
         var hudPanel = new StackPanel();
         hudPanel.Children.Add(TransformHudTitle);
@@ -225,7 +227,7 @@ public partial class BoardCanvas : UserControl
 
         foreach (UIElement layer in new UIElement[]
                  {
-                     GridRect, EmptyBoardLogo, HomeRecent, WorldCanvas, CropLayer, SelectionMarquee,
+                     GridRect, EmptyBoardLogo, HomeRecent, WorldCanvas, SelectionMarquee,
                      TransformHud, TextToolbar, NoteCardBar, PlayerBar, ScrubBar, GroupBar, PdfBar,
                      MinimapOverlay, DebugOverlay, ColorPickerPopup
                  })
