@@ -255,7 +255,9 @@ public partial class BoardCanvas : UserControl
 
     private void BoardCanvas_ContextMenuOpening(object? sender, ContextMenuEventArgs e)
     {
-        if (App == null) return;
+        // The home screen has no board for the entries to act on (and reading its selection below
+        // would throw), so it opens no menu.
+        if (App?.ActiveBoard == null) { e.Handled = true; return; }
         // An armed placement takes the right-click as a cancel, and the menu does not open at all.
         if (App.PendingPlacement.HasValue)
         {
