@@ -350,10 +350,10 @@ internal sealed class BoardSearchDialog : Window
                     Thumbnail = recent.Picture, Open = () => _app.OpenBoardFileFromPath(recent.Path) });
             }
         }
-        else
+        // "This Board" grounds in the open board; on the home screen it has nothing to list.
+        else if (_app.ActiveBoard is { } board)
         {
             // Labels first; missing thumbnails load one by one afterwards.
-            var board = _app.ActiveBoard; // "This Board" grounds in the open board
             var late = new List<(Hit Hit, BoardItemViewModel Item)>();
             foreach (var item in BoardSearch.Items(board, query))
             {
