@@ -189,6 +189,10 @@ public partial class BoardCanvas : UserControl
         WorldCanvas.Children.Add(WirePreviewLayer);
         WorldCanvas.Children.Add(ItemsHost);
         WorldCanvas.Children.Add(SelectionChrome);
+        // The marquee, the several-item frame and its marks take the selection line's colour, as one card's box does.
+        GroupBBoxRect.SetResourceReference(Shape.StrokeProperty, "SelectionLineBrush");
+        GroupBBoxMarks.SetResourceReference(Shape.StrokeProperty, "SelectionLineBrush");
+        SelectionMarquee.SetResourceReference(Shape.StrokeProperty, "SelectionLineBrush");
         WorldCanvas.Children.Add(GroupBBoxRect);
         WorldCanvas.Children.Add(GroupBBoxMarks);
         WorldCanvas.Children.Add(GroupHandleNw);
