@@ -84,7 +84,7 @@ public partial class BoardCanvas : UserControl
     internal ScrubOverlay ScrubBar = new() { HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
     internal GroupColourBar GroupBar = new() { HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
     internal PdfPageBar PdfBar = new() { HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
-    internal Border MinimapOverlay = new() { Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom };
+    internal Border MinimapOverlay = new() { Width = 200, Height = 120, Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom };
     internal Canvas MinimapCanvas = new();
     internal Border DebugOverlay = new() { IsHitTestVisible = false, Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Bottom };
     internal TextBlock DebugText = new();
