@@ -212,8 +212,11 @@ public partial class BoardCanvas : UserControl
         // resize, not to marquee selection.
         if (IsOnGroupResizeHandle(e.OriginalSource as DependencyObject)) return;
 
-        // Focus moves to the board so keyboard shortcuts reach it after the press.
-        Focus();
+        // Focus moves to the board so keyboard shortcuts reach it after the press. An item control
+        // takes focus for its own presses: taking it here would close an open editor under the
+        // click meant to place its caret.
+        if (FindAncestor<BoardItemControl>(e.OriginalSource as DependencyObject ?? this) is null)
+            Focus();
 
         // Held zoom tool: a left press starts a zoom scrub about the press point.
         if (_isZoomToolHeld && e.ChangedButton == MouseButton.Left)
