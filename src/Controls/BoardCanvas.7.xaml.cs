@@ -59,7 +59,7 @@ public partial class BoardCanvas : UserControl
     internal ConnectionLayer WireFeedbackLayer = new() { IsHitTestVisible = false };
     internal CropOverlay CropLayer = new();
     internal Rectangle SelectionMarquee = new() { IsHitTestVisible = false, Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
-    internal Border TransformHud = new() { IsHitTestVisible = false, Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Top };
+    internal Border TransformHud = new() { IsHitTestVisible = false, Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
     internal TextBlock TransformHudTitle = new() { FontWeight = FontWeights.SemiBold };
     internal TextBlock TransformHudHint = new();
     internal Border TextToolbar = new() { Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
