@@ -52,6 +52,8 @@ public partial class BoardItemControl
         Editor.FontWeight = typeface.Weight;
         Editor.FontStyle = typeface.Style;
         Editor.FontStretch = typeface.Stretch;
+        // Its alignment too ("Left", "Center" and "Right" are TextAlignment's own names).
+        Editor.TextAlignment = Enum.TryParse(viewModel.TextAlign, out TextAlignment align) ? align : TextAlignment.Left;
         // The item's own colour, else the theme's ink for its kind
         var fallback = (Brush)FindResource(viewModel.Type == BoardItemType.Text ? "TextPrimaryBrush" : "NoteTextBrush");
         var fg = TextLayout.InkFor(viewModel.TextColorHex) ?? fallback;
