@@ -26,8 +26,11 @@ public partial class BoardItemControl
         TitleLayer.Visibility = Visibility.Visible;
         var title = GroupTitle.ScreenRect(viewModel, zoom);
         TitlePlaceholder.Visibility = title.IsEmpty && !viewModel.IsEditing ? Visibility.Visible : Visibility.Collapsed;
-        // Width only caps the title box while it isn't the thing being edited
+        // The box sits over the drawn title, above the frame, so a click there renames it; Width
+        // and Height only cap it while it isn't the thing being edited
+        Canvas.SetTop(TitleBox, title.IsEmpty ? 0 : title.Y);
         TitleBox.Width = viewModel.IsEditing || title.IsEmpty ? double.NaN : title.Right + 2;
+        TitleBox.Height = viewModel.IsEditing || title.IsEmpty ? double.NaN : title.Height;
     }
 
     // The title when the rename opened: Escape puts it back
