@@ -59,7 +59,7 @@ public partial class BoardCanvas : UserControl
     internal ConnectionLayer WireFeedbackLayer = new() { IsHitTestVisible = false };
     internal CropOverlay CropLayer = new();
     internal Rectangle SelectionMarquee = new() { IsHitTestVisible = false, Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
-    internal Border TransformHud = new() { IsHitTestVisible = false, Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Top };
+    internal Border TransformHud = new() { IsHitTestVisible = false, Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
     internal TextBlock TransformHudTitle = new() { FontWeight = FontWeights.SemiBold };
     internal TextBlock TransformHudHint = new();
     internal Border TextToolbar = new() { Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
@@ -80,11 +80,11 @@ public partial class BoardCanvas : UserControl
     internal Border NoteCardBar = new() { Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
     internal Button NoteCardColorButton = new();
     internal Border NoteCardColorChip = new() { Width = 14, Height = 14 };
-    internal MediaPlayerBar PlayerBar = new();
-    internal ScrubOverlay ScrubBar = new();
-    internal GroupColourBar GroupBar = new();
-    internal PdfPageBar PdfBar = new();
-    internal Border MinimapOverlay = new() { Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom };
+    internal MediaPlayerBar PlayerBar = new() { HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
+    internal ScrubOverlay ScrubBar = new() { HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
+    internal GroupColourBar GroupBar = new() { HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
+    internal PdfPageBar PdfBar = new() { HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
+    internal Border MinimapOverlay = new() { Width = 200, Height = 120, Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom };
     internal Canvas MinimapCanvas = new();
     internal Border DebugOverlay = new() { IsHitTestVisible = false, Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Bottom };
     internal TextBlock DebugText = new();
@@ -189,6 +189,10 @@ public partial class BoardCanvas : UserControl
         WorldCanvas.Children.Add(WirePreviewLayer);
         WorldCanvas.Children.Add(ItemsHost);
         WorldCanvas.Children.Add(SelectionChrome);
+        // The marquee, the several-item frame and its marks take the selection line's colour, as one card's box does.
+        GroupBBoxRect.SetResourceReference(Shape.StrokeProperty, "SelectionLineBrush");
+        GroupBBoxMarks.SetResourceReference(Shape.StrokeProperty, "SelectionLineBrush");
+        SelectionMarquee.SetResourceReference(Shape.StrokeProperty, "SelectionLineBrush");
         WorldCanvas.Children.Add(GroupBBoxRect);
         WorldCanvas.Children.Add(GroupBBoxMarks);
         WorldCanvas.Children.Add(GroupHandleNw);
@@ -196,6 +200,8 @@ public partial class BoardCanvas : UserControl
         WorldCanvas.Children.Add(GroupHandleSw);
         WorldCanvas.Children.Add(GroupHandleSe);
         WorldCanvas.Children.Add(WireFeedbackLayer);
+        // The crop overlay paints in board units, so it rides the world transform.
+        WorldCanvas.Children.Add(CropLayer);
 
         var hudPanel = new StackPanel();
         hudPanel.Children.Add(TransformHudTitle);
@@ -225,7 +231,7 @@ public partial class BoardCanvas : UserControl
 
         foreach (UIElement layer in new UIElement[]
                  {
-                     GridRect, EmptyBoardLogo, HomeRecent, WorldCanvas, CropLayer, SelectionMarquee,
+                     GridRect, EmptyBoardLogo, HomeRecent, WorldCanvas, SelectionMarquee,
                      TransformHud, TextToolbar, NoteCardBar, PlayerBar, ScrubBar, GroupBar, PdfBar,
                      MinimapOverlay, DebugOverlay, ColorPickerPopup
                  })
