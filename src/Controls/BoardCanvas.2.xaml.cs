@@ -533,8 +533,9 @@ public partial class BoardCanvas : UserControl
         TranslateTransformPart.X = OffsetX;
         TranslateTransformPart.Y = OffsetY;
         // The board keeps its view, so it is saved with it and comes back with it. While a switch
-        // is under way the view still belongs to the board being left.
-        if (_trackedBoard is { } viewed && ReferenceEquals(viewed, App?.ActiveBoard))
+        // is under way the view still belongs to the board being left, and while isolating the
+        // view is the focus's, which leaving it puts back.
+        if (_trackedBoard is { } viewed && ReferenceEquals(viewed, App?.ActiveBoard) && !IsIsolating)
             (viewed.Scale, viewed.PanX, viewed.PanY) = (Zoom, OffsetX, OffsetY);
         UpdateGridBrush();
         ConnectionTransformChanged();
