@@ -306,7 +306,7 @@ public partial class BoardItemViewModel
     }
 
     /// <summary>The picture's pixel size, upright, from its header; (0, 0) when it can't be read.</summary>
-    private static (int Width, int Height) PixelSizeOf(byte[]? bytes, string? path)
+    internal static (int Width, int Height) PixelSizeOf(byte[]? bytes, string? path)
     {
         try
         {
