@@ -346,6 +346,9 @@ public partial class AppViewModel
                     board.Name = candidate.Record.Name;
                     // Saving the recovered board goes back to the file it came from.
                     board.FilePath = string.IsNullOrEmpty(candidate.Record.OriginalPath) ? null : candidate.Record.OriginalPath;
+                    // A board that never had a file was never asked how to keep its media (the
+                    // checkpoint's own form says nothing of it): its first save asks, as a new board's does.
+                    if (board.FilePath is null) board.EmbedMediaChoice = null;
                     // What was recovered was never saved.
                     board.MarkChanged();
                     Boards.Add(board);
