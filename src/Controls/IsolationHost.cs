@@ -43,7 +43,10 @@ internal sealed class IsolationHost(Window main, BoardCanvas canvas, Func<KeyEve
                 e.Cancel = true;
                 main.Dispatcher.InvokeAsync(canvas.LeaveFocus);
             };
-            SetHome(null);
+            // The canvas leaves its place in the main window's grid, and goes back to it after.
+            _home = (Panel)canvas.Parent;
+            _homeIndex = _home.Children.IndexOf(canvas);
+            _home.Children.Remove(canvas);
             _window.TakeBoard();
             var (left, top, right, bottom) = _startOnScreen;
             _window.ShowAt(left, top, right, bottom);
@@ -56,40 +59,15 @@ internal sealed class IsolationHost(Window main, BoardCanvas canvas, Func<KeyEve
         {
             _window = null;
             window.GiveBoardBack();
-            SetHome(canvas);
+            _home!.Children.Insert(Math.Min(_homeIndex, _home.Children.Count), canvas);
             window.Close();
             main.Activate();
             canvas.Focus();
         }
     }
 
-    private DependencyObject? _home;
+    private Panel? _home;
     private int _homeIndex;
-
-    /// <summary>Takes the canvas out of its place in the main window (null) or puts it back.</summary>
-    private void SetHome(UIElement? child)
-    {
-        if (child is null)
-        {
-            _home = canvas.Parent;
-            switch (_home)
-            {
-                case Panel panel:
-                    _homeIndex = panel.Children.IndexOf(canvas);
-                    panel.Children.Remove(canvas);
-                    break;
-                case Decorator decorator: decorator.Child = null; break;
-                case ContentControl content: content.Content = null; break;
-            }
-            return;
-        }
-        switch (_home)
-        {
-            case Panel panel: panel.Children.Insert(Math.Min(_homeIndex, panel.Children.Count), child); break;
-            case Decorator decorator: decorator.Child = child; break;
-            case ContentControl content: content.Content = child; break;
-        }
-    }
 
     /// <summary>The wheel over the window steps the items' zoom, and the window takes their new
     /// size from its top left corner, which the items keep.</summary>
