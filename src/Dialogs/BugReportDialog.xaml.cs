@@ -24,7 +24,7 @@ public partial class BugReportDialog : Window
         SendInstructions.Text =
             "Saving puts the report on your clipboard as a single .zip file " +
             "and opens the folder holding it. Beside it are two ways to send " +
-            "it to reports@tabletop.example: one opens Gmail in your browser, the other opens your " +
+            "it to " + Services.BugReportService.Address + ": one opens Gmail in your browser, the other opens your " +
             "mail app with the file already attached. Nothing leaves your " +
             "computer until you send it.";
         Loaded += (_, _) => DescriptionBox.Focus(); // type the description at once
