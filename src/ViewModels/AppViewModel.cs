@@ -87,7 +87,10 @@ public partial class AppViewModel : ObservableObject
             if (previous.ConnectionStyle != next.ConnectionStyle) ConnectionStyleChanged?.Invoke();
         }
         GlassLook.Apply(next);
-        _ = ConfigureImageCacheAsync(ImageCacheLimit.ToBytes(next.ImageCacheLimitGb));
+        // Set at start-up and when the limit changes: a new budget drops the cache's queued writes
+        // and prunes its folder, which a change to any other setting has no need of.
+        if (ReferenceEquals(previous, next) || previous.ImageCacheLimitGb != next.ImageCacheLimitGb)
+            _ = ConfigureImageCacheAsync(ImageCacheLimit.ToBytes(next.ImageCacheLimitGb));
     }
 
     private static async Task ConfigureImageCacheAsync(long bytes)
