@@ -117,15 +117,12 @@ public partial class AppViewModel : ObservableObject
             oldValue.Items.CollectionChanged -= ActiveItems_CollectionChanged;
             oldValue.SelectionBatchEnded -= RaiseSelectionChanged;
         }
-        foreach (var item in _watchedItems) item.PropertyChanged -= ActiveItem_PropertyChanged;
-        _watchedItems.Clear();
         if (newValue is not null)
         {
             newValue.Items.CollectionChanged += ActiveItems_CollectionChanged;
             newValue.SelectionBatchEnded += RaiseSelectionChanged;
-            foreach (var item in newValue.Items)
-                if (_watchedItems.Add(item)) item.PropertyChanged += ActiveItem_PropertyChanged;
         }
+        WatchItemsOf(newValue);
         // A card waiting to be placed, or gliding into place, belongs to the board it was made for.
         CancelPlacement();
         FinishLayoutAnimation();
@@ -134,19 +131,22 @@ public partial class AppViewModel : ObservableObject
 
     private void ActiveItems_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
-        if (e.Action == NotifyCollectionChangedAction.Reset)
-        {
-            foreach (var item in _watchedItems) item.PropertyChanged -= ActiveItem_PropertyChanged;
-            _watchedItems.Clear();
-            foreach (var item in ActiveBoard?.Items ?? Enumerable.Empty<BoardItemViewModel>())
-                if (_watchedItems.Add(item)) item.PropertyChanged += ActiveItem_PropertyChanged;
-        }
+        if (e.Action == NotifyCollectionChangedAction.Reset) WatchItemsOf(ActiveBoard);
         foreach (BoardItemViewModel gone in e.OldItems ?? Array.Empty<BoardItemViewModel>())
             if (_watchedItems.Remove(gone)) gone.PropertyChanged -= ActiveItem_PropertyChanged;
         foreach (BoardItemViewModel added in e.NewItems ?? Array.Empty<BoardItemViewModel>())
             if (_watchedItems.Add(added)) added.PropertyChanged += ActiveItem_PropertyChanged;
         // Adding or removing a selected card changes the selection too.
         RaiseSelectionChanged();
+    }
+
+    /// <summary>Watches exactly the cards of <paramref name="board"/>; none without one.</summary>
+    private void WatchItemsOf(BoardViewModel? board)
+    {
+        foreach (var item in _watchedItems) item.PropertyChanged -= ActiveItem_PropertyChanged;
+        _watchedItems.Clear();
+        foreach (var item in board?.Items ?? Enumerable.Empty<BoardItemViewModel>())
+            if (_watchedItems.Add(item)) item.PropertyChanged += ActiveItem_PropertyChanged;
     }
 
     private void ActiveItem_PropertyChanged(object? sender, PropertyChangedEventArgs e)
