@@ -177,9 +177,9 @@ internal sealed class BoardSearchDialog : Window
 
         _list.ItemTemplate = (DataTemplate)System.Windows.Markup.XamlReader.Parse(RowTemplate);
         _list.ItemContainerStyle = (Style)System.Windows.Markup.XamlReader.Parse(RowStyle);
-        // Seven 54-high rows plus the list's 6+6 padding gives 390, so at most seven rows show
-        // before scrolling.
-        _list.MaxHeight = MostRows * RowHeight + 12;
+        // Seven 54-high rows with their 2+2 margin, plus the list's 6+6 padding and the 1+1 padding
+        // inside the stock ListBox's border, give 420, so at most seven rows show before scrolling.
+        _list.MaxHeight = MostRows * (RowHeight + 4) + 12 + 2;
         _list.Margin = new Thickness(8, 0, 8, 0);
         ScrollViewer.SetHorizontalScrollBarVisibility(_list, ScrollBarVisibility.Disabled);
         // Arrow keys and Enter are handled in PreviewKeyDown on the window, so the list never
