@@ -258,7 +258,7 @@ public partial class BoardPaletteDialog : Window
     {
         EmptyState.Visibility = _colors.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         InsertButton.IsEnabled = _colors.Count > 0;
-        PaletteRibbon.Visibility = Visibility.Collapsed;
+        PaletteRibbon.Visibility = _colors.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         PaletteCount.Text = _colors.Count == 1 ? "1 color" : $"{_colors.Count} colors";
     }
 
