@@ -173,16 +173,18 @@ public sealed partial class ImportProgress : ObservableObject
             _cancellation = null;
             CanCancel = false;
 
-            // Never on screen means there is nothing to say.
-            if (!IsVisible)
+            // Never on screen with nothing missed, or dismissed, means there is nothing to say.
+            if (!IsVisible && (_failed == 0 || _dismissed))
             {
                 Reset();
                 return;
             }
 
-            // When some items could not be read, a summary stays on screen for a while.
+            // When some items could not be read, a summary stays on screen for a while, also when
+            // the run ended before the bar appeared.
             if (_failed > 0)
             {
+                IsVisible = true;
                 Fraction = 1;
                 IsIndeterminate = false;
                 Message = $"{_arrived} of {_expected} imported — {_failed} couldn't be read";
