@@ -189,9 +189,15 @@ internal static class VintedLink
         CultureInfo culture = CultureInfo.CurrentCulture;
         string number = value.ToString("N2", culture);
         int pattern = culture.NumberFormat.CurrencyPositivePattern;
-        // Patterns 1 and 3 put the symbol after the number, e.g. "12,50 €" in a culture that uses
-        // that format; the others put it before, without a space.
-        return pattern is 1 or 3 ? number + "\u00a0" + symbol : symbol + number;
+        // Patterns 1 and 3 put the symbol after the number, 0 and 2 before it; 2 and 3 with a space,
+        // e.g. "€ 12,50" in nl-NL and "12,50 €" in fr-FR.
+        return pattern switch
+        {
+            1 => number + symbol,
+            2 => symbol + "\u00a0" + number,
+            3 => number + "\u00a0" + symbol,
+            _ => symbol + number,
+        };
     }
 
     static string? CurrencySymbol(string code)

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Corkboard.Models;
 using Corkboard.Services;
 using Corkboard.ViewModels;
@@ -44,6 +45,25 @@ namespace Corkboard.Tests
                 """;
 
             Assert.Equal(expected, VintedLink.Read(html, new Uri(Listing)).Availability.ToString());
+        }
+
+        [Theory]
+        [InlineData(1, "12.50€")]
+        [InlineData(2, "€\u00a012.50")]
+        public void AVintedPriceIsSpacedAsTheCurrencyPatternSays(int pattern, string expected)
+        {
+            var shown = CultureInfo.CurrentCulture;
+            var culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            culture.NumberFormat.CurrencyPositivePattern = pattern;
+            CultureInfo.CurrentCulture = culture;
+            try
+            {
+                Assert.Equal(expected, VintedLink.FormatPrice("12.50", "EUR"));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = shown;
+            }
         }
 
         [Theory]
