@@ -16,6 +16,9 @@ public sealed class GridLengthAnimation : AnimationTimeline
     public static readonly DependencyProperty ToProperty =
         DependencyProperty.Register(nameof(To), typeof(double), typeof(GridLengthAnimation));
 
+    public static readonly DependencyProperty EasingFunctionProperty =
+        DependencyProperty.Register(nameof(EasingFunction), typeof(IEasingFunction), typeof(GridLengthAnimation));
+
     public double From
     {
         get => (double)GetValue(FromProperty);
@@ -28,8 +31,15 @@ public sealed class GridLengthAnimation : AnimationTimeline
         set => SetValue(ToProperty, value);
     }
 
-    /// <summary>An optional easing applied to the progress.</summary>
-    public IEasingFunction? EasingFunction { get; set; }
+    /// <summary>
+    /// An optional easing applied to the progress; a dependency property like From and To, as the
+    /// clock runs a frozen copy of the animation that carries only those.
+    /// </summary>
+    public IEasingFunction? EasingFunction
+    {
+        get => (IEasingFunction?)GetValue(EasingFunctionProperty);
+        set => SetValue(EasingFunctionProperty, value);
+    }
 
     public override Type TargetPropertyType => typeof(GridLength);
 
