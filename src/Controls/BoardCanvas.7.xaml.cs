@@ -292,11 +292,11 @@ public partial class BoardCanvas : UserControl
 
     /// <summary>
     /// Create an item wherever the empty-canvas menu was opened, rather than
-    /// behind the menu where the toolbar buttons put it. The note/text commands
+    /// behind the menu where the toolbar buttons put it. The note/text/paste commands
     /// have no menu of their own, so all there is to do is take the new item the
     /// command left pending and move it to where it was clicked.
     /// </summary>
-    private void PlaceFromMenu(ICommand? command)
+    private async void PlaceFromMenu(ICommand? command)
     {
         AppViewModel? app = App;
         // With no app or no command there is nothing to create, so the menu click does nothing.
@@ -304,11 +304,16 @@ public partial class BoardCanvas : UserControl
             return;
 
         // The command runs first so there is a pending item. PlacePendingAt then moves it to the
-        // world point where the menu opened.
-        command.Execute(null);
-        app.PlacePendingAt(_contextMenuWorldPoint);
+        // world point where the menu opened. A paste reads its media before it holds the cards, so
+        // it is awaited; copied cards come back a step off their originals and leave none pending.
+        Point world = _contextMenuWorldPoint;
+        if (command is CommunityToolkit.Mvvm.Input.IAsyncRelayCommand reading)
+            await reading.ExecuteAsync(null);
+        else
+            command.Execute(null);
+        app.PlacePendingAt(world);
     }
-    private void PasteMenuItem_Click(object sender, RoutedEventArgs e) => App?.PasteFromClipboardCommand.Execute(null);
+    private void PasteMenuItem_Click(object sender, RoutedEventArgs e) => PlaceFromMenu(App?.PasteFromClipboardCommand);
     private void CopySelectionMenuItem_Click(object sender, RoutedEventArgs e) => App?.CopySelectedCommand.Execute(null);
     private void BringFrontSelectionMenuItem_Click(object sender, RoutedEventArgs e) => App?.BringToFrontCommand.Execute(null);
     private void SendBackSelectionMenuItem_Click(object sender, RoutedEventArgs e) => App?.SendToBackCommand.Execute(null);
