@@ -469,6 +469,30 @@ public partial class BoardCanvas : UserControl
                 e.Handled = true;
             }
         }
+
+        // An arrow selects the next card that way; Alt nudges the selection one unit (Shift, ten),
+        // and Ctrl lays it out in a row or a column. Held Alt reports the arrow as a system key.
+        var arrow = e.Key == Key.System ? e.SystemKey : e.Key;
+        if (arrow is Key.Left or Key.Right or Key.Up or Key.Down && App is { ActiveBoard: not null } arrowApp
+            && _keyboardTransform == KeyboardTransform.None)
+        {
+            var way = arrow switch
+            {
+                Key.Left => new Vector(-1, 0),
+                Key.Right => new Vector(1, 0),
+                Key.Up => new Vector(0, -1),
+                _ => new Vector(0, 1),
+            };
+            switch (Keyboard.Modifiers)
+            {
+                case ModifierKeys.None: arrowApp.SelectNext(way); break;
+                case ModifierKeys.Alt: arrowApp.NudgeSelected(way); break;
+                case ModifierKeys.Alt | ModifierKeys.Shift: arrowApp.NudgeSelected(way * 10); break;
+                case ModifierKeys.Control: arrowApp.LineUpSelected(way); break;
+                default: return;
+            }
+            e.Handled = true;
+        }
     }
 
     internal void FocusOnItem(BoardItemViewModel item)

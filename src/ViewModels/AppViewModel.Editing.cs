@@ -173,6 +173,68 @@ public partial class AppViewModel
         ItemsLayoutChanged?.Invoke(turning);
     }
 
+    // ---- arrow keys ----
+
+    /// <summary>
+    /// Selects the card nearest the selection (centre to centre) that lies more <paramref name="way"/>
+    /// than sideways; with nothing selected, the card nearest the middle of the view. A card not
+    /// wholly in view is brought into it, as a search result is.
+    /// </summary>
+    public void SelectNext(Vector way)
+    {
+        if (ActiveBoard is not { } board) return;
+        var selected = Selected();
+        var from = selected.Count > 0 ? GroupFit.Centre(selected.Select(GroupFit.Bounds).Aggregate(Rect.Union)) : ViewCentre();
+        Vector Offset(BoardItemViewModel item) => GroupFit.Centre(GroupFit.Bounds(item)) - from;
+        var next = board.InFocus.Where(item => !item.IsSelected)
+            .Where(item => selected.Count == 0 || Offset(item) * way > 0 && Offset(item) * way >= Math.Abs(Vector.CrossProduct(way, Offset(item))))
+            .MinBy(item => Offset(item).LengthSquared);
+        if (next is null) return;
+        board.ClearSelection();
+        next.IsSelected = true;
+        if (!VisibleWorld().Contains(GroupFit.Bounds(next))) ItemFocusRequested?.Invoke(next);
+    }
+
+    /// <summary>Moves the selection (with the cards its groups hold) by <paramref name="by"/>, one undo step a call.</summary>
+    public void NudgeSelected(Vector by)
+    {
+        if (ActiveBoard is not { } board || !board.HasSelection || MediaLocked) return;
+        FinishLayoutAnimation();
+        var moving = board.WithCarried(Selected());
+        board.PushUndoSnapshot();
+        foreach (var item in moving)
+        {
+            item.X += by.X;
+            item.Y += by.Y;
+        }
+        GroupFit.Drop(board, moving, moving);
+        ItemsLayoutChanged?.Invoke(moving);
+    }
+
+    /// <summary>
+    /// Lays the selected cards (or the cards of a selected group) out in one row (<paramref name="way"/>
+    /// left or right) or one column (up or down) from their top-left corner, in reading order,
+    /// backwards for left and up.
+    /// </summary>
+    public void LineUpSelected(Vector way)
+    {
+        if (ActiveBoard is not { } board || MediaLocked) return;
+        var cards = TidyLayout.ReadingOrder(board.WithCarried(Selected()).Where(item => item.Type != BoardItemType.Group), GroupFit.Bounds);
+        if (cards.Count < 2) return;
+        FinishLayoutAnimation();
+        var at = new Point(cards.Min(item => item.X), cards.Min(item => item.Y));
+        if (way.X + way.Y < 0) cards.Reverse();
+        var targets = new Dictionary<BoardItemViewModel, Rect>();
+        foreach (var item in cards)
+        {
+            var spot = new Rect(at, GroupFit.Bounds(item).Size);
+            targets[item] = spot;
+            at = way.X != 0 ? new Point(spot.Right + TidyLayout.Gap, at.Y) : new Point(at.X, spot.Bottom + TidyLayout.Gap);
+        }
+        board.PushUndoSnapshot();
+        AnimateLayout(board, targets);
+    }
+
     [RelayCommand]
     private void ToggleGrid() => ShowGrid = !ShowGrid;
 
