@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -153,6 +154,17 @@ public partial class MainWindow : Window
                 return true;
             case Key.S when mods == (ModifierKeys.Control | ModifierKeys.Shift):
                 _app.SaveAsCommand.Execute(null);
+                return true;
+            // The newest board of the recent list that is not open yet (none when every one is).
+            case Key.R when mods == (ModifierKeys.Control | ModifierKeys.Alt) && Keyboard.FocusedElement is not TextBox:
+                _app.OpenRecentFileCommand.Execute(_app.Settings.RecentFiles.FirstOrDefault(path =>
+                    !_app.Boards.Any(board => RecentBoards.SamePath(board.FilePath, path))));
+                return true;
+            // The selected card's file, shown selected in its folder; nothing when it has none or the file is gone.
+            case Key.O when mods == (ModifierKeys.Control | ModifierKeys.Shift) && Keyboard.FocusedElement is not TextBox:
+                if (_app.ActiveBoard?.SelectedItems.ToList() is [var card]
+                    && new[] { card.SourceFilePath, card.LinkedMediaPath, card.LinkedVideoPath, card.LinkedPdfPath }.FirstOrDefault(File.Exists) is { } source)
+                    _app.RevealRecentCommand.Execute(source);
                 return true;
             case Key.W when mods == ModifierKeys.Control:
                 _app.CloseBoardCommand.Execute(null);
