@@ -919,9 +919,10 @@ public sealed class MediaCanvasPanel : FrameworkElement
         {
             double aspect = clip.NativeWidth / (double)clip.NativeHeight;
             // The width is kept and the height follows the clip. A 400-wide card for a 1920x1080
-            // clip becomes 225 high; a difference of one unit or less is left alone to avoid
-            // rounding churn.
-            double height = Math.Round(item.Width / aspect);
+            // clip becomes 225 high, and on its side (the clip's width along the card's height) a
+            // 225-wide card becomes 400 high; a difference of one unit or less is left alone to
+            // avoid rounding churn.
+            double height = Math.Round(item.IsOnItsSide ? item.Width * aspect : item.Width / aspect);
             if (Math.Abs(item.Height - height) > 1)
             {
                 item.Height = height;
