@@ -585,8 +585,8 @@ internal static class ItemRenderer
         // Below 190×112 there is room for the title only, so the icon and hint are dropped.
         if (bounds.Width < 190 || bounds.Height < 112)
         {
-            dc.DrawText(titleText, new Point(
-                (bounds.Width - titleText.Width) / 2, (bounds.Height - titleText.Height) / 2));
+            dc.DrawText(titleText, new Point(bounds.X + (bounds.Width - titleText.Width) / 2,
+                bounds.Y + (bounds.Height - titleText.Height) / 2));
             return;
         }
 
@@ -596,8 +596,8 @@ internal static class ItemRenderer
         const double iconGap = 10;
         const double lineGap = 4;
         var groupHeight = iconSize + iconGap + titleText.Height + lineGap + actionText.Height;
-        var y = (bounds.Height - groupHeight) / 2;
-        var centre = bounds.Width / 2;
+        var y = bounds.Y + (bounds.Height - groupHeight) / 2;
+        var centre = bounds.X + bounds.Width / 2;
         var iconPen = new Pen(mutedBrush, 1.35);
         iconPen.Freeze();
         // The tray and arrow are drawn inside the 22-unit icon band at the top of the centred
@@ -609,9 +609,9 @@ internal static class ItemRenderer
         dc.DrawLine(iconPen, new Point(centre + 4, y + 6), new Point(centre, y + 2));
 
         var titleY = y + iconSize + iconGap;
-        dc.DrawText(titleText, new Point((bounds.Width - titleText.Width) / 2, titleY));
+        dc.DrawText(titleText, new Point(centre - titleText.Width / 2, titleY));
         dc.DrawText(actionText, new Point(
-            (bounds.Width - actionText.Width) / 2, titleY + titleText.Height + lineGap));
+            centre - actionText.Width / 2, titleY + titleText.Height + lineGap));
     }
 
     private static Brush Frozen(Brush brush) { brush.Freeze(); return brush; }
