@@ -67,6 +67,10 @@ public sealed class MediaCanvasPanel : FrameworkElement
         nameof(BoardItemViewModel.Height),
         nameof(BoardItemViewModel.DurationLabel),
         nameof(BoardItemViewModel.HasMedia),
+        nameof(BoardItemViewModel.HasPdf),
+        nameof(BoardItemViewModel.PdfPageIndex),
+        nameof(BoardItemViewModel.PdfPageCount),
+        nameof(BoardItemViewModel.IsPdfLoading),
     };
 
     private readonly Dictionary<BoardItemViewModel, DrawingVisual> _selections = new();
