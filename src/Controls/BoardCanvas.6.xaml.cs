@@ -421,11 +421,12 @@ public partial class BoardCanvas : UserControl
             App.ShowGrid = false;
             foreach (var item in scope)
             {
-                // Each item is put in view and given detail for its width at export scale, so
-                // pictures are requested at the size they will be drawn, not at the current zoom.
+                // Each item is put in view and given detail for its picture's drawn width (wider
+                // than the card when cropped, its height when turned) at export scale, so pictures
+                // are requested at the size they will be drawn, not at the current zoom.
                 item.SetInView(true, item.Width * scale);
                 item.UpdatePhotoView(Rect.Empty, 0);
-                item.SetDetail(item.Width * scale, 0);
+                item.SetDetail(item.PictureWidth * scale, 0);
             }
             ItemsHost.Sync(scope);
             WaitForPictures(scope);
