@@ -1,9 +1,7 @@
-using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
 using Corkboard.Media;
 using Corkboard.Models;
 using Corkboard.Services;
@@ -670,31 +668,12 @@ public partial class BoardCanvas
     }
 
     /// <summary>
-    /// The photo's native pixel size: read by <see cref="MediaProbe"/> from the bytes the
-    /// item holds, else decoded from its linked file; <c>null</c> when neither can be
-    /// read.
+    /// The photo's native pixel size, upright as the board draws it (by its EXIF orientation),
+    /// from the bytes the item holds, else from its linked file; <c>null</c> when neither can
+    /// be read.
     /// </summary>
     private static (int W, int H)? NativePixelSize(BoardItemViewModel item)
-    {
-        try
-        {
-            byte[]? bytes = item.MediaBytes;
-            if (bytes is not null)
-                return MediaProbe.GetImagePixelSize(bytes);
-
-            string? path = item.LinkedMediaPath;
-            if (path is not null && File.Exists(path))
-            {
-                using var stream = File.OpenRead(path);
-                // DelayCreation and no caching read only enough of the file for the first frame's
-                // pixel size.
-                var frame = BitmapDecoder.Create(stream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Frames[0];
-                return (frame.PixelWidth, frame.PixelHeight);
-            }
-        }
-        catch { }
-        return null;
-    }
+        => BoardItemViewModel.PixelSizeOf(item.MediaBytes, item.LinkedMediaPath) is { Width: > 0 } upright ? upright : null;
 
     // ---- Focus ------------------------------------------------------------------
 
