@@ -414,12 +414,13 @@ internal sealed class BoardSearchDialog : Window
             return;
         }
         if (item.Type is not (BoardItemType.Photo or BoardItemType.Gif or BoardItemType.Link)) return;
-        // Reading and decoding bytes happens on a worker thread; Small freezes the bitmap so the
-        // UI thread can use it.
+        // Reading and decoding bytes happens on a worker thread; both decodes freeze the bitmap so
+        // the UI thread can use it. A photo or GIF is decoded upright by its EXIF orientation, as
+        // the board draws it.
         _ = Task.Run(() =>
         {
-            byte[] bytes = item.Type == BoardItemType.Link ? item.PreviewBytes : item.ReadMediaBytes();
-            var image = bytes is { Length: > 0 } ? Small(bytes) : null;
+            var image = item.Type != BoardItemType.Link ? item.FullPicture(96)
+                : item.PreviewBytes is { Length: > 0 } bytes ? Small(bytes) : null;
             if (image != null) _ = Dispatcher.InvokeAsync(() => Set(image));
         });
     }
