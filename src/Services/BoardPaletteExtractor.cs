@@ -1,4 +1,3 @@
-using System.IO;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -92,27 +91,10 @@ public static class BoardPaletteExtractor
     {
         try
         {
-            using MemoryStream stream = new(bytes, false);
-            var decoder = BitmapDecoder.Create(stream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None);
-            if (decoder.Frames.Count == 0) return;
-            var frame = decoder.Frames[0];
-
-            // The delayed decoder only supplied the frame size; the stream is rewound so the
-            // bitmap can be decoded again at a reduced size.
-            stream.Position = 0;
-            BitmapImage sized = new();
-            sized.BeginInit();
-            sized.CacheOption = BitmapCacheOption.OnLoad;
-            sized.StreamSource = stream;
-            // Only images whose longer side exceeds 144 pixels are shrunk, with that side set to
-            // 144 and aspect kept; smaller images are read at full size.
-            if (Math.Max(frame.PixelWidth, frame.PixelHeight) > SampleWidth)
-            {
-                if (frame.PixelWidth >= frame.PixelHeight) sized.DecodePixelWidth = SampleWidth;
-                else sized.DecodePixelHeight = SampleWidth;
-            }
-            sized.EndInit();
-            sized.Freeze();
+            // The picture is read upright by its EXIF orientation, as the board draws it and a
+            // crop is measured on it, with its longer side shrunk to 144 pixels when larger;
+            // smaller images are read at full size.
+            if (BoardItemViewModel.FullPicture(bytes, SampleWidth) is not { } sized) return;
 
             FormatConvertedBitmap converted = new(sized, System.Windows.Media.PixelFormats.Bgra32, null, 0);
             var stride = converted.PixelWidth * 4;

@@ -290,9 +290,14 @@ public partial class BoardItemViewModel
     /// The whole picture, uncropped and unturned, with its longer side at most
     /// <paramref name="maxSide"/> pixels; null when it can't be read.
     /// </summary>
-    public BitmapSource? FullPicture(int maxSide)
+    public BitmapSource? FullPicture(int maxSide) => ReadMediaBytes() is { } bytes ? FullPicture(bytes, maxSide) : null;
+
+    /// <summary>
+    /// A picture's encoded <paramref name="bytes"/> decoded whole and upright, with its longer
+    /// side at most <paramref name="maxSide"/> pixels; null when they can't be read.
+    /// </summary>
+    internal static BitmapSource? FullPicture(byte[] bytes, int maxSide)
     {
-        if (ReadMediaBytes() is not { } bytes) return null;
         try
         {
             var (width, height) = PixelSizeOf(bytes, null);
