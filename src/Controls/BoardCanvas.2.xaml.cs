@@ -381,8 +381,10 @@ public partial class BoardCanvas : UserControl
             && e.PropertyName is "X" or "Y" or "Width" or "Height")
         {
             // Re-indexing on every geometry change keeps spatial queries in step with moves. It
-            // also picks up the position of newly added items when it arrives.
+            // also picks up the position of newly added items when it arrives. Culling then runs
+            // once on the next frame, so a card moved into view is drawn without waiting for a pan.
             _index.Set(item, BoxOf(item));
+            RequestCullingOnNextFrame();
             // A group resize drives the overlay itself, so per-item updates are skipped while it
             // runs.
             if (item.IsSelected && !_isGroupResizing) UpdateGroupOverlay();
