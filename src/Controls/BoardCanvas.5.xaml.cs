@@ -239,8 +239,10 @@ public partial class BoardCanvas : UserControl
                 covered.Add(item);
         }
         var changed = false;
+        // Only cards the marquee itself selects are its to take back: a card already selected
+        // before a Shift drag stays selected when the rectangle pulls back.
         foreach (var item in covered)
-            if (_marqueeSelected.Add(item)) { item.IsSelected = true; changed = true; }
+            if (!item.IsSelected && _marqueeSelected.Add(item)) { item.IsSelected = true; changed = true; }
         changed |= _marqueeSelected.RemoveWhere(item =>
         {
             if (covered.Contains(item)) return false;   // keep, still covered
