@@ -42,9 +42,10 @@ public partial class BoardCanvas : UserControl
         // Keeps an 8 px margin from both edges; Math.Max stops the upper bound falling below 8
         // when the canvas is narrower than the bar, which would make Clamp throw.
         GroupBarPosition.X = Math.Clamp(left, 8, Math.Max(8, ActualWidth - width - 8));
-        // Placed 20 px below the group's bottom edge with no clamp, so it can sit off-screen when
-        // the group reaches the bottom.
-        GroupBarPosition.Y = (target.Y + target.Height) * Zoom + OffsetY + 20;
+        // Placed 20 px below the group's bottom edge, clamped inside the same 8 px margins so it
+        // stays on screen when the group reaches the bottom.
+        GroupBarPosition.Y = Math.Clamp((target.Y + target.Height) * Zoom + OffsetY + 20,
+            8, Math.Max(8, ActualHeight - height - 8));
         GroupBar.Visibility = Visibility.Visible;
     }
     private TranslateTransform PdfBarPosition
