@@ -327,28 +327,28 @@ public partial class BoardCanvas : UserControl
             UpdateMinimap();
         }
 
-        // During a keyboard transform Enter, X and Y are consumed here, so X does not also fall
-        // through to delete the selection.
-        if (_keyboardTransform != KeyboardTransform.None && !e.IsRepeat
+        // During a keyboard transform Enter, X and Y are consumed here, their auto-repeats too, so a
+        // held X does not also fall through to delete the selection. Only the first press acts.
+        if (_keyboardTransform != KeyboardTransform.None
             && Keyboard.Modifiers is ModifierKeys.None or ModifierKeys.Shift)
         {
             // Enter confirms the running transform.
             if (e.Key == Key.Enter)
             {
-                EndKeyboardTransform(commit: true);
+                if (!e.IsRepeat) EndKeyboardTransform(commit: true);
                 e.Handled = true;
                 return;
             }
 
             if (e.Key == Key.X)
             {
-                SetKeyboardTransformConstraint(KeyboardTransformConstraint.X);
+                if (!e.IsRepeat) SetKeyboardTransformConstraint(KeyboardTransformConstraint.X);
                 e.Handled = true;
                 return;
             }
             if (e.Key == Key.Y)
             {
-                SetKeyboardTransformConstraint(KeyboardTransformConstraint.Y);
+                if (!e.IsRepeat) SetKeyboardTransformConstraint(KeyboardTransformConstraint.Y);
                 e.Handled = true;
                 return;
             }
