@@ -312,7 +312,8 @@ public partial class BoardCanvas : UserControl
         if (e.Key is Key.LeftCtrl or Key.RightCtrl && !e.IsRepeat)
             UpdateScrubBar();
 
-        if (e.Key == Key.Z && Keyboard.Modifiers == ModifierKeys.None)
+        // Z arms the zoom tool, with Shift too (the precision scrub UpdateZoomScrub reads it).
+        if (e.Key == Key.Z && Keyboard.Modifiers is ModifierKeys.None or ModifierKeys.Shift)
         {
             _isZoomToolHeld = true;
             if (!_isPanning && _keyboardTransform == KeyboardTransform.None)
