@@ -43,6 +43,9 @@ public partial class BoardCanvas : UserControl
     Dictionary<BoardItemViewModel, double> _keyboardTransformFontSizes = new();
     Dictionary<BoardItemViewModel, int> _keyboardTransformRotations = new();
     AxisLock _clickDragAxis = new();
+    // Set when a pan starts and cleared by Space's first press, so Space's release knows whether
+    // it was a tap (which frames) or a hold for panning.
+    bool _spacePanned;
 
     public BoardCanvas()
     {

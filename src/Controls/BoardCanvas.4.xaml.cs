@@ -365,6 +365,7 @@ public partial class BoardCanvas
     {
         StopWheelAnimations();
         _isPanning = true;
+        _spacePanned = true;
         _panStartMouse = screenPoint;
         _panStartOffsetX = OffsetX;
         _panStartOffsetY = OffsetY;

@@ -355,31 +355,12 @@ public partial class BoardCanvas : UserControl
             }
         }
 
-        if (e.Key == Key.Space)
+        // Space with Ctrl is the window's (search), so only Space without Ctrl holds the pan.
+        if (e.Key == Key.Space && !Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
         {
-            // Repeats while Space is held are ignored through _isSpaceDown, so holding Space for
-            // panning does not toggle the zoom.
-            if (!_isSpaceDown && App?.ActiveBoard is { } spaceBoard)
-            {
-                if (_spaceZoomedIn)
-                {
-                    // Second tap zooms back out to the whole board
-                    FocusOnItems([.. spaceBoard.Items]);
-                    _spaceZoomedIn = false;
-                }
-                else if (spaceBoard.HasSelection)
-                {
-                    // First tap zooms into just the selected items
-                    FocusOnItems([.. spaceBoard.Items.Where(i => i.IsSelected)]);
-                    _spaceZoomedIn = true;
-                }
-                else
-                {
-                    // Nothing selected, no toggle state, just fit everything
-                    FocusOnItems([.. spaceBoard.Items]);
-                }
-            }
-
+            // The first press starts a hold with no pan yet; repeats while it is held leave that
+            // alone through _isSpaceDown. Framing waits for the release (a tap).
+            if (!_isSpaceDown) _spacePanned = false;
             _isSpaceDown = true;
             if (!_isPanning)
                 Mouse.OverrideCursor = HandCursors.Open;

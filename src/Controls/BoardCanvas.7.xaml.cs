@@ -390,6 +390,27 @@ public partial class BoardCanvas : UserControl
         // Space is not marked handled, so the release still reaches other handlers.
         if (e.Key == Key.Space)
         {
+            // A tap frames: a Space held for a pan leaves the view where the pan put it.
+            if (_isSpaceDown && !_spacePanned && App?.ActiveBoard is { } spaceBoard)
+            {
+                if (_spaceZoomedIn)
+                {
+                    // Second tap zooms back out to the whole board
+                    FocusOnItems([.. spaceBoard.Items]);
+                    _spaceZoomedIn = false;
+                }
+                else if (spaceBoard.HasSelection)
+                {
+                    // First tap zooms into just the selected items
+                    FocusOnItems([.. spaceBoard.Items.Where(i => i.IsSelected)]);
+                    _spaceZoomedIn = true;
+                }
+                else
+                {
+                    // Nothing selected, no toggle state, just fit everything
+                    FocusOnItems([.. spaceBoard.Items]);
+                }
+            }
             _isSpaceDown = false;
             if (!_isPanning)
                 Mouse.OverrideCursor = null;
