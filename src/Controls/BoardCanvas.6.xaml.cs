@@ -41,8 +41,9 @@ public partial class BoardCanvas : UserControl
             Math.Clamp(screenY, 8, Math.Max(8, ActualHeight - height - 8)), 0, 0);
     }
 
-    // The card's own colour strip sits to the right of where the text
-    // toolbar goes, on the same row. It is only placed while visible.
+    // The card's own colour strip sits on the text toolbar's row, 8 px to
+    // the right of where PositionTextToolbar put it, or to its left when the
+    // view's edge leaves no room on the right. It is only placed while visible.
     private void PositionNoteCardBar(BoardItemViewModel item)
     {
         if (NoteCardBar.Visibility != Visibility.Visible) return;
@@ -50,13 +51,10 @@ public partial class BoardCanvas : UserControl
         NoteCardBar.UpdateLayout();
         var width = TextToolbar.ActualWidth > 0 ? TextToolbar.ActualWidth : 260;
         var barWidth = NoteCardBar.ActualWidth > 0 ? NoteCardBar.ActualWidth : 70;
-        var height = NoteCardBar.ActualHeight > 0 ? NoteCardBar.ActualHeight : 36;
-        var screenX = OffsetX + (item.X + item.Width / 2) * Zoom - width / 2;
-        var screenY = OffsetY + item.Y * Zoom - height - 12;
-        if (screenY < 8) screenY = OffsetY + (item.Y + item.Height) * Zoom + 12;
-        NoteCardBar.Margin = new Thickness(
-            Math.Clamp(screenX + width + 8, 8, Math.Max(8, ActualWidth - barWidth - 8)),
-            Math.Clamp(screenY, 8, Math.Max(8, ActualHeight - height - 8)), 0, 0);
+        var toolbarX = TextToolbar.Margin.Left;
+        var screenX = toolbarX + width + 8;
+        if (screenX > ActualWidth - barWidth - 8) screenX = toolbarX - barWidth - 8;
+        NoteCardBar.Margin = new Thickness(Math.Max(8, screenX), TextToolbar.Margin.Top, 0, 0);
     }
 
     // ---- Formatting changes ------------------------------------------------
