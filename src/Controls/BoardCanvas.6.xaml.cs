@@ -76,12 +76,12 @@ public partial class BoardCanvas : UserControl
     private void StepFontSize(int direction) =>
         ApplyToTarget(item =>
         {
-            // The 0.01 tolerance makes a size that is only a rounding error below a listed step
-            // count as that step. A size larger than every step counts as the last one, so
-            // stepping down from there goes to the step just below it.
-            var index = Array.FindIndex(FontSizeSteps, s => s >= item.FontSize - 0.01);
-            if (index < 0) index = FontSizeSteps.Length - 1;
-            item.FontSize = FontSizeSteps[Math.Clamp(index + direction, 0, FontSizeSteps.Length - 1)];
+            // The 0.01 tolerance makes a size that is only a rounding error off a listed step
+            // count as that step. With no step that way the size stays.
+            var index = direction > 0
+                ? Array.FindIndex(FontSizeSteps, s => s > item.FontSize + 0.01)
+                : Array.FindLastIndex(FontSizeSteps, s => s < item.FontSize - 0.01);
+            if (index >= 0) item.FontSize = FontSizeSteps[index];
         });
 
     // A tint is composed over the note's paper colour; no tint (or an
