@@ -559,10 +559,8 @@ public partial class BoardCanvas : UserControl
         if (_minimapHeld) UpdateMinimap();
         UpdateCulling();
         UpdateItemFocusModeFromViewport();
-        if (TextToolbar?.Visibility == Visibility.Visible)
-        {
-            if (ToolbarTarget is { } p) PositionTextToolbar(p);
-        }
+        // The note colour strip moves with the toolbar.
+        UpdateTextToolbarPosition();
     }
 
     #endregion
