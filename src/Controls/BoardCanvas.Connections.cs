@@ -794,17 +794,18 @@ public partial class BoardCanvas
 
     /// <summary>
     /// The vector in which the wire arrives at <paramref name="points"/>'s end:
-    /// from start to end for Bezier wires. Other styles, and wires of zero
-    /// length, use the reversed side normal instead.
+    /// from start to end for straight wires, which are one line. Other styles
+    /// end on a stub into the target face, and they and straight wires of zero
+    /// length use the reversed side normal instead.
     /// </summary>
     private static Vector ArrivalOf(
         (Point P0, Point P1, Point P2, Point P3) points,
         ConnectionSide side,
         ConnectionStyle style)
     {
-        // For a zero-length Bezier the start-to-end vector has no direction, so the side normal is
-        // used.
-        return style != ConnectionStyle.Smooth
+        // For a zero-length straight wire the start-to-end vector has no direction, so the side
+        // normal is used.
+        return style != ConnectionStyle.Straight
                || (points.P3 - points.P0).LengthSquared <= 0
             ? -ConnectionRoute.Normal(side)
             : points.P3 - points.P0;
