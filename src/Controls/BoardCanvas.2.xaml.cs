@@ -43,6 +43,9 @@ public partial class BoardCanvas : UserControl
     Dictionary<BoardItemViewModel, double> _keyboardTransformFontSizes = new();
     Dictionary<BoardItemViewModel, int> _keyboardTransformRotations = new();
     AxisLock _clickDragAxis = new();
+    // Set when a pan starts and cleared by Space's first press, so Space's release knows whether
+    // it was a tap (which frames) or a hold for panning.
+    bool _spacePanned;
 
     public BoardCanvas()
     {
@@ -381,8 +384,10 @@ public partial class BoardCanvas : UserControl
             && e.PropertyName is "X" or "Y" or "Width" or "Height")
         {
             // Re-indexing on every geometry change keeps spatial queries in step with moves. It
-            // also picks up the position of newly added items when it arrives.
+            // also picks up the position of newly added items when it arrives. Culling then runs
+            // once on the next frame, so a card moved into view is drawn without waiting for a pan.
             _index.Set(item, BoxOf(item));
+            RequestCullingOnNextFrame();
             // A group resize drives the overlay itself, so per-item updates are skipped while it
             // runs.
             if (item.IsSelected && !_isGroupResizing) UpdateGroupOverlay();
@@ -554,10 +559,8 @@ public partial class BoardCanvas : UserControl
         if (_minimapHeld) UpdateMinimap();
         UpdateCulling();
         UpdateItemFocusModeFromViewport();
-        if (TextToolbar?.Visibility == Visibility.Visible)
-        {
-            if (ToolbarTarget is { } p) PositionTextToolbar(p);
-        }
+        // The note colour strip moves with the toolbar.
+        UpdateTextToolbarPosition();
     }
 
     #endregion

@@ -42,9 +42,10 @@ public partial class BoardCanvas : UserControl
         // Keeps an 8 px margin from both edges; Math.Max stops the upper bound falling below 8
         // when the canvas is narrower than the bar, which would make Clamp throw.
         GroupBarPosition.X = Math.Clamp(left, 8, Math.Max(8, ActualWidth - width - 8));
-        // Placed 20 px below the group's bottom edge with no clamp, so it can sit off-screen when
-        // the group reaches the bottom.
-        GroupBarPosition.Y = (target.Y + target.Height) * Zoom + OffsetY + 20;
+        // Placed 20 px below the group's bottom edge, clamped inside the same 8 px margins so it
+        // stays on screen when the group reaches the bottom.
+        GroupBarPosition.Y = Math.Clamp((target.Y + target.Height) * Zoom + OffsetY + 20,
+            8, Math.Max(8, ActualHeight - height - 8));
         GroupBar.Visibility = Visibility.Visible;
     }
     private TranslateTransform PdfBarPosition
@@ -239,8 +240,10 @@ public partial class BoardCanvas : UserControl
                 covered.Add(item);
         }
         var changed = false;
+        // Only cards the marquee itself selects are its to take back: a card already selected
+        // before a Shift drag stays selected when the rectangle pulls back.
         foreach (var item in covered)
-            if (_marqueeSelected.Add(item)) { item.IsSelected = true; changed = true; }
+            if (!item.IsSelected && _marqueeSelected.Add(item)) { item.IsSelected = true; changed = true; }
         changed |= _marqueeSelected.RemoveWhere(item =>
         {
             if (covered.Contains(item)) return false;   // keep, still covered
@@ -309,7 +312,8 @@ public partial class BoardCanvas : UserControl
         if (e.Key is Key.LeftCtrl or Key.RightCtrl && !e.IsRepeat)
             UpdateScrubBar();
 
-        if (e.Key == Key.Z && Keyboard.Modifiers == ModifierKeys.None)
+        // Z arms the zoom tool, with Shift too (the precision scrub UpdateZoomScrub reads it).
+        if (e.Key == Key.Z && Keyboard.Modifiers is ModifierKeys.None or ModifierKeys.Shift)
         {
             _isZoomToolHeld = true;
             if (!_isPanning && _keyboardTransform == KeyboardTransform.None)
@@ -324,58 +328,39 @@ public partial class BoardCanvas : UserControl
             UpdateMinimap();
         }
 
-        // During a keyboard transform Enter, X and Y are consumed here, so X does not also fall
-        // through to delete the selection.
-        if (_keyboardTransform != KeyboardTransform.None && !e.IsRepeat
+        // During a keyboard transform Enter, X and Y are consumed here, their auto-repeats too, so a
+        // held X does not also fall through to delete the selection. Only the first press acts.
+        if (_keyboardTransform != KeyboardTransform.None
             && Keyboard.Modifiers is ModifierKeys.None or ModifierKeys.Shift)
         {
             // Enter confirms the running transform.
             if (e.Key == Key.Enter)
             {
-                EndKeyboardTransform(commit: true);
+                if (!e.IsRepeat) EndKeyboardTransform(commit: true);
                 e.Handled = true;
                 return;
             }
 
             if (e.Key == Key.X)
             {
-                SetKeyboardTransformConstraint(KeyboardTransformConstraint.X);
+                if (!e.IsRepeat) SetKeyboardTransformConstraint(KeyboardTransformConstraint.X);
                 e.Handled = true;
                 return;
             }
             if (e.Key == Key.Y)
             {
-                SetKeyboardTransformConstraint(KeyboardTransformConstraint.Y);
+                if (!e.IsRepeat) SetKeyboardTransformConstraint(KeyboardTransformConstraint.Y);
                 e.Handled = true;
                 return;
             }
         }
 
-        if (e.Key == Key.Space)
+        // Space with Ctrl is the window's (search), so only Space without Ctrl holds the pan.
+        if (e.Key == Key.Space && !Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
         {
-            // Repeats while Space is held are ignored through _isSpaceDown, so holding Space for
-            // panning does not toggle the zoom.
-            if (!_isSpaceDown && App?.ActiveBoard is { } spaceBoard)
-            {
-                if (_spaceZoomedIn)
-                {
-                    // Second tap zooms back out to the whole board
-                    FocusOnItems([.. spaceBoard.Items]);
-                    _spaceZoomedIn = false;
-                }
-                else if (spaceBoard.HasSelection)
-                {
-                    // First tap zooms into just the selected items
-                    FocusOnItems([.. spaceBoard.Items.Where(i => i.IsSelected)]);
-                    _spaceZoomedIn = true;
-                }
-                else
-                {
-                    // Nothing selected, no toggle state, just fit everything
-                    FocusOnItems([.. spaceBoard.Items]);
-                }
-            }
-
+            // The first press starts a hold with no pan yet; repeats while it is held leave that
+            // alone through _isSpaceDown. Framing waits for the release (a tap).
+            if (!_isSpaceDown) _spacePanned = false;
             _isSpaceDown = true;
             if (!_isPanning)
                 Mouse.OverrideCursor = HandCursors.Open;
