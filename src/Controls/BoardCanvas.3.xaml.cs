@@ -484,8 +484,10 @@ public partial class BoardCanvas : UserControl
     /// <summary>Centres a group handle on the given point.</summary>
     private static void PlaceGroupHandle(System.Windows.Controls.Primitives.Thumb handle, double centerX, double centerY)
     {
-        // Handles are offset by half their size so their centres land on the given world point.
+        // Handles are offset by half their size so their centres land on the given world point;
+        // the zoom's counter-scale turns them about that centre, so it stays there at any zoom.
         var half = (double)Application.Current.FindResource("HandleSize") / 2;
+        handle.RenderTransformOrigin = new Point(0.5, 0.5);
         Canvas.SetLeft(handle, centerX - half);
         Canvas.SetTop(handle, centerY - half);
     }
