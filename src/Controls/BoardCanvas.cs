@@ -200,6 +200,9 @@ public partial class BoardCanvas : UserControl
         // Presses on the formatting toolbar or the note card bar belong to them.
         if (TextToolbar != null && IsWithin(e.OriginalSource as DependencyObject, TextToolbar)) return;
         if (NoteCardBar != null && IsWithin(e.OriginalSource as DependencyObject, NoteCardBar)) return;
+        // So do presses on the colour swatches: the popup's content routes its presses up through
+        // the popup to this canvas, over whatever card lies beneath.
+        if (IsWithin(e.OriginalSource as DependencyObject, ColorSwatchGrid)) return;
 
         // Recent documents on Home handle their own clicks.
         if (IsWithin(e.OriginalSource as DependencyObject, HomeRecent)) return;
