@@ -56,8 +56,11 @@ public partial class BoardItemControl
         if (ViewModel is not { IsEditing: false } viewModel || !TextFit.Applies(viewModel))
             return;
 
-        // An item that starts empty has no earlier text worth an undo step
-        _undoPoint = viewModel.NoteText.Length > 0 ? App?.ActiveBoard?.CaptureUndoPoint() : null;
+        // An empty card just placed already has its undo step, the one that takes it away again;
+        // typing into it joins that step
+        var board = App?.ActiveBoard;
+        _undoPoint = viewModel.NoteText.Length > 0 || board?.AddedSinceLastUndoPoint(viewModel) == false
+            ? board?.CaptureUndoPoint() : null;
         // A note taller than its text keeps its declared height while editing
         _editFloor = viewModel.Type == BoardItemType.Note && !TextFit.Hugs(viewModel) ? viewModel.Height : 0;
         // The editor opens on the card's words; set before IsEditing, so TextChanged leaves them be.

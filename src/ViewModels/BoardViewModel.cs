@@ -495,6 +495,13 @@ public partial class BoardViewModel : ObservableObject
     /// </summary>
     public object? CaptureUndoPoint() => Snapshot();
 
+    /// <summary>
+    /// True when the item came onto the board after the newest undo point was taken, as with a
+    /// card just placed: undoing that point takes the card away again.
+    /// </summary>
+    public bool AddedSinceLastUndoPoint(BoardItemViewModel item) =>
+        _undoStack.Count > 0 && _undoStack[^1].All(saved => saved.Id != item.Id);
+
     public void PushUndoPoint(object? point)
     {
         var snapshot = point as List<BoardItemViewModel>;
