@@ -49,7 +49,8 @@ internal static class HandCursors
             var visual = new DrawingVisual();
             using (var dc = visual.RenderOpen())
             {
-                var geometry = Geometry.Parse(path);
+                // Parse gives a frozen geometry; its copy takes the transform below.
+                var geometry = Geometry.Parse(path).Clone();
                 // Scaling the 24-unit grid to 32 px means a factor of 4/3; the stroke scales with
                 // it to about 2.1 px.
                 var scale = Size / 24.0;
