@@ -295,8 +295,10 @@ public partial class BoardCanvas : UserControl
         // selected without going through the whole selection.
         var firstSelected = App.ActiveBoard.SelectedItems.Take(2).ToList();
         var single = firstSelected.Count == 1 ? firstSelected[0] : null;
-        PreviousPdfPageMenuItem.Visibility = single?.Type == BoardItemType.Pdf ? Visibility.Visible : Visibility.Collapsed;
-        NextPdfPageMenuItem.Visibility = single?.Type == BoardItemType.Pdf ? Visibility.Visible : Visibility.Collapsed;
+        // The page entries turn the PDF under the point, so they show only over one; the item hit
+        // is the selection by now.
+        PreviousPdfPageMenuItem.Visibility = overItem && single?.Type == BoardItemType.Pdf ? Visibility.Visible : Visibility.Collapsed;
+        NextPdfPageMenuItem.Visibility = overItem && single?.Type == BoardItemType.Pdf ? Visibility.Visible : Visibility.Collapsed;
         PreviousPdfPageMenuItem.IsEnabled = single != null && single.PdfPageIndex > 0;
         // Next page is only enabled when the page count is known (above 0) and the current page is
         // not the last one.
