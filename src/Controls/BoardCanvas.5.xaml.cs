@@ -63,7 +63,7 @@ public partial class BoardCanvas : UserControl
     }
 
     // Bar beneath a single selected PDF; above it when there is no room below.
-    private void UpdatePdfBar()
+    internal void UpdatePdfBar()
     {
         // Only a single selected PDF item that actually has a document gets the bar.
         var target = SelectedOverlayItems.Count == 1 && SelectedOverlayItems[0] is { Type: Models.BoardItemType.Pdf, HasPdf: true }

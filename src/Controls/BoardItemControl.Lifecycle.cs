@@ -209,6 +209,9 @@ public partial class BoardItemControl
                 nameof(BoardItemViewModel.NoteText) or nameof(BoardItemViewModel.Width)
                 or nameof(BoardItemViewModel.GroupColorHex) or nameof(BoardItemViewModel.IsReferenceSet))
             LayoutTitle(ViewModel);
+        // A PDF card filled while selected brings up its page bar
+        if (e.PropertyName == nameof(BoardItemViewModel.HasPdf))
+            _canvas?.UpdatePdfBar();
         // Any property change while editing restyles and relays the editor to stay in step with
         // the box.
         if (ViewModel.IsEditing && TextFit.Applies(ViewModel))
