@@ -402,9 +402,8 @@ public sealed class GlassSurface : Grid
             new GradientStop(Colors.White, 1)
         ])
         {
-            // Absolute mapping, so the gradient's centre and radii are in pixels rather than
-            // fractions.
-            MappingMode = BrushMappingMode.Absolute,
+            // Relative mapping (the default), so the ring's centre and radii follow the glow's
+            // size, which Follow changes with the glass.
             GradientOrigin = new Point(.5, .5)
         },
         Effect =
