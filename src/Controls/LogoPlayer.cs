@@ -16,9 +16,15 @@ public sealed class LogoPlayer : FrameworkElement
 
     private static readonly TimeSpan Length = TimeSpan.FromMilliseconds(600);
 
+    /// <summary>The flat mark's colour, held as a resource reference so a theme switch redraws it.</summary>
+    private static readonly DependencyProperty FlatFillProperty =
+        DependencyProperty.Register("FlatFill", typeof(Brush), typeof(LogoPlayer),
+            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsRender));
+
     public LogoPlayer()
     {
         Width = Height = 48;
+        SetResourceReference(FlatFillProperty, "TextPrimaryBrush");
         Loaded += (_, _) => LogoStyleService.Changed += InvalidateVisual;
         Unloaded += (_, _) => LogoStyleService.Changed -= InvalidateVisual;
     }
@@ -43,7 +49,7 @@ public sealed class LogoPlayer : FrameworkElement
         double side = Math.Min(ActualWidth, ActualHeight);
         if (side <= 0) return;
         Brush fill = LogoStyleService.IsFlat
-            ? TryFindResource("TextPrimaryBrush") as Brush ?? Brushes.Gray
+            ? GetValue(FlatFillProperty) as Brush ?? Brushes.Gray
             : Metallic;
         var box = new Rect((ActualWidth - side) / 2, (ActualHeight - side) / 2, side, side);
         drawingContext.DrawRoundedRectangle(fill, null, box, side / 4, side / 4);
