@@ -41,6 +41,7 @@ public partial class MainWindow : Window
         // Menus and the search sheet draw their glass over the window's own content.
         GlassSurface.WindowLayer = WindowLayer;
         ApplyTheme();
+        ApplyRim();
         _app.PropertyChanged += App_PropertyChanged;
 
         // The recent list's pictures are taken of the board as it is saved.
@@ -76,7 +77,12 @@ public partial class MainWindow : Window
             ApplyTheme();
         else if (e.PropertyName == nameof(AppViewModel.DockAutoHideEnabled))
             DockBar.ApplyAutoHidePreference();
+        else if (e.PropertyName == nameof(AppViewModel.Settings))
+            ApplyRim();
     }
+
+    /// <summary>The window's rim: a hairline round the window while the setting is on.</summary>
+    private void ApplyRim() => BorderThickness = new Thickness(_app.Settings.WindowRimVisible ? 1 : 0);
 
     /// <summary>
     /// Swaps the application's theme colours for the setting's, and matches the glass to them.
