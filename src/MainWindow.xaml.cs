@@ -215,7 +215,7 @@ public partial class MainWindow : Window
         new BoardSearchDialog(_app, library) { Owner = this }.Show();
 
     private void OpenSettings() =>
-        new SettingsDialog(_app.Settings, _app.ApplySettings) { Owner = this }.Show();
+        new SettingsDialog(_app.Settings, _app.ApplySettings, UpdateCheck.RunAsync) { Owner = this }.Show();
 
     private void Settings_Click(object sender, RoutedEventArgs e) => OpenSettings();
 
