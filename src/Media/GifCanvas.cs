@@ -4,7 +4,8 @@ namespace Corkboard.Media;
 
 /// <summary>
 /// An animated GIF's composited canvas: each frame patch blended over the logical screen by its
-/// alpha, with the patch's disposal method applied afterwards.
+/// alpha, with the patch's disposal method applied once it has been shown, before the next patch is
+/// drawn.
 /// </summary>
 internal sealed class GifCanvas
 {
@@ -15,6 +16,8 @@ internal sealed class GifCanvas
     /// frame.
     /// </summary>
     private byte[]? _saved;
+    /// <summary>The last patch drawn and its disposal, applied when the next patch is drawn.</summary>
+    private (int Left, int Top, int Width, int Height, GifDisposal Disposal) _drawn;
 
     internal int Width { get; }
     internal int Height { get; }
@@ -39,30 +42,30 @@ internal sealed class GifCanvas
     }
 
     /// <summary>
-    /// Blends one patch over the canvas, then applies its disposal method. Restore-background
-    /// clears the patch's rectangle to transparency; restore-previous puts back the canvas as it
-    /// was before the patch was drawn; any other method leaves the blend standing.
+    /// Applies the previous patch's disposal method, then blends one patch over the canvas, so a
+    /// Snapshot taken after DrawFrame shows the patch drawn. Restore-background clears the previous
+    /// patch's rectangle to transparency; restore-previous puts back the canvas as it was before the
+    /// previous patch was drawn; any other method leaves the blend standing.
     /// </summary>
     internal void DrawFrame(byte[] pixels, int stride, int left, int top, int width, int height, GifDisposal disposal)
     {
-        // The snapshot comes before the blend, so the restore undoes exactly this patch.
-        if (disposal == GifDisposal.RestorePrevious)
-        {
-            _saved = Snapshot();
-        }
-        Blend(pixels, stride, left, top, width, height);
-        // Disposal runs inside this call, so a Snapshot taken after DrawFrame shows the canvas
-        // after disposal.
-        switch (disposal)
+        switch (_drawn.Disposal)
         {
             case GifDisposal.RestoreBackground:
-                ClearRect(left, top, width, height);
+                ClearRect(_drawn.Left, _drawn.Top, _drawn.Width, _drawn.Height);
                 break;
             case GifDisposal.RestorePrevious when _saved != null:
                 Array.Copy(_saved, _canvas, _canvas.Length);
                 _saved = null;
                 break;
         }
+        // The snapshot comes before the blend, so the restore undoes exactly this patch.
+        if (disposal == GifDisposal.RestorePrevious)
+        {
+            _saved = Snapshot();
+        }
+        Blend(pixels, stride, left, top, width, height);
+        _drawn = (left, top, width, height, disposal);
     }
 
     private void Blend(byte[] pixels, int stride, int left, int top, int width, int height)

@@ -36,6 +36,19 @@ public class MediaTests
         Assert.Equal(extension, MediaSniffer.Identify(contentType, head).Extension);
 
     [Theory]
+    [InlineData(2, new byte[] { 0, 0, 0, 0 })]       // restore background: cleared
+    [InlineData(3, new byte[] { 255, 0, 0, 255 })]   // restore previous: the blue under it
+    public void AGifFrameIsShownBeforeItIsDisposed(int disposal, byte[] afterwards)
+    {
+        var canvas = new GifCanvas(1, 1);
+        canvas.DrawFrame([255, 0, 0, 255], 4, 0, 0, 1, 1, GifDisposal.Keep);
+        canvas.DrawFrame([0, 0, 255, 255], 4, 0, 0, 1, 1, (GifDisposal)disposal);
+        Assert.Equal(new byte[] { 0, 0, 255, 255 }, canvas.Snapshot());
+        canvas.DrawFrame([0, 0, 0, 0], 4, 0, 0, 1, 1, GifDisposal.Keep);
+        Assert.Equal(afterwards, canvas.Snapshot());
+    }
+
+    [Theory]
     [InlineData(0)]
     [InlineData(1)]
     public void Mp4SizeComesFromTheTrackHeader(byte version)
