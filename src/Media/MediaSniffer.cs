@@ -53,9 +53,15 @@ internal static class MediaSniffer
             return (MediaKind.Image, ".webp");
         if (head.Length >= 2 && head[0] == 0x42 && head[1] == 0x4D)
             return (MediaKind.Image, ".bmp");
-        // ISO base media: a four-byte box length, then 'ftyp' holding the brand.
+        // ISO base media: a four-byte box length, then 'ftyp' holding the brand, which tells the
+        // HEIF and AVIF stills that share the container from video.
         if (head.Length >= 12 && head[4..8].SequenceEqual("ftyp"u8))
-            return (MediaKind.Video, ".mp4");
+            return System.Text.Encoding.ASCII.GetString(head[8..12]) switch
+            {
+                "heic" or "heix" or "mif1" or "msf1" => (MediaKind.Image, ".heic"),
+                "avif" or "avis" => (MediaKind.Image, ".avif"),
+                _ => (MediaKind.Video, ".mp4"),
+            };
         // EBML, which Matroska and WebM share. Which of the two it is cannot
         // be decided from four bytes, so it is named .webm.
         if (head.Length >= 4 && head[0] == 0x1A && head[1] == 0x45 && head[2] == 0xDF && head[3] == 0xA3)
