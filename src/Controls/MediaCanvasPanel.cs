@@ -1557,11 +1557,16 @@ public sealed class MediaCanvasPanel : FrameworkElement
     {
         if (!_gifFrame.ContainsKey(item))
         {
-            // A card that is already animating keeps its frame, and TryAdd keeps its due time.
+            // A card that is already animating keeps its frame and its due time.
             _gifFrame[item] = 0;
         }
 
-        _gifFrameDue.TryAdd(item, DateTime.UtcNow);
+        // A card starting holds the frame it shows for that frame's own delay, as every later step
+        // does; due at once, the next tick moved past it.
+        if (!_gifFrameDue.ContainsKey(item) && GifFrameCache.TryGetValue(ItemRenderer.GifPathFor(item)!, out GifAnimation? animation))
+        {
+            _gifFrameDue[item] = DateTime.UtcNow + animation.Delays[_gifFrame[item]];
+        }
 
         if (_gifTimer is null)
         {
