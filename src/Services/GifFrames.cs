@@ -47,9 +47,10 @@ internal static class GifFrames
         var bytes = width * scale * height * scale * 4.0 * frames;
         if (bytes <= AnimationBudgetBytes) return (maxSide, frames);
 
-        // Bytes grow with the square of the side, so the side shrinks by the square root of the
+        // Bytes grow with the square of the side, so the side the frames are composed at (maxSide,
+        // or the screen's own longest side when smaller) shrinks by the square root of the
         // overrun: four times over budget halves it.
-        var side = (int)(maxSide * Math.Sqrt(AnimationBudgetBytes / bytes));
+        var side = (int)(Math.Min(maxSide, Math.Max(width, height)) * Math.Sqrt(AnimationBudgetBytes / bytes));
         // Below the smallest side the animation becomes one still frame, no larger than maxSide.
         if (side < SmallestComposedSide) return (Math.Min(maxSide, SmallestComposedSide), 1);
         return (side, frames);
