@@ -20,14 +20,15 @@ public sealed class ImageDecodeService
     /// </summary>
     private const long CacheBudgetBytes = 512L << 20;
 
-    public static ImageDecodeService Instance { get; } = new();
-
     /// <summary>
     /// Decoding runs off the UI thread. Two cores are left to the OS and the
     /// UI, with never fewer than three and never more than six workers.
     /// </summary>
     private static readonly int MaxWorkers =
         Math.Clamp(Environment.ProcessorCount - 2, 3, 6);
+
+    /// <summary>Comes after <see cref="MaxWorkers"/>: statics are set in the order written.</summary>
+    public static ImageDecodeService Instance { get; } = new();
 
     private readonly object _gate = new();
     private readonly Dictionary<string, BitmapSource> _cache = new();
