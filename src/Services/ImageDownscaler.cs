@@ -46,7 +46,9 @@ public static class ImageDownscaler
             var scaled = new TransformedBitmap(frame, new ScaleTransform(factor, factor));
             scaled.Freeze();
             using var output = new MemoryStream();
-            encoder.Frames.Add(BitmapFrame.Create(scaled));
+            // A JPEG keeps its metadata, so the EXIF orientation the board turns it upright by
+            // survives.
+            encoder.Frames.Add(BitmapFrame.Create(scaled, null, encoder is JpegBitmapEncoder ? frame.Metadata as BitmapMetadata : null, null));
             encoder.Save(output);
             return (output.ToArray(), outputExtension);
         }
