@@ -24,13 +24,14 @@ namespace Corkboard.Services
         private const int DefaultSize = 256;
         private const long CacheBudgetBytes = 64L * 1024 * 1024;
         /// <summary>
-        /// All three maps and the set are guarded by Gate; Store, Evict and Touch assume the caller
-        /// already holds it.
+        /// All four maps are guarded by Gate; Store, Evict and Touch assume the caller already
+        /// holds it.
         /// </summary>
         private static readonly Dictionary<string, BitmapSource> Cache = new(StringComparer.OrdinalIgnoreCase);
         private static readonly LinkedList<string> Recency = new();
         private static readonly Dictionary<string, LinkedListNode<string>> RecencyIndex = new(StringComparer.OrdinalIgnoreCase);
-        private static readonly HashSet<string> InFlight = new(StringComparer.OrdinalIgnoreCase);
+        /// <summary>The keys being extracted, each with every callback waiting for its poster.</summary>
+        private static readonly Dictionary<string, Action> InFlight = new(StringComparer.OrdinalIgnoreCase);
         // System-wide disk cache: extracted video stills survive restarts,
         // keyed by path+mtime+size so a changed file re-extracts.
         // File budget enforced by pruning least-recently-written files.
@@ -74,33 +75,54 @@ namespace Corkboard.Services
 
         /// <summary>
         /// Extract the poster off the UI thread and fire onReady on the
-        /// worker thread once it is cached. No-op when already cached or
-        /// in flight.
+        /// worker thread once it is cached. A poster already cached
+        /// fires onReady at once; a request for a key in flight waits
+        /// for that extraction.
         /// </summary>
         public static void RequestAsync(string path, Action onReady, int size = DefaultSize)
         {
             string key = path + "|" + size;
+            if (!Join(key, onReady)) return;
+            Task.Run(() =>
+            {
+                Get(path, size); // stores result or a negative cache entry
+                Action? waiting;
+                lock (Gate) { InFlight.Remove(key, out waiting); }
+                // The callbacks run on the pool thread after the entry is stored, so each must
+                // marshal to the UI itself, and a re-read then finds the entry.
+                waiting!();
+            });
+        }
+
+        /// <summary>
+        /// Enters one request for a key: true for the first while the key is neither cached nor in
+        /// flight, which then extracts. A later one adds its callback to those called when the
+        /// extraction ends; a poster already cached calls it at once, a failed one (null) not at all.
+        /// </summary>
+        private static bool Join(string key, Action onReady)
+        {
+            BitmapSource? cached;
             lock (Gate)
             {
                 // The InFlight check runs inside the same lock as the cache check, so two callers
                 // asking at once start only one extraction.
-                if (Cache.ContainsKey(key) || !InFlight.Add(key)) return;
+                if (!Cache.TryGetValue(key, out cached))
+                {
+                    bool first = !InFlight.TryGetValue(key, out Action? waiting);
+                    InFlight[key] = waiting + onReady;
+                    return first;
+                }
             }
-            Task.Run(() =>
-            {
-                Get(path, size); // stores result or a negative cache entry
-                lock (Gate) { InFlight.Remove(key); }
-                // The callback runs on the pool thread after the entry is stored, so it must
-                // marshal to the UI itself, and a re-read then finds the entry.
-                onReady();
-            });
+            if (cached is not null) onReady();
+            return false;
         }
 
         /// <summary>
         /// Cache a poster produced by the caller's own extractor under a
         /// caller-chosen key. Extraction, downscale and freeze all run off
-        /// the UI thread, then onReady fires on the worker thread. No-op
-        /// when already cached or in flight.
+        /// the UI thread, then onReady fires on the worker thread. Cached
+        /// or in flight, the request is answered as <see cref="RequestAsync"/>
+        /// answers it.
         /// </summary>
         public static void RequestAsyncFor(
             string cacheKey,
@@ -109,10 +131,7 @@ namespace Corkboard.Services
             int size = DefaultSize)
         {
             string key = cacheKey + "|" + size;
-            lock (Gate)
-            {
-                if (Cache.ContainsKey(key) || !InFlight.Add(key)) return;
-            }
+            if (!Join(key, onReady)) return;
             // The extractor must be safe to run off-thread, and the
             // bitmap it returns is frozen here (frozen WPF objects are
             // free-threaded).
@@ -129,13 +148,14 @@ namespace Corkboard.Services
                 {
                     AppLog.Failure("media.poster", "Still extraction failed: " + cacheKey, ex);
                 }
+                Action? waiting;
                 lock (Gate)
                 {
                     Store(key, still);
-                    InFlight.Remove(key);
+                    InFlight.Remove(key, out waiting);
                 }
 
-                onReady();
+                waiting!();
             });
         }
 
