@@ -426,7 +426,9 @@ namespace Corkboard.Services
             IntPtr hBitmap = IntPtr.Zero;
             try
             {
-                factory.GetImage(new SIZE { cx = size, cy = size }, SIIGBF.ResizeToFit, out hBitmap);
+                // ThumbnailOnly: a file with no thumbnail fails rather than handing back its
+                // file-type icon.
+                factory.GetImage(new SIZE { cx = size, cy = size }, SIIGBF.ResizeToFit | SIIGBF.ThumbnailOnly, out hBitmap);
                 if (hBitmap == IntPtr.Zero) return null;
 
                 // The HBITMAP is copied into a WPF bitmap, which is why it can be deleted in the
