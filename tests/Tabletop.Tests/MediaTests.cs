@@ -30,10 +30,25 @@ public class MediaTests
     [InlineData(new byte[] { 0xFF, 0xD8, 0xFF, 0xE0 }, "text/html", ".jpg")]
     [InlineData(new byte[] { 0x47, 0x49, 0x46, 0x38, 0x39, 0x61 }, null, ".gif")]
     [InlineData(new byte[] { 0, 0, 0, 0x18, 0x66, 0x74, 0x79, 0x70, 0x69, 0x73, 0x6F, 0x6D }, null, ".mp4")]
+    [InlineData(new byte[] { 0, 0, 0, 0x18, 0x66, 0x74, 0x79, 0x70, 0x68, 0x65, 0x69, 0x63 }, "video/mp4", ".heic")]
+    [InlineData(new byte[] { 0, 0, 0, 0x18, 0x66, 0x74, 0x79, 0x70, 0x61, 0x76, 0x69, 0x66 }, null, ".avif")]
     [InlineData(new byte[] { 0x3C, 0x68, 0x74, 0x6D, 0x6C }, "Image/WEBP; charset=x", ".webp")]
     [InlineData(new byte[] { 0x3C, 0x68, 0x74, 0x6D, 0x6C }, "text/html", "")]
     public void TheBytesDecideBeforeTheLabel(byte[] head, string? contentType, string extension) =>
         Assert.Equal(extension, MediaSniffer.Identify(contentType, head).Extension);
+
+    [Theory]
+    [InlineData(2, new byte[] { 0, 0, 0, 0 })]       // restore background: cleared
+    [InlineData(3, new byte[] { 255, 0, 0, 255 })]   // restore previous: the blue under it
+    public void AGifFrameIsShownBeforeItIsDisposed(int disposal, byte[] afterwards)
+    {
+        var canvas = new GifCanvas(1, 1);
+        canvas.DrawFrame([255, 0, 0, 255], 4, 0, 0, 1, 1, GifDisposal.Keep);
+        canvas.DrawFrame([0, 0, 255, 255], 4, 0, 0, 1, 1, (GifDisposal)disposal);
+        Assert.Equal(new byte[] { 0, 0, 255, 255 }, canvas.Snapshot());
+        canvas.DrawFrame([0, 0, 0, 0], 4, 0, 0, 1, 1, GifDisposal.Keep);
+        Assert.Equal(afterwards, canvas.Snapshot());
+    }
 
     [Theory]
     [InlineData(0)]
