@@ -572,7 +572,7 @@ public partial class BoardCanvas : UserControl
         if (TextToolbar?.Visibility == Visibility.Visible && ToolbarTarget is { } target)
         {
             PositionTextToolbar(target);
-            PositionNoteCardBar(target);
+            PositionNoteCardBar();
         }
     }
 
@@ -605,6 +605,6 @@ public partial class BoardCanvas : UserControl
             NoteCardColorChip.Background = NoteTintBrush(target.NoteColorHex);
         TextToolbar.Visibility = Visibility.Visible;
         PositionTextToolbar(target);
-        PositionNoteCardBar(target);
+        PositionNoteCardBar();
     }
 }

@@ -44,7 +44,7 @@ public partial class BoardCanvas : UserControl
     // The card's own colour strip sits on the text toolbar's row, 8 px to
     // the right of where PositionTextToolbar put it, or to its left when the
     // view's edge leaves no room on the right. It is only placed while visible.
-    private void PositionNoteCardBar(BoardItemViewModel item)
+    private void PositionNoteCardBar()
     {
         if (NoteCardBar.Visibility != Visibility.Visible) return;
         TextToolbar.UpdateLayout();
