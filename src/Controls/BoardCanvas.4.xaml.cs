@@ -374,7 +374,8 @@ public partial class BoardCanvas
     }
 
     private static bool IsBarrelButtonDown(StylusEventArgs e) =>
-        e.StylusDevice.StylusButtons.Any(button => button.StylusButtonState == StylusButtonState.Down);
+        e.StylusDevice.StylusButtons.Any(button => button.Guid != StylusPointProperties.TipButton.Id
+            && button.StylusButtonState == StylusButtonState.Down);
 
     private void BoardCanvas_StylusDown(object sender, StylusDownEventArgs e)
     {
