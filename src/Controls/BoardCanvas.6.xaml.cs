@@ -222,6 +222,8 @@ public partial class BoardCanvas : UserControl
         }
         else
         {
+            ColorPickerPopup.PlacementTarget = this;
+            ColorPickerPopup.Placement = System.Windows.Controls.Primitives.PlacementMode.Relative;
             ColorPickerPopup.HorizontalOffset = OffsetX + (item.X + item.Width / 2) * Zoom - 80;
             ColorPickerPopup.VerticalOffset = OffsetY + item.Y * Zoom - 46;
         }
