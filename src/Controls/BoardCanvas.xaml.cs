@@ -239,10 +239,9 @@ public partial class BoardCanvas
 
         foreach (BoardItemViewModel item in board.Items)
         {
-            // Unselected cards always get the shared empty set, clearing any ports left from
+            // Cards with no recorded sides get the shared empty set, clearing any ports left from
             // before.
-            IReadOnlySet<ConnectionSide> set = item.IsSelected
-                && sides.TryGetValue(item.Id, out HashSet<ConnectionSide>? mine)
+            IReadOnlySet<ConnectionSide> set = sides.TryGetValue(item.Id, out HashSet<ConnectionSide>? mine)
                     ? mine : Empty;
             item.PortSides = set;
         }
