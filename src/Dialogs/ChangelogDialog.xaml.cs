@@ -25,11 +25,15 @@ public partial class ChangelogDialog : Window
     }
 
     /// <summary>
-    /// Walks up the visual tree from the clicked element; a null or detached source yields false.
+    /// Walks up the visual tree from the clicked element, using the logical parent for content
+    /// elements such as text runs; a null or detached source yields false.
     /// </summary>
     static bool IsButtonDescendant(DependencyObject? source)
     {
-        for (var current = source; current != null; current = VisualTreeHelper.GetParent(current))
+        for (var current = source; current != null;
+             current = current is Visual or System.Windows.Media.Media3D.Visual3D
+                 ? VisualTreeHelper.GetParent(current)
+                 : LogicalTreeHelper.GetParent(current))
             if (current is System.Windows.Controls.Primitives.ButtonBase)
                 return true;
         return false;
