@@ -30,15 +30,23 @@ public static class ClipboardImageService
 
         // Copied files win over any bitmap on the clipboard; the bitmap is only a fallback when no
         // file was usable.
-        if (Clipboard.ContainsFileDropList())
+        try
         {
-            foreach (var path in Clipboard.GetFileDropList().Cast<string>())
+            if (Clipboard.ContainsFileDropList())
             {
-                if (!File.Exists(path) || !MediaProbe.IsSupportedMedia(path)) continue;
-                try { result.Add((File.ReadAllBytes(path), Path.GetExtension(path))); }
-                catch (IOException) { AppLog.Note("clipboard", "A copied media file is no longer readable."); }
-                catch (UnauthorizedAccessException) { AppLog.Note("clipboard", "A copied media file is not accessible."); }
+                foreach (var path in Clipboard.GetFileDropList().Cast<string>())
+                {
+                    if (!File.Exists(path) || !MediaProbe.IsSupportedMedia(path)) continue;
+                    try { result.Add((File.ReadAllBytes(path), Path.GetExtension(path))); }
+                    catch (IOException) { AppLog.Note("clipboard", "A copied media file is no longer readable."); }
+                    catch (UnauthorizedAccessException) { AppLog.Note("clipboard", "A copied media file is not accessible."); }
+                }
             }
+        }
+        catch (System.Runtime.InteropServices.ExternalException)
+        {
+            // Another application is holding the clipboard; the caller simply gets none.
+            return result;
         }
 
         if (result.Count == 0)
