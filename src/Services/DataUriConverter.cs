@@ -44,7 +44,7 @@ public static class DataUriConverter
         var padding = 0;
         if (payload.Length > 0 && payload[^1] == '=') padding++;
         if (payload.Length > 1 && payload[^2] == '=') padding++;
-        return payload.Length / 4 * 3 - padding;
+        return Math.Max(0, payload.Length / 4 * 3 - padding);
     }
 
     private static readonly Dictionary<string, string> ExtensionToMime = new(StringComparer.OrdinalIgnoreCase)
