@@ -57,7 +57,25 @@ internal static class ImageDerivedCache
 
         // Derivation runs outside the gate so a slow one never blocks
         // callers working with other keys.
-        var result = entry.Value.Value;
+        (byte[], string)? result;
+        try
+        {
+            result = entry.Value.Value;
+        }
+        catch
+        {
+            // A failed derivation is not kept, so the next request derives it again.
+            lock (Gate)
+            {
+                if (Entries.TryGetValue(key, out var failed) && ReferenceEquals(failed, entry))
+                {
+                    Remove(key);
+                }
+            }
+
+            throw;
+        }
+
         lock (Gate)
         {
             // The identity check skips accounting when this entry was evicted or replaced while it
