@@ -88,6 +88,11 @@ public sealed partial class ImportProgress : ObservableObject
                 _dismissed = false;
                 StartShowTimer();
             }
+            else if (_cancellation?.IsCancellationRequested != false)
+            {
+                // Sessions still open from a cancelled run keep their token; this one starts on a fresh one.
+                _cancellation = new CancellationTokenSource();
+            }
             _sessions.Add(session);
             _expected += Math.Max(itemCount, 1);
             // Every session open at the same time shares one token, so Cancel stops all of them
