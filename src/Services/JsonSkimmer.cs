@@ -196,7 +196,9 @@ internal sealed class JsonSkimmer : IDisposable
 
             void Flush(bool final)
             {
-                var status = Base64.DecodeFromUtf8(pending.AsSpan(0, held), decoded, out var consumed, out var count, final);
+                // A non-final call holds back the last four characters, since padding is only
+                // accepted on the final call and the text may end with them.
+                var status = Base64.DecodeFromUtf8(pending.AsSpan(0, final ? held : held - 4), decoded, out var consumed, out var count, final);
                 // NeedMoreData is expected while more text is coming, because a partial
                 // four-character group waits for the next piece. Any other status, or any failure
                 // on the final call, spoils the payload.
@@ -206,7 +208,7 @@ internal sealed class JsonSkimmer : IDisposable
                 // payload is still reported as failed.
                 written += count;
                 if (sound && written <= most) target.Write(decoded, 0, count);
-                // The undecoded tail, fewer than four characters of a group, moves to the front of
+                // The undecoded tail, fewer than eight characters, moves to the front of
                 // the buffer to join the next piece.
                 pending.AsSpan(consumed, held - consumed).CopyTo(pending);
                 held -= consumed;
@@ -242,7 +244,7 @@ internal sealed class JsonSkimmer : IDisposable
                     held += take;
                     piece = piece[take..];
                     // Flushing within four characters of the 60,000 cap drains pending down to a
-                    // partial group, so the next pass has room to take more.
+                    // few held-back characters, so the next pass has room to take more.
                     if (held >= 59_996)
                         Flush(false);
                 }
