@@ -144,6 +144,18 @@ public class LinkReaderTests
     }
 
     [Fact]
+    public void SkimmerKeepsAPaddedPayloadThatEndsWhereItFlushes()
+    {
+        var picture = new byte[44_999]; // 60,000 base64 characters, the last one padding
+        using var skimmer = new JsonSkimmer(new MemoryStream(Encoding.UTF8.GetBytes(
+            $"\"data:image/png;base64,{Convert.ToBase64String(picture)}\"")));
+        var media = new MemoryStream();
+
+        Assert.True(skimmer.ReadDataUri(media, 1 << 20, out _));
+        Assert.Equal(picture, media.ToArray());
+    }
+
+    [Fact]
     public void SkimmerStopsAtATruncatedFile()
     {
         using var skimmer = new JsonSkimmer(new MemoryStream("{\"name\":\"half"u8.ToArray()));
@@ -163,5 +175,6 @@ public class LinkReaderTests
         Assert.Equal(".bin", DataUriConverter.FromDataUri(DataUriConverter.ToDataUri(bytes, ".xyz")).Item2);
         Assert.Empty(DataUriConverter.FromDataUri("data:image/png;base64,%%%").Item1);
         Assert.Empty(DataUriConverter.FromDataUri("no comma here").Item1);
+        Assert.Empty(DataUriConverter.FromDataUri("data:image/png;base64,=").Item1);
     }
 }
