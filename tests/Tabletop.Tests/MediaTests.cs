@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using Corkboard.Media;
+using Corkboard.Services;
 using Xunit;
 
 namespace Corkboard.Tests;
@@ -77,5 +78,14 @@ public class MediaTests
         BinaryPrimitives.WriteUInt32BigEndian(file.AsSpan(16), 92);
         Assert.Null(Mp4Size.TryRead(file));       // a box with a zero size
         Assert.Null(Mp4Size.TryRead(file[..60])); // cut before the size
+    }
+
+    [Fact]
+    public void AFailedDerivationIsDerivedAgainOnTheNextRequest()
+    {
+        var key = Guid.NewGuid().ToString();
+
+        Assert.Throws<IOException>(() => ImageDerivedCache.GetOrCreate(key, () => throw new IOException()));
+        Assert.Equal(".png", ImageDerivedCache.GetOrCreate(key, () => ([1], ".png"))?.Type);
     }
 }
