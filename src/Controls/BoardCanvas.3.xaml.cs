@@ -396,14 +396,19 @@ public partial class BoardCanvas : UserControl
 
     private static T? FindAncestor<T>(DependencyObject child) where T : DependencyObject
     {
-        var parent = VisualTreeHelper.GetParent(child);
+        var parent = ParentOf(child);
         // This returns null when no ancestor is a T, including when the child is the root.
         while (parent is not null and not T)
         {
-            parent = VisualTreeHelper.GetParent(parent);
+            parent = ParentOf(parent);
         }
         return parent as T;
     }
+
+    // Visuals go up the visual tree, others such as a text run inside a TextBlock up the logical
+    // tree, since the visual tree has no parent for them.
+    private static DependencyObject? ParentOf(DependencyObject node) =>
+        node is Visual or System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetParent(node) : LogicalTreeHelper.GetParent(node);
 
     /// <summary>Frames the selection's bounding box, with corner handles, when two or more items
     /// are selected.</summary>

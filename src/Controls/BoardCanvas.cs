@@ -168,7 +168,7 @@ public partial class BoardCanvas : UserControl
         while (node != null)
         {
             if (ReferenceEquals(node, ancestor)) return true;
-            node = VisualTreeHelper.GetParent(node);
+            node = ParentOf(node);
         }
         return false;
     }
