@@ -99,6 +99,9 @@ internal sealed class BrowserJobProfile : IDisposable
         if (!SafeChild(path)) return false;
         if (!Directory.Exists(path)) return true;
         if (Read(path) is null || !SafeTree(path)) return false;
+        // The browser's folders go first, so when a file it still holds stops the delete, the
+        // marker and lease are left for a later try here or by RecoverOrphans.
+        foreach (var child in Directory.GetDirectories(path)) Directory.Delete(child, true);
         Directory.Delete(path, true);
         return true;
     }
