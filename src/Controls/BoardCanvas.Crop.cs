@@ -758,7 +758,7 @@ public partial class BoardCanvas
         // the base for wheel steps.
         double zoom = Math.Clamp(place.Width / bounds.Width, MinZoom, MaxZoom);
         SetViewNow(zoom, place.X - bounds.X * zoom, place.Y - bounds.Y * zoom);
-        _focusSize = zoom;
+        _focusBaseZoom = zoom;
         // The wheel remainder is reset so part-notches from before do not carry into the new base.
         _focusWheel = 0;
     }
@@ -790,7 +790,7 @@ public partial class BoardCanvas
     internal void ZoomIsolated(int delta)
     {
         var rect = FocusedRect;
-        if (rect.IsEmpty || _focusSize <= 0)
+        if (rect.IsEmpty || _focusBaseZoom <= 0)
             return;
 
         _focusWheel += delta;
@@ -803,13 +803,13 @@ public partial class BoardCanvas
 
         // Levels count in steps of the base zoom divided by SelectionBoxClearance; the current
         // zoom is rounded to the nearest level before the notches are added.
-        double level = Math.Round(Zoom / _focusSize * SelectionBoxClearance) + notches;
+        double level = Math.Round(Zoom / _focusBaseZoom * SelectionBoxClearance) + notches;
         // The lowest level keeps the items' shorter side at 32 screen pixels or more, and never
         // under one step.
         double minLevel = Math.Max(1, Math.Ceiling(32 / Math.Max(1e-6, Math.Min(rect.Width, rect.Height))
-            * Zoom / _focusSize * SelectionBoxClearance));
+            * Zoom / _focusBaseZoom * SelectionBoxClearance));
         level = Math.Max(level, minLevel);
-        double zoom = Math.Clamp(_focusSize * level / SelectionBoxClearance, MinZoom, MaxZoom);
+        double zoom = Math.Clamp(_focusBaseZoom * level / SelectionBoxClearance, MinZoom, MaxZoom);
         // At a zoom limit the clamped zoom equals the current one, so nothing is redrawn.
         if (Math.Abs(zoom - Zoom) < 1e-9)
             return;

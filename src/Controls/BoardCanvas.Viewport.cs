@@ -21,7 +21,7 @@ public partial class BoardCanvas : UserControl
     readonly HashSet<string> _wiredCards = new();
     readonly Dictionary<(string Card, int Slot), WireVisual> _wireVisuals = new();
     HashSet<(string Card, ConnectionSide Side)> _wirePorts = new();
-    double _focusSize = 1;
+    double _focusBaseZoom = 1;
     public event Action<bool>? ItemFocusModeChanged;
     List<BoardItemViewModel> _shownInFocus = new();
     // Selection chrome the isolation view hides, mapped to the hit-test
