@@ -261,7 +261,7 @@ public partial class BoardCanvas : UserControl
                 RaiseIsolationChanged(false);
                 foreach (var old in _trackedBoard.Items)
                 {
-                    old.PropertyChanged -= OnBoardItemSelectionChanged;
+                    old.PropertyChanged -= OnBoardItemPropertyChanged;
                     old.SetInView(false, 0);
                     old.ReleaseImageRequests(); // drop pending loads so they can't pollute the cache
                 }
@@ -279,7 +279,7 @@ public partial class BoardCanvas : UserControl
                 _trackedBoard.SelectionBatchEnded += OnSelectionBatchEnded;
                 _trackedBoard.FocusChanged += OnBoardFocusChanged;
                 foreach (var item in _trackedBoard.Items)
-                    item.PropertyChanged += OnBoardItemSelectionChanged;
+                    item.PropertyChanged += OnBoardItemPropertyChanged;
                 PrewarmVideoPosters(_trackedBoard);
             }
             // The index is also rebuilt, as empty, when the board becomes null.
@@ -364,7 +364,7 @@ public partial class BoardCanvas : UserControl
         _spaceZoomedIn = false; // a new selection releases space's remembered view
     }
 
-    void OnBoardItemSelectionChanged(object? sender, PropertyChangedEventArgs e)
+    void OnBoardItemPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         // Geometry changes feed the wire layout. The index and overlay are updated further down.
         if (e.PropertyName is "X" or "Y" or "Width" or "Height"
@@ -468,7 +468,7 @@ public partial class BoardCanvas : UserControl
         // card would stay queryable and keep receiving events.
         if (e.OldItems is not null) foreach (BoardItemViewModel o in e.OldItems)
         {
-            o.PropertyChanged -= OnBoardItemSelectionChanged;
+            o.PropertyChanged -= OnBoardItemPropertyChanged;
             _index.Remove(o);
             _inView.Remove(o);
             // Without this a playing video would keep playing after it left the
@@ -477,7 +477,7 @@ public partial class BoardCanvas : UserControl
         }
         if (e.NewItems is not null) foreach (BoardItemViewModel n in e.NewItems)
             {
-                n.PropertyChanged += OnBoardItemSelectionChanged;
+                n.PropertyChanged += OnBoardItemPropertyChanged;
                 // Right after adding, the new item's X/Y may be unset. Index first
                 // at whatever box it has, then re-index when the position lands.
                 _index.Set(n, BoxOf(n));
