@@ -257,11 +257,11 @@ public partial class BoardCanvas : UserControl
 
     private void BoardCanvas_PreviewMouseUp(object sender, MouseButtonEventArgs e)
     {
-        // Crop and connection gestures take the release first; releases on the player or scrub bar
-        // are left to those bars.
+        // Crop and connection gestures take the release first; releases on an item bar (player,
+        // group colours, PDF) or the scrub bar are left to those bars.
         if (CropMouseUp(e)) return;
         if (ConnectionMouseUp(e.GetPosition(this))) { e.Handled = true; return; }
-        if (IsOnPlayerBar(e.OriginalSource) || IsOnScrubBar(e.OriginalSource)) return;
+        if (IsOnItemBar(e.OriginalSource) || IsOnScrubBar(e.OriginalSource)) return;
         if (_isZoomScrubbing)
         {
             EndZoomScrub();

@@ -688,9 +688,9 @@ public partial class BoardCanvas
     /// <summary>The focused items' bounds on screen when focus mode began.</summary>
     internal Rect IsolationStartRect { get; private set; }
 
-    /// <summary>Whether <paramref name="source"/> is on the player bar or the scrub bar.</summary>
+    /// <summary>Whether <paramref name="source"/> is on an item bar (player, group colours, PDF) or the scrub bar.</summary>
     internal bool IsOnMediaControls(object source)
-        => IsOnPlayerBar(source) || IsOnScrubBar(source);
+        => IsOnItemBar(source) || IsOnScrubBar(source);
 
     internal void LeaveFocus() => ExitFocusMode();
 

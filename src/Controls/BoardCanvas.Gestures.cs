@@ -527,7 +527,7 @@ public partial class BoardCanvas
 
     private void BoardCanvas_PreviewMouseMove(object sender, MouseEventArgs e)
     {
-        if (IsOnPlayerBar(e.OriginalSource) || IsOnScrubBar(e.OriginalSource))
+        if (IsOnItemBar(e.OriginalSource) || IsOnScrubBar(e.OriginalSource))
         {
             // The bars handle their own pointer input.
             return;
@@ -631,7 +631,7 @@ public partial class BoardCanvas
         }
     }
 
-    private bool IsOnPlayerBar(object source) => PlayerBar?.Visibility == Visibility.Visible
+    private bool IsOnItemBar(object source) => PlayerBar?.Visibility == Visibility.Visible
         && IsWithin(source as DependencyObject, PlayerBar)
         || GroupBar?.Visibility == Visibility.Visible
         && IsWithin(source as DependencyObject, GroupBar)

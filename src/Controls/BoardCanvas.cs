@@ -207,9 +207,9 @@ public partial class BoardCanvas : UserControl
         // Recent documents on Home handle their own clicks.
         if (IsWithin(e.OriginalSource as DependencyObject, HomeRecent)) return;
 
-        // Player and scrub bars handle their own presses: nothing beneath
-        // is deselected or dragged.
-        if (IsOnPlayerBar(e.OriginalSource) || IsOnScrubBar(e.OriginalSource)) return;
+        // Item bars (player, group colours, PDF) and the scrub bar handle their own presses:
+        // nothing beneath is deselected or dragged.
+        if (IsOnItemBar(e.OriginalSource) || IsOnScrubBar(e.OriginalSource)) return;
 
         // The group box's own handles: a press on a handle belongs to the
         // resize, not to marquee selection.
