@@ -425,7 +425,7 @@ public partial class BoardCanvas : UserControl
     private void StartZoomScrub(Point screenPoint)
     {
         // A wheel animation would otherwise keep retargeting the zoom underneath the drag.
-        StopWheelAnimations();
+        StopViewAnimations();
 
         _isZoomScrubbing = true;
         _zoomScrubStart = screenPoint;

@@ -411,7 +411,7 @@ public partial class BoardCanvas : UserControl
         Mouse.OverrideCursor = Cursors.Wait;
         // A running wheel animation would otherwise keep moving the
         // transform the export sets by hand.
-        StopWheelAnimations();
+        StopViewAnimations();
         var window = Window.GetWindow(this);
         var windowWasEnabled = window?.IsEnabled ?? true;
         // The window is disabled while the export drives the dispatcher by hand, so input cannot

@@ -345,7 +345,7 @@ public partial class BoardCanvas
 
     // Animations drive OffsetX/OffsetY/Zoom; clearing one must freeze on the
     // value at that moment and restore shared ownership of those properties.
-    private void StopWheelAnimations()
+    private void StopViewAnimations()
     {
         // Values are read before the animations are removed, because clearing an animation puts
         // back the property's base value.
@@ -363,7 +363,7 @@ public partial class BoardCanvas
 
     private void StartPan(Point screenPoint)
     {
-        StopWheelAnimations();
+        StopViewAnimations();
         _isPanning = true;
         _spacePanned = true;
         _panStartMouse = screenPoint;
@@ -385,7 +385,7 @@ public partial class BoardCanvas
             return;
         }
 
-        StopWheelAnimations();
+        StopViewAnimations();
         _isStylusPanning = true;
         // Capture the stylus so the matching move and up events keep reaching
         // this canvas.

@@ -151,7 +151,7 @@ public partial class BoardCanvas : UserControl
             double worldAtMouseY = (mousePos.Y - OffsetY) / Zoom;
             // Running offset or zoom animations would otherwise keep overriding the values set
             // directly below.
-            StopWheelAnimations();
+            StopViewAnimations();
             Zoom = newZoom;
             OffsetX = mousePos.X - (worldAtMouseX * newZoom);
             OffsetY = mousePos.Y - (worldAtMouseY * newZoom);
