@@ -441,12 +441,12 @@ public partial class BoardCanvas : UserControl
                 escapeApp.ActiveBoard?.ClearSelection();
         }
 
-        if (e.Key == Key.C && Keyboard.Modifiers == ModifierKeys.None && App?.ActiveBoard is { } delBoard)
+        if (e.Key == Key.C && Keyboard.Modifiers == ModifierKeys.None && App?.ActiveBoard is { } board)
         {
             // Crop takes precedence; C toggles group colours only when the crop does not begin.
             if (!e.IsRepeat && BeginCrop()) { e.Handled = true; return; }
             // First C on a group opens its colours bar; a second closes it.
-            var items = delBoard.Items.Where(i => i.IsSelected).ToList();
+            var items = board.Items.Where(i => i.IsSelected).ToList();
             if (items is [{ Type: BoardItemType.Group }])
             {
                 _groupColoursVisible = !_groupColoursVisible;

@@ -307,8 +307,8 @@ public partial class BoardCanvas : UserControl
         // world point where the menu opened. A paste reads its media before it holds the cards, so
         // it is awaited; copied cards come back a step off their originals and leave none pending.
         Point world = _contextMenuWorldPoint;
-        if (command is CommunityToolkit.Mvvm.Input.IAsyncRelayCommand reading)
-            await reading.ExecuteAsync(null);
+        if (command is CommunityToolkit.Mvvm.Input.IAsyncRelayCommand asyncCommand)
+            await asyncCommand.ExecuteAsync(null);
         else
             command.Execute(null);
         app.PlacePendingAt(world);
@@ -566,7 +566,7 @@ public partial class BoardCanvas : UserControl
 
             // A browser's link carries the image itself, because the image is what
             // was actually being dragged. The link text on its own means a round trip.
-            (byte[] Bytes, string Name)? flavour = ClipboardImageService.GetImageFromDrag(e.Data);
+            (byte[] Bytes, string Name)? draggedImage = ClipboardImageService.GetImageFromDrag(e.Data);
             // Logging the offered formats is wrapped so that a failing GetFormats cannot stop the
             // import.
             try
@@ -578,7 +578,7 @@ public partial class BoardCanvas : UserControl
             }
             // The link came from DroppedUrl, so new Uri throws if the chosen text is not a valid
             // absolute URI.
-            await app.ImportDroppedLink(new Uri(link), linkWorld, flavour?.Bytes, flavour?.Name);
+            await app.ImportDroppedLink(new Uri(link), linkWorld, draggedImage?.Bytes, draggedImage?.Name);
             return;
         }
 

@@ -496,12 +496,12 @@ public partial class BoardCanvas
     {
         // The hold cursor is cleared only when no pan or transform owns Mouse.OverrideCursor at
         // that moment.
-        var holdTripped = !_isPanning && _keyboardTransform == KeyboardTransform.None;
+        var cursorIsFree = !_isPanning && _keyboardTransform == KeyboardTransform.None;
         if (_isSpaceDown || _isZoomToolHeld)
         {
             _isSpaceDown = false;
             _isZoomToolHeld = false;
-            if (holdTripped)
+            if (cursorIsFree)
             {
                 Mouse.OverrideCursor = null;
             }
