@@ -33,7 +33,7 @@ public partial class BoardCanvas
     private bool _connectionCursor;
     private bool _wireFlushPending;
 
-    private static readonly IReadOnlySet<ConnectionSide> Empty =
+    private static readonly IReadOnlySet<ConnectionSide> NoPortSides =
         new HashSet<ConnectionSide>();
     private string? _fadedPort;
     private double _lastWireZoom = -1;
@@ -242,7 +242,7 @@ public partial class BoardCanvas
             // Cards with no recorded sides get the shared empty set, clearing any ports left from
             // before.
             IReadOnlySet<ConnectionSide> set = sides.TryGetValue(item.Id, out HashSet<ConnectionSide>? mine)
-                    ? mine : Empty;
+                    ? mine : NoPortSides;
             item.PortSides = set;
         }
 
