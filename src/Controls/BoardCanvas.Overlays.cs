@@ -45,14 +45,14 @@ public partial class BoardCanvas : UserControl
             Math.Max(1, Math.Max(maxX, view.Right) - Math.Min(minX, view.X)),
             Math.Max(1, Math.Max(maxY, view.Bottom) - Math.Min(minY, view.Y)));
 
-        var inner = MinimapOverlay.Width - 16; // 8px of frame on each side
-        var innerHeight = MinimapOverlay.Height - 16;
+        var inner = MinimapOverlay.Width - 2 * MinimapPadding; // 8px of frame on each side
+        var innerHeight = MinimapOverlay.Height - 2 * MinimapPadding;
         // One scale for both axes keeps the map's proportions, and the spare space on the other
         // axis is split to centre it. Example: a 200x120 overlay gives a 184x104 inner area; a
         // 2000x500 world fits 184/2000 = 0.092, so the map is 46px tall and sits 29px down.
         var scale = Math.Min(inner / bounds.Width, innerHeight / bounds.Height);
-        var originX = 8 + (inner - bounds.Width * scale) / 2;
-        var originY = 8 + (innerHeight - bounds.Height * scale) / 2;
+        var originX = MinimapPadding + (inner - bounds.Width * scale) / 2;
+        var originY = MinimapPadding + (innerHeight - bounds.Height * scale) / 2;
         Point ToMinimap(double worldX, double worldY) => new(originX + (worldX - bounds.X) * scale,
                                                              originY + (worldY - bounds.Y) * scale);
 
@@ -63,8 +63,8 @@ public partial class BoardCanvas : UserControl
             var start = ToMinimap(item.X, item.Y);
             var block = new Rectangle
             {
-                Width = Math.Max(3, item.Width * scale),
-                Height = Math.Max(3, item.Height * scale),
+                Width = Math.Max(MinimapDotSize, item.Width * scale),
+                Height = Math.Max(MinimapDotSize, item.Height * scale),
                 RadiusX = 1, RadiusY = 1,
                 Fill = item.IsSelected ? (Brush)FindResource("AccentBrush") : (Brush)FindResource("TextMutedBrush"),
                 Opacity = item.IsSelected ? 1 : 0.65,

@@ -359,7 +359,7 @@ public partial class BoardCanvas : UserControl
 
         // Hit-testing runs in world coordinates: inflation = 6 screen-pixels
         // of grab slop at the current zoom.
-        double inflation = 6.0 / Math.Max(Zoom, 1e-4);
+        double inflation = HitTolerance / Math.Max(Zoom, 1e-4);
         BoardItemViewModel? best = null;
         foreach (var item in board.Items)
         {
