@@ -472,12 +472,12 @@ public partial class BoardCanvas : UserControl
         GroupBBoxRect.Width = box.Width;
         GroupBBoxRect.Height = box.Height;
         GroupBBoxRect.StrokeThickness = 1.4 / zoom;
-        var radius = (App?.RoundedCorners ?? true) ? 6.0 / zoom : 0;
+        var radius = (App?.RoundedCorners ?? true) ? SelectionBoxRadius / zoom : 0;
         GroupBBoxRect.RadiusX = radius;
         GroupBBoxRect.RadiusY = radius;
         // Same corner marks as the single-item box, but heavier: this frame is the group's.
-        GroupBBoxMarks.Data = CornerMarks.Build(box, radius, arm: 6.0 / zoom);
-        GroupBBoxMarks.StrokeThickness = 2.0 / zoom;
+        GroupBBoxMarks.Data = CornerMarks.Build(box, radius, arm: CornerMarks.Arm / zoom);
+        GroupBBoxMarks.StrokeThickness = CornerMarks.Thickness / zoom;
         // The handles sit on the corner marks' arcs.
         var cornerInset = CornerMarks.MiddleInset(box, radius);
         PlaceGroupHandle(GroupHandleNw, box.Left + cornerInset, box.Top + cornerInset);
