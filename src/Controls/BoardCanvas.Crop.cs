@@ -396,7 +396,7 @@ public partial class BoardCanvas
         // A drag under six screen pixels on either side counts as a click; multiplying by Zoom
         // measures the world-space size on screen, so at zoom 2 a 2.5-unit drag is 5 pixels and is
         // a click.
-        bool clicked = drag.Width * Zoom < 6 || drag.Height * Zoom < 6;
+        bool clicked = drag.Width * Zoom < MinimumCropDrag || drag.Height * Zoom < MinimumCropDrag;
         // The 0.999 factor lets a drag that reaches the picture's edges count as the whole picture
         // even when the clamped size falls a hair short of it.
         bool wholePicture = drag.Width >= _cropPicture.Width * 0.999
