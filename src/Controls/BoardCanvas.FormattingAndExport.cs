@@ -361,13 +361,13 @@ public partial class BoardCanvas : UserControl
     {
         // An empty or negative area gets the largest scale; this also keeps the division below
         // from running on zero.
-        if (area.Width <= 0 || area.Height <= 0) return 3;
+        if (area.Width <= 0 || area.Height <= 0) return ExportScale;
         // Example: a 4000 x 3000 area gives a scale of sqrt(ExportMostPixels / 12,000,000); the
         // smallest of this, the longest-side limit and 3 is used, so small boards are drawn at up
         // to 3x and large ones are scaled down.
         var byPixels = Math.Sqrt(ExportMostPixels / (area.Width * area.Height));
         var byLongestSide = ExportLongestSide / Math.Max(area.Width, area.Height);
-        return Math.Min(3, Math.Min(byPixels, byLongestSide));
+        return Math.Min(ExportScale, Math.Min(byPixels, byLongestSide));
     }
 
     // The board's selection scopes every export, together with whatever the
