@@ -33,7 +33,7 @@ public partial class BoardCanvas : UserControl
             GroupBar.Visibility = Visibility.Collapsed;
             return;
         }
-        double width = 322, height = 44;
+        double width = GroupColourBar.PillWidth, height = GroupColourBar.PillHeight;
         GroupBar.Width = width;
         GroupBar.Height = height;
         // Centres the bar under the group in screen space: world X times Zoom plus OffsetX,
@@ -44,7 +44,7 @@ public partial class BoardCanvas : UserControl
         GroupBarPosition.X = Math.Clamp(left, 8, Math.Max(8, ActualWidth - width - 8));
         // Placed 20 px below the group's bottom edge, clamped inside the same 8 px margins so it
         // stays on screen when the group reaches the bottom.
-        GroupBarPosition.Y = Math.Clamp((target.Y + target.Height) * Zoom + OffsetY + 20,
+        GroupBarPosition.Y = Math.Clamp((target.Y + target.Height) * Zoom + OffsetY + GroupColourBar.GapBelowCard,
             8, Math.Max(8, ActualHeight - height - 8));
         GroupBar.Visibility = Visibility.Visible;
     }
@@ -79,7 +79,7 @@ public partial class BoardCanvas : UserControl
             PdfBar.Visibility = Visibility.Collapsed;
             return;
         }
-        const double width = 152, height = 42;
+        const double width = PdfPageBar.PillWidth, height = PdfPageBar.PillHeight;
         PdfBar.Width = width;
         PdfBar.Height = height;
         var left = target.X * Zoom + OffsetX;
@@ -118,7 +118,7 @@ public partial class BoardCanvas : UserControl
         }
         // Width is capped at 92; height is ExportMargin but never more than the item height minus
         // 12.
-        double barWidth = Math.Min(92, room);
+        double barWidth = Math.Min(MediaPlayerBar.PillWidth, room);
         double barHeight = Math.Min(ExportMargin, height - 12);
         PlayerBar.Width = barWidth;
         PlayerBar.Height = barHeight;
