@@ -87,10 +87,10 @@ public partial class BoardCanvas : UserControl
         var selectionWidth = target.Width * Zoom;
         var selectionHeight = target.Height * Zoom;
         var x = left + (selectionWidth - width) / 2;
-        var below = top + selectionHeight + SelectionBoxClearance;
+        var below = top + selectionHeight + PdfPageBar.Gap;
         // Falls back to above the selection when the bar plus an 8 px margin would pass the bottom
         // of the canvas.
-        var y = below + height <= ActualHeight - 8 ? below : top - height - SelectionBoxClearance;
+        var y = below + height <= ActualHeight - 8 ? below : top - height - PdfPageBar.Gap;
         PdfBarPosition.X = Math.Clamp(x, 8, Math.Max(8, ActualWidth - width - 8));
         // The vertical clamp still applies after choosing above or below, so a selection taller
         // than the view pins the bar inside the 8 px margins.
@@ -116,10 +116,10 @@ public partial class BoardCanvas : UserControl
             PlayerBar.Visibility = Visibility.Collapsed;
             return;
         }
-        // Width is capped at 92; height is ExportMargin but never more than the item height minus
+        // Width is capped at 92; height is the pill's 48 but never more than the item height minus
         // 12.
         double barWidth = Math.Min(MediaPlayerBar.PillWidth, room);
-        double barHeight = Math.Min(ExportMargin, height - 12);
+        double barHeight = Math.Min(MediaPlayerBar.PillHeight, height - 12);
         PlayerBar.Width = barWidth;
         PlayerBar.Height = barHeight;
         double centred = left + (width - barWidth) / 2;
