@@ -202,12 +202,12 @@ public partial class BoardCanvas : UserControl
     {
         double left = target.X * Zoom + OffsetX, top = target.Y * Zoom + OffsetY;
         double width = target.Width * Zoom, height = target.Height * Zoom;
-        // Hidden when the item leaves less than 160 px beside a grid tile or is under 32 px tall,
-        // matching the 160 minimum width below.
-        if (width - GridTile < 160 || height < 32) { ScrubBar.Hide(); return; }
-        // Takes 60% of the item width, at least 160 and at most 420 or the width less one grid
-        // tile; the check above guarantees min does not exceed max.
-        double barWidth = Math.Clamp(width * 0.6, 160, Math.Min(420, width - GridTile));
+        // Hidden when the item leaves less than 160 px after 24 px of margin (12 each side, as the
+        // bar is centred) or is under 32 px tall, matching the 160 minimum width below.
+        if (width - 24 < 160 || height < 32) { ScrubBar.Hide(); return; }
+        // Takes 60% of the item width, at least 160 and at most 420 or the width less the 24 px of
+        // margin; the check above guarantees min does not exceed max.
+        double barWidth = Math.Clamp(width * 0.6, 160, Math.Min(420, width - 24));
         ScrubBar.Width = barWidth;
         ScrubBar.Height = 28;
         ScrubBarPosition.X = left + (width - barWidth) / 2;
@@ -531,8 +531,8 @@ public partial class BoardCanvas : UserControl
         double maxX = items.Max(i => i.X + i.Width), maxY = items.Max(i => i.Y + i.Height);
         // Bounds are at least 1 world unit wide so a zero-size item does not divide by zero.
         double w = Math.Max(1, maxX - minX), h = Math.Max(1, maxY - minY);
-        // A single item gets grid-tile sides and export-margin top and bottom; several items an even margin.
-        double left = GridTile, right = GridTile, top = ExportMargin, bottom = top;
+        // A single item gets 24 px sides and 48 px top and bottom; several items an even margin.
+        double left = 24, right = 24, top = 48, bottom = top;
         if (items.Count > 1) left = top = right = bottom = 90;
         double clearW = ActualWidth - left - right, clearH = ActualHeight - top - bottom;
         // When the fixed margins would leave less than half the view, 25% margins are used on
