@@ -801,15 +801,15 @@ public partial class BoardCanvas
             return;
         _focusWheel -= notches * 120;
 
-        // Levels count in steps of the base zoom divided by SelectionBoxClearance; the current
-        // zoom is rounded to the nearest level before the notches are added.
-        double level = Math.Round(Zoom / _focusBaseZoom * SelectionBoxClearance) + notches;
+        // Levels count in steps of a tenth of the base zoom; the current zoom is rounded to the
+        // nearest level before the notches are added.
+        double level = Math.Round(Zoom / _focusBaseZoom * 10) + notches;
         // The lowest level keeps the items' shorter side at 32 screen pixels or more, and never
         // under one step.
         double minLevel = Math.Max(1, Math.Ceiling(32 / Math.Max(1e-6, Math.Min(rect.Width, rect.Height))
-            * Zoom / _focusBaseZoom * SelectionBoxClearance));
+            * Zoom / _focusBaseZoom * 10));
         level = Math.Max(level, minLevel);
-        double zoom = Math.Clamp(_focusBaseZoom * level / SelectionBoxClearance, MinZoom, MaxZoom);
+        double zoom = Math.Clamp(_focusBaseZoom * level / 10, MinZoom, MaxZoom);
         // At a zoom limit the clamped zoom equals the current one, so nothing is redrawn.
         if (Math.Abs(zoom - Zoom) < 1e-9)
             return;
