@@ -209,9 +209,10 @@ public partial class BoardCanvas
             var frame = Frame(targetItem);
             double inset = 4 / Zoom;
             frame.Inflate(inset, inset);
-            // Groups keep square corners even when rounded corners are on.
+            // Groups keep square corners even when rounded corners are on; other cards get a 10 px
+            // corner radius on screen.
             double smooth = (App?.RoundedCorners ?? false) && targetItem.Type != BoardItemType.Group
-                ? SelectionBoxClearance / Zoom : 0;
+                ? 10 / Zoom : 0;
             context.DrawRoundedRectangle(null, WirePen(WireAccentSoft, 1.5 / Zoom), frame, smooth, smooth);
         }
     }
