@@ -234,8 +234,8 @@ public partial class BoardCanvas : UserControl
             return;
         }
         var screenTile = GridTile * Zoom;
-        // Example: with a 40-unit tile, the grid hides below 20% zoom (8px) and above 800% zoom
-        // (320px).
+        // Example: with the 24-unit tile, the grid hides below about 33% zoom (8px) and above about
+        // 1333% zoom (320px).
         if (screenTile is < 8 or > 320)
         {
             GridRect.Fill = null; // Too small to see, or so large it just reads as a wallpaper.
