@@ -241,9 +241,8 @@ public partial class BoardCanvas
         {
             // Cards with no recorded sides get the shared empty set, clearing any ports left from
             // before.
-            IReadOnlySet<ConnectionSide> set = sides.TryGetValue(item.Id, out HashSet<ConnectionSide>? mine)
+            item.PortSides = sides.TryGetValue(item.Id, out HashSet<ConnectionSide>? mine)
                     ? mine : NoPortSides;
-            item.PortSides = set;
         }
 
         void At(string id, ConnectionSide side) => sides.GetOrNew(id).Add(side);
