@@ -51,12 +51,12 @@ public sealed class GlassSurface : Grid
     {
         // The glow lies under everything; the frosted copy, rounded and then blurred, is what the
         // shader is handed as its input, beside the sharp copy and the strip around it.
-        _wide.Visual = _glow;
-        Background = _wide;
+        _glowBrush.Visual = _glow;
+        Background = _glowBrush;
         _picture.Background = _frosted;
         Children.Add(new Border { Child = _picture, Effect = _blur });
         _effect.Sharp = _sharp;
-        _effect.Wide = _around;
+        _effect.Wide = _wideStrip;
         Effect = _effect;
         Loaded += OnLoaded;
         Unloaded += OnUnloaded;
@@ -100,7 +100,7 @@ public sealed class GlassSurface : Grid
             _behind = value;
             _frosted.Visual = value;
             _sharp.Visual = value;
-            _around.Visual = value;
+            _wideStrip.Visual = value;
             // Placed straight away, since the new visual may sit somewhere else.
             Follow();
         }
@@ -282,12 +282,12 @@ public sealed class GlassSurface : Grid
         // Inflated rather than positioned at a fixed offset, so the strip samples further round.
         Rect wide = viewbox;
         wide.Inflate(WideReach, WideReach);
-        _around.Viewbox = wide;
+        _wideStrip.Viewbox = wide;
 
         // The glow is a fixed fraction of the surface, so it changes when the surface does.
         _glow.Width = Math.Max(8, ActualWidth / 4);
         _glow.Height = Math.Max(8, ActualHeight / 4);
-        _wide.Viewbox = new Rect(0, 0, _glow.Width, _glow.Height);
+        _glowBrush.Viewbox = new Rect(0, 0, _glow.Width, _glow.Height);
 
         // Inflated last, since viewbox is already stored in _placed and _sharp.
         viewbox.Inflate(BlurReach, BlurReach);
@@ -376,7 +376,7 @@ public sealed class GlassSurface : Grid
     };
 
     /// <summary>A wider copy of the surface around the glass.</summary>
-    private readonly VisualBrush _around = new()
+    private readonly VisualBrush _wideStrip = new()
     {
         Stretch = Stretch.Fill,
         ViewboxUnits = BrushMappingMode.Absolute,
@@ -416,7 +416,7 @@ public sealed class GlassSurface : Grid
 
     /// <summary>The glow, sliced to its own size through its viewbox.</summary>
     /// <remarks>Changed on every <see cref="Follow"/>, never recreated.</remarks>
-    private readonly VisualBrush _wide = new()
+    private readonly VisualBrush _glowBrush = new()
     {
         Stretch = Stretch.Fill,
         ViewboxUnits = BrushMappingMode.Absolute,
