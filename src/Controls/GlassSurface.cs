@@ -150,9 +150,9 @@ public sealed class GlassSurface : Grid
         else
         {
             // A fallback that was silently never shown is named once, in the log.
-            if (!_said && GlassLook.Active)
+            if (!_loggedNoGlass && GlassLook.Active)
             {
-                _said = true;
+                _loggedNoGlass = true;
                 string what = layer is null ? "none" : "set";
                 string targetName = menu?.PlacementTarget is null ? "none" : menu.PlacementTarget.GetType().Name;
                 string window = owner is null ? "none" : owner.GetType().Name;
@@ -310,7 +310,7 @@ public sealed class GlassSurface : Grid
         {
             // Reset on every load, so a reopened menu settles again and may log again.
             _frames = 0;
-            _said = false;
+            _loggedNoGlass = false;
             CompositionTarget.Rendering += OnFrame;
         }
 
@@ -451,7 +451,7 @@ public sealed class GlassSurface : Grid
     private int _frames;
 
     /// <summary>Whether a menu without glass has been logged already.</summary>
-    private bool _said;
+    private bool _loggedNoGlass;
 
     #endregion
 }
