@@ -348,7 +348,7 @@ public sealed class GlassSurface : Grid
             DecideOverWindow();
 
             // Repainted each frame while settling, since nothing tells the copy that its backdrop changed.
-            ((UIElement)_picture).InvalidateVisual();
+            _picture.InvalidateVisual();
         }
 
         // Still following each frame after that.
