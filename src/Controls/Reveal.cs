@@ -43,12 +43,12 @@ public sealed class Reveal : Decorator
         "Share", typeof(double), typeof(Reveal),
         new FrameworkPropertyMetadata(0d, FrameworkPropertyMetadataOptions.AffectsMeasure));
 
-    private static readonly TimeSpan Room = TimeSpan.FromMilliseconds(460); // the furnishing of the room: enough to be read
+    private static readonly TimeSpan OpenDuration = TimeSpan.FromMilliseconds(460); // the width opening: enough to be read
     private static readonly TimeSpan FadeIn = TimeSpan.FromMilliseconds(300);
-    private static readonly TimeSpan FadeInAfter = TimeSpan.FromMilliseconds(170); // arrives as the room settles, not all at once
+    private static readonly TimeSpan FadeInAfter = TimeSpan.FromMilliseconds(170); // arrives as the width settles, not all at once
     private static readonly TimeSpan FadeOut = TimeSpan.FromMilliseconds(180);
-    private static readonly TimeSpan CloseAfter = TimeSpan.FromMilliseconds(120); // the legend leaves first, then the room folds
-    private static readonly TimeSpan Close = TimeSpan.FromMilliseconds(380);
+    private static readonly TimeSpan CloseAfter = TimeSpan.FromMilliseconds(120); // the child fades out first, then the width folds
+    private static readonly TimeSpan CloseDuration = TimeSpan.FromMilliseconds(380);
 
     public Reveal()
     {
@@ -100,7 +100,7 @@ public sealed class Reveal : Decorator
         Child.Opacity = glass;
 
         var ease = new CubicEase { EasingMode = EasingMode.EaseInOut };
-        var room = new DoubleAnimation(opening ? 1 : 0, opening ? Room : Close) { EasingFunction = ease };
+        var room = new DoubleAnimation(opening ? 1 : 0, opening ? OpenDuration : CloseDuration) { EasingFunction = ease };
         var legend = new DoubleAnimation(opening ? 1 : 0, opening ? FadeIn : FadeOut) { EasingFunction = ease };
         // Opening grows the width first and fades in 170 ms later. Closing fades out first and
         // starts folding 120 ms later.
