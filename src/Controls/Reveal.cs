@@ -92,29 +92,29 @@ public sealed class Reveal : Decorator
         }
 
         // Interrupt a turn already running by taking its value, not by staying there.
-        var width = (double)GetValue(ShareProperty);
-        var glass = Child.Opacity;
+        var share = (double)GetValue(ShareProperty);
+        var opacity = Child.Opacity;
         BeginAnimation(ShareProperty, null);
-        SetValue(ShareProperty, width);
+        SetValue(ShareProperty, share);
         Child.BeginAnimation(OpacityProperty, null);
-        Child.Opacity = glass;
+        Child.Opacity = opacity;
 
         var ease = new CubicEase { EasingMode = EasingMode.EaseInOut };
-        var room = new DoubleAnimation(opening ? 1 : 0, opening ? OpenDuration : CloseDuration) { EasingFunction = ease };
-        var legend = new DoubleAnimation(opening ? 1 : 0, opening ? FadeIn : FadeOut) { EasingFunction = ease };
+        var shareAnimation = new DoubleAnimation(opening ? 1 : 0, opening ? OpenDuration : CloseDuration) { EasingFunction = ease };
+        var fade = new DoubleAnimation(opening ? 1 : 0, opening ? FadeIn : FadeOut) { EasingFunction = ease };
         // Opening grows the width first and fades in 170 ms later. Closing fades out first and
         // starts folding 120 ms later.
-        if (opening) legend.BeginTime = FadeInAfter;
+        if (opening) fade.BeginTime = FadeInAfter;
         else
         {
-            room.BeginTime = CloseAfter;
+            shareAnimation.BeginTime = CloseAfter;
             // The child is collapsed only if the panel is still closed when the fold ends, so a
             // reopen during the fold keeps it visible.
-            room.Completed += (_, _) => { if (!IsOpen && Child is not null) Child.Visibility = Visibility.Collapsed; };
+            shareAnimation.Completed += (_, _) => { if (!IsOpen && Child is not null) Child.Visibility = Visibility.Collapsed; };
         }
 
-        BeginAnimation(ShareProperty, room);
-        Child.BeginAnimation(OpacityProperty, legend);
+        BeginAnimation(ShareProperty, shareAnimation);
+        Child.BeginAnimation(OpacityProperty, fade);
     }
 
     // The width is the whole layout change, so the animation reads as objects being pushed aside. The child is shown at
