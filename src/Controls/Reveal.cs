@@ -13,7 +13,7 @@ namespace Corkboard.Controls;
 public sealed class Reveal : Decorator
 {
     public static readonly DependencyProperty IsOpenProperty = DependencyProperty.Register(
-        nameof(IsOpen), typeof(bool), typeof(Reveal), new PropertyMetadata(false, (d, _) => ((Reveal)d).Turn()));
+        nameof(IsOpen), typeof(bool), typeof(Reveal), new PropertyMetadata(false, (d, _) => ((Reveal)d).AnimateToState()));
 
     public bool IsOpen
     {
@@ -22,7 +22,7 @@ public sealed class Reveal : Decorator
     }
 
     /// <summary>
-    /// When false the turn is skipped - the box settles at once. For content that is itself on a clock, whose own
+    /// When false the animation is skipped - the box settles at once. For content that is itself on a clock, whose own
     /// animation would fight this resizing for the same frames.
     /// </summary>
     public static readonly DependencyProperty AnimatedProperty = DependencyProperty.Register(
@@ -60,7 +60,7 @@ public sealed class Reveal : Decorator
     }
 
     /// <summary>
-    /// Stop any turn and hold the state the flags say.
+    /// Stop any animation and hold the state the flags say.
     /// </summary>
     private void Settle()
     {
@@ -71,13 +71,13 @@ public sealed class Reveal : Decorator
         if (Child is null) return;
         Child.BeginAnimation(OpacityProperty, null);
         Child.Opacity = 1;
-        // Opacity goes back to 1 so that a later Turn fades from a known value.
+        // Opacity goes back to 1 so that a later AnimateToState fades from a known value.
         Child.Visibility = IsOpen ? Visibility.Visible : Visibility.Collapsed; // closed stays out of focus and hit-testing
     }
 
-    private void Turn()
+    private void AnimateToState()
     {
-        // If the panel is not yet loaded, Turn falls back to Settle; Loaded then settles again, so
+        // If the panel is not yet loaded, AnimateToState falls back to Settle; Loaded then settles again, so
         // nothing animates from the default of 0.
         if (Child is null || !IsLoaded || !Animated) { Settle(); return; }
 
@@ -91,7 +91,7 @@ public sealed class Reveal : Decorator
             Child.Visibility = Visibility.Visible;
         }
 
-        // Interrupt a turn already running by taking its value, not by staying there.
+        // Interrupt an animation already running by taking its value, not by staying there.
         var share = (double)GetValue(ShareProperty);
         var opacity = Child.Opacity;
         BeginAnimation(ShareProperty, null);
