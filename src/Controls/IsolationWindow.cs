@@ -42,7 +42,7 @@ internal sealed class IsolationWindow : Window
 
         PreviewMouseLeftButtonDown += Pressed;
         PreviewMouseWheel += Wheel;
-        PreviewKeyDown += Key;
+        PreviewKeyDown += NudgeWithArrows;
         KeyDown += (_, e) =>
         {
             // Runs only for keys that nothing else handled, including the arrow-key nudge in the
@@ -317,7 +317,7 @@ internal sealed class IsolationWindow : Window
         Opacity = Math.Clamp(Opacity + Math.Sign(e.Delta) * 0.1, 0.2, 1.0);
     }
 
-    private void Key(object sender, KeyEventArgs e)
+    private void NudgeWithArrows(object sender, KeyEventArgs e)
     {
         // Arrow keys are left to a focused TextBox, and any modifier other than Shift alone
         // cancels the nudge.
@@ -328,10 +328,10 @@ internal sealed class IsolationWindow : Window
         int step = Keyboard.Modifiers == ModifierKeys.Shift ? 10 : 1;
         Vector? d = e.Key switch
         {
-            System.Windows.Input.Key.Left => new Vector(-step, 0),
-            System.Windows.Input.Key.Right => new Vector(step, 0),
-            System.Windows.Input.Key.Up => new Vector(0, -step),
-            System.Windows.Input.Key.Down => new Vector(0, step),
+            Key.Left => new Vector(-step, 0),
+            Key.Right => new Vector(step, 0),
+            Key.Up => new Vector(0, -step),
+            Key.Down => new Vector(0, step),
             _ => null,
         };
         if (d is null) return;
