@@ -326,7 +326,7 @@ internal sealed class IsolationWindow : Window
         if (mods != ModifierKeys.None && mods != ModifierKeys.Shift) return;
         // Shift nudges 10 units and a bare arrow nudges 1.
         int step = Keyboard.Modifiers == ModifierKeys.Shift ? 10 : 1;
-        Vector? d = e.Key switch
+        Vector? nudge = e.Key switch
         {
             Key.Left => new Vector(-step, 0),
             Key.Right => new Vector(step, 0),
@@ -334,13 +334,13 @@ internal sealed class IsolationWindow : Window
             Key.Down => new Vector(0, step),
             _ => null,
         };
-        if (d is null) return;
+        if (nudge is null) return;
         e.Handled = true;
         // The step is in device-independent units and is scaled to pixels. At 150% DPI, Shift plus
         // Right moves the window 15 pixels.
         double dpi = VisualTreeHelper.GetDpi(this).DpiScaleX;
         GetWindowRect(Handle, out RECT r);
-        SetWindowPos(Handle, IntPtr.Zero, r.Left + (int)Math.Round(d.Value.X * dpi), r.Top + (int)Math.Round(d.Value.Y * dpi),
+        SetWindowPos(Handle, IntPtr.Zero, r.Left + (int)Math.Round(nudge.Value.X * dpi), r.Top + (int)Math.Round(nudge.Value.Y * dpi),
 0, 0, SWP_NOSIZE | SWP_NOZORDER | SWP_NOACTIVATE);
         MoveEnded?.Invoke();
     }
