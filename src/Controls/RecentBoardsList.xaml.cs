@@ -129,29 +129,29 @@ public partial class RecentBoardsList : UserControl
     public bool HandleKey(Key key)
     {
         if (Count == 0) return false;
-        var grid = Rows.SelectedIndex;
+        var current = Rows.SelectedIndex;
         var columns = System.Math.Max(1, Columns);
         switch (key)
         {
             // Right and Left wrap around the whole list, so the last cell steps to the first, and
             // nothing selected starts at the first or the last.
-            case Key.Right: Mark(grid < 0 ? 0 : (grid + 1) % Count); return true;
-            case Key.Left: Mark(grid <= 0 ? Count - 1 : grid - 1); return true;
+            case Key.Right: Mark(current < 0 ? 0 : (current + 1) % Count); return true;
+            case Key.Left: Mark(current <= 0 ? Count - 1 : current - 1); return true;
             // Down and Up move one row, and they stay put when the move would leave the grid. From
             // cell 5 of 10 with 4 columns, Down goes to 9 and Up goes to 1.
-            case Key.Down: Mark(grid < 0 ? 0 : grid + columns < Count ? grid + columns : grid); return true;
-            case Key.Up: Mark(grid < 0 ? 0 : grid - columns >= 0 ? grid - columns : grid); return true;
+            case Key.Down: Mark(current < 0 ? 0 : current + columns < Count ? current + columns : current); return true;
+            case Key.Up: Mark(current < 0 ? 0 : current - columns >= 0 ? current - columns : current); return true;
             case Key.Enter:
                 if (Rows.SelectedItem is RecentBoard selected) Choose(selected);
                 return true;
             default:
                 // D1 and NumPad1 both map to index 0, so only the first nine boards get a digit;
                 // other keys give -1 and are reported as unused.
-                var good = key >= Key.D1 && key <= Key.D9 ? key - Key.D1
+                var digitIndex = key >= Key.D1 && key <= Key.D9 ? key - Key.D1
                     : key >= Key.NumPad1 && key <= Key.NumPad9 ? key - Key.NumPad1
                     : -1;
-                if (good < 0 || good >= Count) return false;
-                Choose((RecentBoard)Rows.Items[good]);
+                if (digitIndex < 0 || digitIndex >= Count) return false;
+                Choose((RecentBoard)Rows.Items[digitIndex]);
                 return true;
         }
     }
