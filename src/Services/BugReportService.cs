@@ -110,30 +110,30 @@ internal static class BugReportService
 
     private static string Describe(string id, string description, BugReportState state)
     {
-        var description_text = new StringBuilder();
+        var report = new StringBuilder();
         // The version here is a fixed string and is not read from the assembly.
-        description_text.AppendLine("Tabletop 1.3.0");
-        description_text.AppendLine($"Report {id}");
-        description_text.AppendLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-        description_text.AppendLine();
-        description_text.AppendLine("DESCRIPTION");
-        description_text.AppendLine(string.IsNullOrWhiteSpace(description) ? "None provided." : description.Trim());
-        description_text.AppendLine();
-        description_text.AppendLine("STATE");
-        description_text.AppendLine($"  board            {state.BoardName}");
-        description_text.AppendLine($"  items            {state.ItemCount} ({state.VisibleCount} on screen)");
-        description_text.AppendLine($"  videos playing   {state.PlayingVideos}");
-        description_text.AppendLine($"  zoom             {state.Zoom:P0}");
-        description_text.AppendLine($"  video profile    {state.VideoProfile}");
+        report.AppendLine("Tabletop 1.3.0");
+        report.AppendLine($"Report {id}");
+        report.AppendLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+        report.AppendLine();
+        report.AppendLine("DESCRIPTION");
+        report.AppendLine(string.IsNullOrWhiteSpace(description) ? "None provided." : description.Trim());
+        report.AppendLine();
+        report.AppendLine("STATE");
+        report.AppendLine($"  board            {state.BoardName}");
+        report.AppendLine($"  items            {state.ItemCount} ({state.VisibleCount} on screen)");
+        report.AppendLine($"  videos playing   {state.PlayingVideos}");
+        report.AppendLine($"  zoom             {state.Zoom:P0}");
+        report.AppendLine($"  video profile    {state.VideoProfile}");
         // WorkingSet is in bytes; two integer divisions give whole megabytes, rounded down.
-        description_text.AppendLine($"  memory           {Environment.WorkingSet / 1024 / 1024} MB");
-        description_text.AppendLine($"  windows          {Environment.OSVersion.VersionString}");
-        description_text.AppendLine($"  processors       {Environment.ProcessorCount}");
-        description_text.AppendLine();
-        description_text.AppendLine("ATTACHMENTS");
-        description_text.AppendLine($"  log.txt          application log, {AppLog.Count} entries");
-        description_text.AppendLine("  screen.png       the window at the time of the report");
-        return description_text.ToString();
+        report.AppendLine($"  memory           {Environment.WorkingSet / 1024 / 1024} MB");
+        report.AppendLine($"  windows          {Environment.OSVersion.VersionString}");
+        report.AppendLine($"  processors       {Environment.ProcessorCount}");
+        report.AppendLine();
+        report.AppendLine("ATTACHMENTS");
+        report.AppendLine($"  log.txt          application log, {AppLog.Count} entries");
+        report.AppendLine("  screen.png       the window at the time of the report");
+        return report.ToString();
     }
 
     // Renders the window as it is on screen.
