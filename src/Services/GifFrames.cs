@@ -85,14 +85,14 @@ internal static class GifFrames
                 var (left, top, disposal, delayHundredths) = Placement(frame);
                 delays[i] = GifTiming.DelayFor(delayHundredths);
 
-                var conv = new FormatConvertedBitmap(frame, PixelFormats.Bgra32, null, 0);
-                var s = conv.PixelWidth * 4;
-                var diff = new byte[s * conv.PixelHeight];
+                var converted = new FormatConvertedBitmap(frame, PixelFormats.Bgra32, null, 0);
+                var stride = converted.PixelWidth * 4;
+                var framePixels = new byte[stride * converted.PixelHeight];
                 // The frame's stride is its own width, not the canvas width; DrawFrame places it
                 // at left and top.
-                conv.CopyPixels(diff, s, 0);
+                converted.CopyPixels(framePixels, stride, 0);
 
-                screen.DrawFrame(diff, s, left, top, conv.PixelWidth, conv.PixelHeight, disposal);
+                screen.DrawFrame(framePixels, stride, left, top, converted.PixelWidth, converted.PixelHeight, disposal);
                 (width, height, frames[i]) = Downscale(screen.Snapshot(), logicalWidth, logicalHeight, maxSide);
             }
             return new GifBlob(width, height, delays, frames);
