@@ -161,8 +161,8 @@ internal static class ConnectionRoute
             return;
         }
 
-        var d1 = Direction(p, c1);
-        var at = Direction(q, c2);
+        var sourceNormal = Direction(p, c1);
+        var targetNormal = Direction(q, c2);
         // Along, Across, Main and Other read this, so it must be set before their first call. The
         // Stub calls come first because they do not use it.
         bool horizontal;
@@ -171,8 +171,8 @@ internal static class ConnectionRoute
         var longest = Math.Min(24.0, (q - p).Length / 3);
         // Face normals are axis-aligned unit vectors, so the dot product is -1, 0 or 1. A
         // zero-size end gives a zero vector and counts as perpendicular.
-        var facing = Vector.Multiply(d1, at) < -0.5;
-        var parallel = Vector.Multiply(d1, at) > 0.5;
+        var facing = Vector.Multiply(sourceNormal, targetNormal) < -0.5;
+        var parallel = Vector.Multiply(sourceNormal, targetNormal) > 0.5;
 
         double Stub(Vector direction, Vector toOtherEnd)
         {
@@ -207,43 +207,43 @@ internal static class ConnectionRoute
         double Main(Point point) => horizontal ? point.X : point.Y;
         double Other(Point point) => horizontal ? point.Y : point.X;
 
-        var dStub = p + d1 * Stub(d1, q - p);
-        var aStub = q + at * Stub(at, p - q);
-        // This is the axis of the first stub. A zero d1 falls to vertical.
-        horizontal = Math.Abs(d1.X) > 0.5;
+        var sourceStub = p + sourceNormal * Stub(sourceNormal, q - p);
+        var targetStub = q + targetNormal * Stub(targetNormal, p - q);
+        // This is the axis of the first stub. A zero sourceNormal falls to vertical.
+        horizontal = Math.Abs(sourceNormal.X) > 0.5;
 
-        var points = new List<Point> { p, dStub };
+        var points = new List<Point> { p, sourceStub };
 
-        // The target lies ahead of the source along d1, so an S-bend fits between the stubs.
-        if (facing && Vector.Multiply(q - p, d1) >= 0)
+        // The target lies ahead of the source along sourceNormal, so an S-bend fits between the stubs.
+        if (facing && Vector.Multiply(q - p, sourceNormal) >= 0)
         {
             // Facing faces with room between them: an S-bend midway between the stubs.
-            var mid = (Main(dStub) + Main(aStub)) / 2;
-            points.Add(Along(dStub, mid));
-            points.Add(Along(aStub, mid));
+            var mid = (Main(sourceStub) + Main(targetStub)) / 2;
+            points.Add(Along(sourceStub, mid));
+            points.Add(Along(targetStub, mid));
         }
         else if (facing)
         {
             // Facing faces that have passed each other: a jog across, midway between the stubs.
-            var mid = (Other(dStub) + Other(aStub)) / 2;
-            points.Add(Across(dStub, mid));
-            points.Add(Across(aStub, mid));
+            var mid = (Other(sourceStub) + Other(targetStub)) / 2;
+            points.Add(Across(sourceStub, mid));
+            points.Add(Across(targetStub, mid));
         }
         else if (parallel)
         {
             // Same direction: out to whichever stub lies further along it.
-            var mid = Vector.Multiply(dStub - aStub, d1) >= 0 ? Main(dStub) : Main(aStub);
-            points.Add(Along(dStub, mid));
-            points.Add(Along(aStub, mid));
+            var mid = Vector.Multiply(sourceStub - targetStub, sourceNormal) >= 0 ? Main(sourceStub) : Main(targetStub);
+            points.Add(Along(sourceStub, mid));
+            points.Add(Along(targetStub, mid));
         }
         else
         {
             // Perpendicular faces: a single corner.
-            var acrossFirst = Vector.Multiply(aStub - dStub, d1) < 0;
-            points.Add(acrossFirst ? Across(dStub, Other(aStub)) : Along(dStub, Main(aStub)));
+            var acrossFirst = Vector.Multiply(targetStub - sourceStub, sourceNormal) < 0;
+            points.Add(acrossFirst ? Across(sourceStub, Other(targetStub)) : Along(sourceStub, Main(targetStub)));
         }
 
-        points.Add(aStub);
+        points.Add(targetStub);
         points.Add(q);
 
         // Adjacent duplicates are dropped, so every corner below has two legs of nonzero length.
