@@ -148,10 +148,10 @@ internal static class ConnectionRoute
 
     private static void AddRoute(StreamGeometryContext figure, Point p, Point c1, Point c2, Point q, ConnectionStyle style)
     {
-        // Unit vector from a toward at. Coincident points give a zero vector rather than NaN.
-        Vector Direction(Point a, Point at)
+        // Unit vector from a toward b. Coincident points give a zero vector rather than NaN.
+        Vector Direction(Point a, Point b)
         {
-            var by = at - a;
+            var by = b - a;
             return by / Math.Max(0.0001, by.Length);
         }
 
