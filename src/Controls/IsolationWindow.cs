@@ -42,7 +42,7 @@ internal sealed class IsolationWindow : Window
 
         PreviewMouseLeftButtonDown += Pressed;
         PreviewMouseWheel += Wheel;
-        PreviewKeyDown += Key;
+        PreviewKeyDown += NudgeWithArrows;
         KeyDown += (_, e) =>
         {
             // Runs only for keys that nothing else handled, including the arrow-key nudge in the
@@ -317,7 +317,7 @@ internal sealed class IsolationWindow : Window
         Opacity = Math.Clamp(Opacity + Math.Sign(e.Delta) * 0.1, 0.2, 1.0);
     }
 
-    private void Key(object sender, KeyEventArgs e)
+    private void NudgeWithArrows(object sender, KeyEventArgs e)
     {
         // Arrow keys are left to a focused TextBox, and any modifier other than Shift alone
         // cancels the nudge.
@@ -326,21 +326,21 @@ internal sealed class IsolationWindow : Window
         if (mods != ModifierKeys.None && mods != ModifierKeys.Shift) return;
         // Shift nudges 10 units and a bare arrow nudges 1.
         int step = Keyboard.Modifiers == ModifierKeys.Shift ? 10 : 1;
-        Vector? d = e.Key switch
+        Vector? nudge = e.Key switch
         {
-            System.Windows.Input.Key.Left => new Vector(-step, 0),
-            System.Windows.Input.Key.Right => new Vector(step, 0),
-            System.Windows.Input.Key.Up => new Vector(0, -step),
-            System.Windows.Input.Key.Down => new Vector(0, step),
+            Key.Left => new Vector(-step, 0),
+            Key.Right => new Vector(step, 0),
+            Key.Up => new Vector(0, -step),
+            Key.Down => new Vector(0, step),
             _ => null,
         };
-        if (d is null) return;
+        if (nudge is null) return;
         e.Handled = true;
         // The step is in device-independent units and is scaled to pixels. At 150% DPI, Shift plus
         // Right moves the window 15 pixels.
         double dpi = VisualTreeHelper.GetDpi(this).DpiScaleX;
         GetWindowRect(Handle, out RECT r);
-        SetWindowPos(Handle, IntPtr.Zero, r.Left + (int)Math.Round(d.Value.X * dpi), r.Top + (int)Math.Round(d.Value.Y * dpi),
+        SetWindowPos(Handle, IntPtr.Zero, r.Left + (int)Math.Round(nudge.Value.X * dpi), r.Top + (int)Math.Round(nudge.Value.Y * dpi),
 0, 0, SWP_NOSIZE | SWP_NOZORDER | SWP_NOACTIVATE);
         MoveEnded?.Invoke();
     }

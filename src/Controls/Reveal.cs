@@ -13,7 +13,7 @@ namespace Corkboard.Controls;
 public sealed class Reveal : Decorator
 {
     public static readonly DependencyProperty IsOpenProperty = DependencyProperty.Register(
-        nameof(IsOpen), typeof(bool), typeof(Reveal), new PropertyMetadata(false, (d, _) => ((Reveal)d).Turn()));
+        nameof(IsOpen), typeof(bool), typeof(Reveal), new PropertyMetadata(false, (d, _) => ((Reveal)d).AnimateToState()));
 
     public bool IsOpen
     {
@@ -22,7 +22,7 @@ public sealed class Reveal : Decorator
     }
 
     /// <summary>
-    /// When false the turn is skipped - the box settles at once. For content that is itself on a clock, whose own
+    /// When false the animation is skipped - the box settles at once. For content that is itself on a clock, whose own
     /// animation would fight this resizing for the same frames.
     /// </summary>
     public static readonly DependencyProperty AnimatedProperty = DependencyProperty.Register(
@@ -43,12 +43,12 @@ public sealed class Reveal : Decorator
         "Share", typeof(double), typeof(Reveal),
         new FrameworkPropertyMetadata(0d, FrameworkPropertyMetadataOptions.AffectsMeasure));
 
-    private static readonly TimeSpan Room = TimeSpan.FromMilliseconds(460); // the furnishing of the room: enough to be read
+    private static readonly TimeSpan OpenDuration = TimeSpan.FromMilliseconds(460); // the width opening: enough to be read
     private static readonly TimeSpan FadeIn = TimeSpan.FromMilliseconds(300);
-    private static readonly TimeSpan FadeInAfter = TimeSpan.FromMilliseconds(170); // arrives as the room settles, not all at once
+    private static readonly TimeSpan FadeInAfter = TimeSpan.FromMilliseconds(170); // arrives as the width settles, not all at once
     private static readonly TimeSpan FadeOut = TimeSpan.FromMilliseconds(180);
-    private static readonly TimeSpan CloseAfter = TimeSpan.FromMilliseconds(120); // the legend leaves first, then the room folds
-    private static readonly TimeSpan Close = TimeSpan.FromMilliseconds(380);
+    private static readonly TimeSpan CloseAfter = TimeSpan.FromMilliseconds(120); // the child fades out first, then the width folds
+    private static readonly TimeSpan CloseDuration = TimeSpan.FromMilliseconds(380);
 
     public Reveal()
     {
@@ -60,7 +60,7 @@ public sealed class Reveal : Decorator
     }
 
     /// <summary>
-    /// Stop any turn and hold the state the flags say.
+    /// Stop any animation and hold the state the flags say.
     /// </summary>
     private void Settle()
     {
@@ -71,13 +71,13 @@ public sealed class Reveal : Decorator
         if (Child is null) return;
         Child.BeginAnimation(OpacityProperty, null);
         Child.Opacity = 1;
-        // Opacity goes back to 1 so that a later Turn fades from a known value.
+        // Opacity goes back to 1 so that a later AnimateToState fades from a known value.
         Child.Visibility = IsOpen ? Visibility.Visible : Visibility.Collapsed; // closed stays out of focus and hit-testing
     }
 
-    private void Turn()
+    private void AnimateToState()
     {
-        // If the panel is not yet loaded, Turn falls back to Settle; Loaded then settles again, so
+        // If the panel is not yet loaded, AnimateToState falls back to Settle; Loaded then settles again, so
         // nothing animates from the default of 0.
         if (Child is null || !IsLoaded || !Animated) { Settle(); return; }
 
@@ -91,30 +91,30 @@ public sealed class Reveal : Decorator
             Child.Visibility = Visibility.Visible;
         }
 
-        // Interrupt a turn already running by taking its value, not by staying there.
-        var width = (double)GetValue(ShareProperty);
-        var glass = Child.Opacity;
+        // Interrupt an animation already running by taking its value, not by staying there.
+        var share = (double)GetValue(ShareProperty);
+        var opacity = Child.Opacity;
         BeginAnimation(ShareProperty, null);
-        SetValue(ShareProperty, width);
+        SetValue(ShareProperty, share);
         Child.BeginAnimation(OpacityProperty, null);
-        Child.Opacity = glass;
+        Child.Opacity = opacity;
 
         var ease = new CubicEase { EasingMode = EasingMode.EaseInOut };
-        var room = new DoubleAnimation(opening ? 1 : 0, opening ? Room : Close) { EasingFunction = ease };
-        var legend = new DoubleAnimation(opening ? 1 : 0, opening ? FadeIn : FadeOut) { EasingFunction = ease };
+        var shareAnimation = new DoubleAnimation(opening ? 1 : 0, opening ? OpenDuration : CloseDuration) { EasingFunction = ease };
+        var fade = new DoubleAnimation(opening ? 1 : 0, opening ? FadeIn : FadeOut) { EasingFunction = ease };
         // Opening grows the width first and fades in 170 ms later. Closing fades out first and
         // starts folding 120 ms later.
-        if (opening) legend.BeginTime = FadeInAfter;
+        if (opening) fade.BeginTime = FadeInAfter;
         else
         {
-            room.BeginTime = CloseAfter;
+            shareAnimation.BeginTime = CloseAfter;
             // The child is collapsed only if the panel is still closed when the fold ends, so a
             // reopen during the fold keeps it visible.
-            room.Completed += (_, _) => { if (!IsOpen && Child is not null) Child.Visibility = Visibility.Collapsed; };
+            shareAnimation.Completed += (_, _) => { if (!IsOpen && Child is not null) Child.Visibility = Visibility.Collapsed; };
         }
 
-        BeginAnimation(ShareProperty, room);
-        Child.BeginAnimation(OpacityProperty, legend);
+        BeginAnimation(ShareProperty, shareAnimation);
+        Child.BeginAnimation(OpacityProperty, fade);
     }
 
     // The width is the whole layout change, so the animation reads as objects being pushed aside. The child is shown at
