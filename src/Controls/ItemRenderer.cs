@@ -305,7 +305,7 @@ internal static class ItemRenderer
         // marks are turned off.
         if (quiet || !marks) return;
         dc.DrawGeometry(null, MarkPen(host, scale),
-            CornerMarks.Build(rect, cornerRadius, 6 / scale));
+            CornerMarks.Build(rect, cornerRadius, CornerMarks.Arm / scale));
     }
 
     // ------------------------------------------------------------------
@@ -382,7 +382,7 @@ internal static class ItemRenderer
     {
         // A 2 px screen width is divided by the zoom so it keeps its size on screen; a zoom of 0
         // or less counts as 1.
-        var pen = new Pen(Res(host, "TextPrimaryBrush"), 2 / (zoom > 0 ? zoom : 1))
+        var pen = new Pen(Res(host, "TextPrimaryBrush"), CornerMarks.Thickness / (zoom > 0 ? zoom : 1))
         {
             StartLineCap = PenLineCap.Flat,
             EndLineCap = PenLineCap.Flat,
