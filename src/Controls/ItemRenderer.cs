@@ -68,7 +68,7 @@ internal static class ItemRenderer
     /// <summary>The loading indicator's turn period.</summary>
     internal const double LoadingTurn = 900;
 
-    /// <summary>The padding around a decorative badge, in screen pixels.</summary>
+    /// <summary>How far the hover badge sits inside the item's top-left corner, in item units.</summary>
     private const double BadgeInset = 10;
 
     /// <summary>A group's fill, as an alpha over its own hue.</summary>
@@ -505,7 +505,7 @@ internal static class ItemRenderer
         // The width padding reuses LoadingSize, which is 14, giving 7 px on each side to match the
         // text offset below.
         var size = new Size(label.Width + LoadingSize, label.Height + 6);
-        var pill = new Point(10, 10);
+        var pill = new Point(BadgeInset, BadgeInset);
         var pillRect = new Rect(pill, size);
         dc.DrawRoundedRectangle(Res(host, "BadgeOverlayBrush"), null, pillRect, 7, 7);
         dc.DrawText(label, new Point(pillRect.X + 7, pillRect.Y + 3));
