@@ -1213,9 +1213,9 @@ internal static class ItemRenderer
     private static void DrawVinted(FrameworkElement host, DrawingContext dc, Rect bounds,
         BoardItemViewModel item)
     {
-        var inset = LoadingSize;
+        var inset = VintedCard.Padding;
         // The details band is capped at 88 units and at half the card, whichever is smaller.
-        var details = Math.Min(88, bounds.Height * .5);
+        var details = Math.Min(VintedCard.FooterHeight, bounds.Height * .5);
         var image = new Rect(0, 0, bounds.Width, Math.Max(0, bounds.Height - details));
         var detailsRect = new Rect(0, image.Height, bounds.Width, details);
         if (item.HasPreview && item.PreviewImage is { } preview)
