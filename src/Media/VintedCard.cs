@@ -26,7 +26,7 @@ internal static class VintedCard
     {
         var rect = ButtonRect(width, height);
         // The button only takes clicks when it appears at least 40 by 14 on screen at this zoom.
-        return !rect.IsEmpty && rect.Width * zoom >= 40 && rect.Height * zoom >= Padding
+        return !rect.IsEmpty && rect.Width * zoom >= 40 && rect.Height * zoom >= 14
                              && rect.Contains(local);
     }
 }
