@@ -502,9 +502,8 @@ internal static class ItemRenderer
         if (text == null) return;
 
         var label = FormattedTextFor(host, text, 10, FontWeights.SemiBold, Brushes.White);
-        // The width padding reuses LoadingSize, which is 14, giving 7 px on each side to match the
-        // text offset below.
-        var size = new Size(label.Width + LoadingSize, label.Height + 6);
+        // The width padding is 14, giving 7 px on each side to match the text offset below.
+        var size = new Size(label.Width + 14, label.Height + 6);
         var pill = new Point(BadgeInset, BadgeInset);
         var pillRect = new Rect(pill, size);
         dc.DrawRoundedRectangle(Res(host, "BadgeOverlayBrush"), null, pillRect, 7, 7);
@@ -601,10 +600,10 @@ internal static class ItemRenderer
         var iconPen = new Pen(mutedBrush, 1.35);
         iconPen.Freeze();
         // The tray and arrow are drawn inside the 22-unit icon band at the top of the centred
-        // group; y + LoadingSize is simply the arrow's 14-unit end.
+        // group; y + 14 is simply the arrow's end.
         var tray = new Rect(centre - 12, y + 11, 24, 9);
         dc.DrawRoundedRectangle(null, iconPen, tray, 2, 2);
-        dc.DrawLine(iconPen, new Point(centre, y + 1), new Point(centre, y + LoadingSize));
+        dc.DrawLine(iconPen, new Point(centre, y + 1), new Point(centre, y + 14));
         dc.DrawLine(iconPen, new Point(centre - 4, y + 6), new Point(centre, y + 2));
         dc.DrawLine(iconPen, new Point(centre + 4, y + 6), new Point(centre, y + 2));
 
@@ -1169,8 +1168,8 @@ internal static class ItemRenderer
             return;
         }
 
-        var inset = LoadingSize;
-        var width = Math.Max(1, bounds.Width - LoadingSize * 2);
+        var inset = 14.0;
+        var width = Math.Max(1, bounds.Width - inset * 2);
         var title = FormattedTextFor(host, item.LinkTitle, 13, FontWeights.SemiBold,
             Res(host, "NoteTextBrush"));
         title.MaxTextWidth = width;
@@ -1203,8 +1202,8 @@ internal static class ItemRenderer
         dc.DrawRectangle(Res(host, "NoteBgBrush"), new Pen(Res(host, "HairlineBrush"), 1), details);
 
         dc.PushClip(new RectangleGeometry(details));
-        dc.DrawText(title, new Point(LoadingSize, details.Y + LoadingSize));
-        if (fits) dc.DrawText(domain, new Point(LoadingSize, details.Y + LoadingSize + title.Height + 4));
+        dc.DrawText(title, new Point(inset, details.Y + inset));
+        if (fits) dc.DrawText(domain, new Point(inset, details.Y + inset + title.Height + 4));
         dc.Pop();
     }
 
