@@ -812,7 +812,7 @@ public sealed class MediaCanvasPanel : FrameworkElement
         // has used up its attempts.
         List<BoardItemViewModel>? retry = null;
 
-        for (int turn = 0; turn < 2 && _pendingOpens.Count > 0; turn++)
+        for (int turn = 0; turn < PlaybackPolicy.MaxOpensPerFrame && _pendingOpens.Count > 0; turn++)
         {
             BoardItemViewModel item = _pendingOpens.Dequeue();
             _queued.Remove(item);
