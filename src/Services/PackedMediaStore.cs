@@ -185,7 +185,7 @@ internal sealed class PackedMediaStore
                     }
                     byte[]? packed = kind == BoardPackage.Packed.Kind.Jpeg
                         ? JxlCodec.PackJpeg(bytes, effort: 7, ThreadsEach)
-                        : JxlCodec.PackPng(bytes, effort: 5, ThreadsEach, true, _closing.Token);
+                        : JxlCodec.PackPng(bytes, effort: BoardPackage.Packed.PngEffort, ThreadsEach, true, _closing.Token);
                     // A result finished after Close is dropped without writing.
                     if (_closing.IsCancellationRequested) return;
                     // An empty marker records "tried, declined": the original
