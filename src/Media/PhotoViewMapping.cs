@@ -139,16 +139,16 @@ internal readonly record struct PhotoViewMapping(
             // clamped to the level, so small pans reuse the same region.
             int left = Math.Max(0,
                 (int)Math.Floor(visible.Left * levelWidth / source.Width
-                    / 512) * 512 - 4);
+                    / Services.PhotoRegionService.Tile) * Services.PhotoRegionService.Tile - Services.PhotoRegionService.Halo);
             int top = Math.Max(0,
                 (int)Math.Floor(visible.Top * levelHeight / source.Height
-                    / 512) * 512 - 4);
+                    / Services.PhotoRegionService.Tile) * Services.PhotoRegionService.Tile - Services.PhotoRegionService.Halo);
             int right = Math.Min(levelWidth,
                 (int)Math.Ceiling(visible.Right * levelWidth / source.Width
-                    / 512) * 512 + 4);
+                    / Services.PhotoRegionService.Tile) * Services.PhotoRegionService.Tile + Services.PhotoRegionService.Halo);
             int bottom = Math.Min(levelHeight,
                 (int)Math.Ceiling(visible.Bottom * levelHeight / source.Height
-                    / 512) * 512 + 4);
+                    / Services.PhotoRegionService.Tile) * Services.PhotoRegionService.Tile + Services.PhotoRegionService.Halo);
             return new Int32Rect(left, top,
                 Math.Max(0, right - left),
                 Math.Max(0, bottom - top));
@@ -187,7 +187,7 @@ internal readonly record struct PhotoViewMapping(
 
         // A region too large at the power-of-two level falls back to the
         // nearest sixteenth of the full size at or above the needed scale
-        if (Bytes(region) > 96L * 1048576 && fullScale < 1)
+        if (Bytes(region) > Services.PhotoRegionService.MaxAtlasBytes && fullScale < 1)
         {
             // Rounds the needed scale up to the next sixteenth, so 0.3 becomes 0.3125.
             double step = Math.Min(1, Math.Ceiling(fullScale * 16) / 16);
@@ -196,7 +196,7 @@ internal readonly record struct PhotoViewMapping(
             region = Region(pixelWidth, pixelHeight);
         }
         // No plan when the region is empty or still too large even after the fallback.
-        if (region.IsEmpty || Bytes(region) > 96L * 1048576)
+        if (region.IsEmpty || Bytes(region) > Services.PhotoRegionService.MaxAtlasBytes)
         {
             return null;
         }
