@@ -131,7 +131,7 @@ internal readonly record struct PhotoViewMapping(
         Rect visible = VisibleSource(source, viewport,
             itemX, itemY, width, height, rotation);
         long Bytes(Int32Rect rect) =>
-            (long)rect.Width * (long)rect.Height * 4L;
+            (long)rect.Width * rect.Height * 4L;
 
         Int32Rect Region(int levelWidth, int levelHeight)
         {
@@ -160,7 +160,7 @@ internal readonly record struct PhotoViewMapping(
         }
 
         double coverage = visible.Width * visible.Height
-            / ((double)source.Width * (double)source.Height);
+            / ((double)source.Width * source.Height);
         double scale = FullImage.Width / source.Width * physicalScale;
         double fullScale = Math.Min(1, scale);
         double fullBytes = (double)source.Width * fullScale
