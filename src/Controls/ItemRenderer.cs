@@ -863,8 +863,7 @@ internal static class ItemRenderer
                 var bytes = item.VideoBytes;
                 if (bytes is not { Length: > 0 })
                     return null;
-                var fromBytes = VideoThumbnail.TryExtract(bytes);
-                return fromBytes;
+                return VideoThumbnail.TryExtract(bytes);
             }, () => panel.Dispatcher.BeginInvoke(
                 new Action(() => panel.RedrawIfPresent(item))), 256);
         }
@@ -1267,7 +1266,7 @@ internal static class ItemRenderer
         {
             VintedLink.Availability.Available => VintedGreen,
             VintedLink.Availability.Sold or VintedLink.Availability.Unavailable => VintedRed,
-            _ => (Brush)Res(host, "TextMutedBrush")
+            _ => Res(host, "TextMutedBrush")
         };
         // The tint is drawn at 14% for the button's fill and at full strength for its label, so
         // one brush makes both.
