@@ -349,7 +349,7 @@ public partial class BoardCanvas : UserControl
             // Missing files are skipped so no read is queued for them. The completion callback is
             // empty because the poster only needs to land in the cache.
             if (path is null || !File.Exists(path)) continue;
-            VideoPosterService.RequestAsync(path, () => { }, 256);
+            VideoPosterService.RequestAsync(path, () => { });
         }
     }
 

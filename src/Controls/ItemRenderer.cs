@@ -843,9 +843,9 @@ internal static class ItemRenderer
         // in-memory bytes.
         var hasKnownPath = knownPath != null && File.Exists(knownPath);
         var key = item.PosterCacheKey;
-        // 256 is the poster's cache size; it has to match the size in the request below, or the
-        // cached poster would never be found.
-        var poster = VideoPosterService.TryGetCached(key, 256);
+        // This lookup and the request below both use the poster's default cache size; the sizes
+        // have to match, or the cached poster would never be found.
+        var poster = VideoPosterService.TryGetCached(key);
         if (poster is not null)
         {
             DrawUniformToFill(host, dc, bounds, poster);
@@ -865,7 +865,7 @@ internal static class ItemRenderer
                     return null;
                 return VideoThumbnail.TryExtract(bytes);
             }, () => panel.Dispatcher.BeginInvoke(
-                new Action(() => panel.RedrawIfPresent(item))), 256);
+                new Action(() => panel.RedrawIfPresent(item))));
         }
 
         // The drop background stands in for the poster until the request completes and triggers a

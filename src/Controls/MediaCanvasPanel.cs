@@ -395,7 +395,7 @@ public sealed class MediaCanvasPanel : FrameworkElement
     public void ForceStop(BoardItemViewModel item)
     {
         StopVideo(item);
-        VideoPosterService.Forget(item.PosterCacheKey, 256);
+        VideoPosterService.Forget(item.PosterCacheKey);
     }
 
     private void OnItemPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
@@ -1342,7 +1342,7 @@ public sealed class MediaCanvasPanel : FrameworkElement
 
         // The last frame is captured before the clip is disposed, since it cannot be read
         // afterwards.
-        VideoPosterService.Replace(item.PosterCacheKey, clip.CaptureLastFrame(), 256);
+        VideoPosterService.Replace(item.PosterCacheKey, clip.CaptureLastFrame());
         clip.Dispose();
     }
 

@@ -410,7 +410,7 @@ internal sealed class BoardSearchDialog : Window
         {
             // The poster callback may fire off the UI thread, so the cached 256px poster is read
             // and assigned back on the dispatcher.
-            VideoPosterService.RequestAsync(video, () => _ = Dispatcher.InvokeAsync(() => Set(VideoPosterService.TryGetCached(video, 256))), 256);
+            VideoPosterService.RequestAsync(video, () => _ = Dispatcher.InvokeAsync(() => Set(VideoPosterService.TryGetCached(video))));
             return;
         }
         if (item.Type is not (BoardItemType.Photo or BoardItemType.Gif or BoardItemType.Link)) return;

@@ -319,7 +319,7 @@ public partial class BoardItemViewModel
         BoardItemType.Pdf => PdfPageImage,
         BoardItemType.Link => _previewImage,
         BoardItemType.Page => _tileImages is { Length: > 0 } tiles ? tiles[0] : null,
-        BoardItemType.Video => VideoPosterService.TryGetCached(PosterCacheKey, 256),
+        BoardItemType.Video => VideoPosterService.TryGetCached(PosterCacheKey),
         _ => Image ?? (_assetKey is { } asset ? ImageDecodeService.Instance.Get(PictureKey(asset, ImageDecodeService.BaseLevelWidth)) : null),
     };
 
