@@ -119,12 +119,12 @@ internal sealed class BoardSearchDialog : Window
 
         _search = new TextBox
         {
-            FontSize = Radius, BorderThickness = new Thickness(0), Background = Brushes.Transparent,
+            FontSize = 22, BorderThickness = new Thickness(0), Background = Brushes.Transparent,
             VerticalContentAlignment = VerticalAlignment.Center, Padding = new Thickness(0), Margin = new Thickness(12, 0, 12, 0),
         };
         _placeholder = new TextBlock
         {
-            Text = "Text, filename or URL", FontSize = Radius, IsHitTestVisible = false,
+            Text = "Text, filename or URL", FontSize = 22, IsHitTestVisible = false,
             Margin = new Thickness(14, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
         };
         _scopes = [
