@@ -68,7 +68,7 @@ internal static class ItemRenderer
     /// <summary>The loading indicator's turn period.</summary>
     internal const double LoadingTurn = 900;
 
-    /// <summary>The padding around a decorative badge, in screen pixels.</summary>
+    /// <summary>How far the hover badge sits inside the item's top-left corner, in item units.</summary>
     private const double BadgeInset = 10;
 
     /// <summary>A group's fill, as an alpha over its own hue.</summary>
@@ -305,7 +305,7 @@ internal static class ItemRenderer
         // marks are turned off.
         if (quiet || !marks) return;
         dc.DrawGeometry(null, MarkPen(host, scale),
-            CornerMarks.Build(rect, cornerRadius, 6 / scale));
+            CornerMarks.Build(rect, cornerRadius, CornerMarks.Arm / scale));
     }
 
     // ------------------------------------------------------------------
@@ -382,7 +382,7 @@ internal static class ItemRenderer
     {
         // A 2 px screen width is divided by the zoom so it keeps its size on screen; a zoom of 0
         // or less counts as 1.
-        var pen = new Pen(Res(host, "TextPrimaryBrush"), 2 / (zoom > 0 ? zoom : 1))
+        var pen = new Pen(Res(host, "TextPrimaryBrush"), CornerMarks.Thickness / (zoom > 0 ? zoom : 1))
         {
             StartLineCap = PenLineCap.Flat,
             EndLineCap = PenLineCap.Flat,
@@ -502,10 +502,9 @@ internal static class ItemRenderer
         if (text == null) return;
 
         var label = FormattedTextFor(host, text, 10, FontWeights.SemiBold, Brushes.White);
-        // The width padding reuses LoadingSize, which is 14, giving 7 px on each side to match the
-        // text offset below.
-        var size = new Size(label.Width + LoadingSize, label.Height + 6);
-        var pill = new Point(10, 10);
+        // The width padding is 14, giving 7 px on each side to match the text offset below.
+        var size = new Size(label.Width + 14, label.Height + 6);
+        var pill = new Point(BadgeInset, BadgeInset);
         var pillRect = new Rect(pill, size);
         dc.DrawRoundedRectangle(Res(host, "BadgeOverlayBrush"), null, pillRect, 7, 7);
         dc.DrawText(label, new Point(pillRect.X + 7, pillRect.Y + 3));
@@ -601,10 +600,10 @@ internal static class ItemRenderer
         var iconPen = new Pen(mutedBrush, 1.35);
         iconPen.Freeze();
         // The tray and arrow are drawn inside the 22-unit icon band at the top of the centred
-        // group; y + LoadingSize is simply the arrow's 14-unit end.
+        // group; y + 14 is simply the arrow's end.
         var tray = new Rect(centre - 12, y + 11, 24, 9);
         dc.DrawRoundedRectangle(null, iconPen, tray, 2, 2);
-        dc.DrawLine(iconPen, new Point(centre, y + 1), new Point(centre, y + LoadingSize));
+        dc.DrawLine(iconPen, new Point(centre, y + 1), new Point(centre, y + 14));
         dc.DrawLine(iconPen, new Point(centre - 4, y + 6), new Point(centre, y + 2));
         dc.DrawLine(iconPen, new Point(centre + 4, y + 6), new Point(centre, y + 2));
 
@@ -844,9 +843,9 @@ internal static class ItemRenderer
         // in-memory bytes.
         var hasKnownPath = knownPath != null && File.Exists(knownPath);
         var key = item.PosterCacheKey;
-        // 256 is the poster's cache size; it has to match the size in the request below, or the
-        // cached poster would never be found.
-        var poster = VideoPosterService.TryGetCached(key, 256);
+        // This lookup and the request below both use the poster's default cache size; the sizes
+        // have to match, or the cached poster would never be found.
+        var poster = VideoPosterService.TryGetCached(key);
         if (poster is not null)
         {
             DrawUniformToFill(host, dc, bounds, poster);
@@ -864,10 +863,9 @@ internal static class ItemRenderer
                 var bytes = item.VideoBytes;
                 if (bytes is not { Length: > 0 })
                     return null;
-                var fromBytes = VideoThumbnail.TryExtract(bytes);
-                return fromBytes;
+                return VideoThumbnail.TryExtract(bytes);
             }, () => panel.Dispatcher.BeginInvoke(
-                new Action(() => panel.RedrawIfPresent(item))), 256);
+                new Action(() => panel.RedrawIfPresent(item))));
         }
 
         // The drop background stands in for the poster until the request completes and triggers a
@@ -1169,8 +1167,8 @@ internal static class ItemRenderer
             return;
         }
 
-        var inset = LoadingSize;
-        var width = Math.Max(1, bounds.Width - LoadingSize * 2);
+        var inset = 14.0;
+        var width = Math.Max(1, bounds.Width - inset * 2);
         var title = FormattedTextFor(host, item.LinkTitle, 13, FontWeights.SemiBold,
             Res(host, "NoteTextBrush"));
         title.MaxTextWidth = width;
@@ -1203,8 +1201,8 @@ internal static class ItemRenderer
         dc.DrawRectangle(Res(host, "NoteBgBrush"), new Pen(Res(host, "HairlineBrush"), 1), details);
 
         dc.PushClip(new RectangleGeometry(details));
-        dc.DrawText(title, new Point(LoadingSize, details.Y + LoadingSize));
-        if (fits) dc.DrawText(domain, new Point(LoadingSize, details.Y + LoadingSize + title.Height + 4));
+        dc.DrawText(title, new Point(inset, details.Y + inset));
+        if (fits) dc.DrawText(domain, new Point(inset, details.Y + inset + title.Height + 4));
         dc.Pop();
     }
 
@@ -1213,9 +1211,9 @@ internal static class ItemRenderer
     private static void DrawVinted(FrameworkElement host, DrawingContext dc, Rect bounds,
         BoardItemViewModel item)
     {
-        var inset = LoadingSize;
+        var inset = VintedCard.Padding;
         // The details band is capped at 88 units and at half the card, whichever is smaller.
-        var details = Math.Min(88, bounds.Height * .5);
+        var details = Math.Min(VintedCard.FooterHeight, bounds.Height * .5);
         var image = new Rect(0, 0, bounds.Width, Math.Max(0, bounds.Height - details));
         var detailsRect = new Rect(0, image.Height, bounds.Width, details);
         if (item.HasPreview && item.PreviewImage is { } preview)
@@ -1268,7 +1266,7 @@ internal static class ItemRenderer
         {
             VintedLink.Availability.Available => VintedGreen,
             VintedLink.Availability.Sold or VintedLink.Availability.Unavailable => VintedRed,
-            _ => (Brush)Res(host, "TextMutedBrush")
+            _ => Res(host, "TextMutedBrush")
         };
         // The tint is drawn at 14% for the button's fill and at full strength for its label, so
         // one brush makes both.

@@ -395,7 +395,7 @@ public sealed class MediaCanvasPanel : FrameworkElement
     public void ForceStop(BoardItemViewModel item)
     {
         StopVideo(item);
-        VideoPosterService.Forget(item.PosterCacheKey, 256);
+        VideoPosterService.Forget(item.PosterCacheKey);
     }
 
     private void OnItemPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
@@ -812,7 +812,7 @@ public sealed class MediaCanvasPanel : FrameworkElement
         // has used up its attempts.
         List<BoardItemViewModel>? retry = null;
 
-        for (int turn = 0; turn < 2 && _pendingOpens.Count > 0; turn++)
+        for (int turn = 0; turn < PlaybackPolicy.MaxOpensPerFrame && _pendingOpens.Count > 0; turn++)
         {
             BoardItemViewModel item = _pendingOpens.Dequeue();
             _queued.Remove(item);
@@ -1342,7 +1342,7 @@ public sealed class MediaCanvasPanel : FrameworkElement
 
         // The last frame is captured before the clip is disposed, since it cannot be read
         // afterwards.
-        VideoPosterService.Replace(item.PosterCacheKey, clip.CaptureLastFrame(), 256);
+        VideoPosterService.Replace(item.PosterCacheKey, clip.CaptureLastFrame());
         clip.Dispose();
     }
 

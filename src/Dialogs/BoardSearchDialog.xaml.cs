@@ -119,12 +119,12 @@ internal sealed class BoardSearchDialog : Window
 
         _search = new TextBox
         {
-            FontSize = Radius, BorderThickness = new Thickness(0), Background = Brushes.Transparent,
+            FontSize = 22, BorderThickness = new Thickness(0), Background = Brushes.Transparent,
             VerticalContentAlignment = VerticalAlignment.Center, Padding = new Thickness(0), Margin = new Thickness(12, 0, 12, 0),
         };
         _placeholder = new TextBlock
         {
-            Text = "Text, filename or URL", FontSize = Radius, IsHitTestVisible = false,
+            Text = "Text, filename or URL", FontSize = 22, IsHitTestVisible = false,
             Margin = new Thickness(14, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
         };
         _scopes = [
@@ -410,7 +410,7 @@ internal sealed class BoardSearchDialog : Window
         {
             // The poster callback may fire off the UI thread, so the cached 256px poster is read
             // and assigned back on the dispatcher.
-            VideoPosterService.RequestAsync(video, () => _ = Dispatcher.InvokeAsync(() => Set(VideoPosterService.TryGetCached(video, 256))), 256);
+            VideoPosterService.RequestAsync(video, () => _ = Dispatcher.InvokeAsync(() => Set(VideoPosterService.TryGetCached(video))));
             return;
         }
         if (item.Type is not (BoardItemType.Photo or BoardItemType.Gif or BoardItemType.Link)) return;
