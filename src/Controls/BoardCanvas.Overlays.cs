@@ -471,7 +471,7 @@ public partial class BoardCanvas : UserControl
         Canvas.SetTop(GroupBBoxRect, box.Y);
         GroupBBoxRect.Width = box.Width;
         GroupBBoxRect.Height = box.Height;
-        GroupBBoxRect.StrokeThickness = 1.4 / zoom;
+        GroupBBoxRect.StrokeThickness = ItemRenderer.SelectionThickness / zoom;
         var radius = (App?.RoundedCorners ?? true) ? SelectionBoxRadius / zoom : 0;
         GroupBBoxRect.RadiusX = radius;
         GroupBBoxRect.RadiusY = radius;
